@@ -510,9 +510,9 @@ namespace HideAndSeekMonster;
                 GUILayout.Space(6f * u);
                 Plugin.SeekerInvincible.Value  = MenuToggle(L.Invincible, Plugin.SeekerInvincible.Value, u);
                 Plugin.DisableEnemies.Value    = MenuToggle(L.DisableEnemies, Plugin.DisableEnemies.Value, u);
-                // The toggle maps on to Classic and off to Extraction.
+                // The toggle maps on to Classic and off to Monster.
                 Plugin.Mode.Value              = MenuToggle(L.ClassicToggle, Plugin.Mode.Value == GameMode.Classic, u)
-                                                 ? GameMode.Classic : GameMode.Extraction;
+                                                 ? GameMode.Classic : GameMode.Monster;
                 Plugin.BanWeapons.Value        = MenuToggle(L.BanWeaponsToggle, Plugin.BanWeapons.Value, u);
                 Plugin.FreeItem.Value          = MenuToggle(L.FreeItemToggle, Plugin.FreeItem.Value, u);
                 Plugin.BlindSeekerWhileHiding.Value = MenuToggle(L.Blind, Plugin.BlindSeekerWhileHiding.Value, u);

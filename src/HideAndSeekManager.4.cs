@@ -7,7 +7,6 @@ using ExitGames.Client.Photon;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
-using UnityEngine.UI;
 using HarmonyLib;
 
 namespace HideAndSeekMonster

@@ -23,8 +23,8 @@ namespace HideAndSeekMonster
             var mgr = Instance;
             if (mgr == null || !mgr.RoundActive || mgr.Seeker == null || c == null) return false;
             Item it = ItemOf(c);
-            if (it == null || (it.itemType != SemiFunc.itemType.item_upgrade_tool && it.itemType != SemiFunc.itemType.item_melee
-                               && it.itemType != SemiFunc.itemType.item_gun_handgun)) return false;
+            if (it == null || (it.itemType != SemiFunc.itemType.tool && it.itemType != SemiFunc.itemType.melee
+                               && it.itemType != SemiFunc.itemType.gun)) return false;
             // Whatever the seeker holds counts as his weapon, even if nobody owns it.
             if (HolderOf(c) == mgr.Seeker) return true;
             int o = OwnerOf(c);
@@ -74,7 +74,7 @@ namespace HideAndSeekMonster
         internal static bool IsStartWeapon(Item it)
         {
             return it != null && !it.disabled && it.prefab != null && it.prefab.IsValid()
-                && (it.itemType == SemiFunc.itemType.item_melee || it.itemType == SemiFunc.itemType.item_gun_handgun);
+                && (it.itemType == SemiFunc.itemType.melee || it.itemType == SemiFunc.itemType.gun);
         }
         private bool CanPickStartWeapon
         {
@@ -96,7 +96,7 @@ namespace HideAndSeekMonster
             bool classicBan = pv != null && _lockedItems.Contains(pv.ViewID);
             // In a classic round a hider may hold no melee weapon at all; otherwise only the
             // seeker-owned ones are banned.
-            bool normalBan = it != null && it.itemType == SemiFunc.itemType.item_melee
+            bool normalBan = it != null && it.itemType == SemiFunc.itemType.melee
                 && LocalHider(out _) && (_roundClassic || IsHunterItemForLocalHider(grabbed));
             if (!classicBan && !normalBan) return;
             Compat.Call(pg, "ReleaseObject", pv != null ? pv.ViewID : -1, 0.5f);

@@ -342,7 +342,7 @@ namespace HideAndSeekMonster
                 _lungeUntil = Time.time + 0.35f;
                 var view = GameRefs.ViewTransform(Seeker);
                 Plugin.Log.LogInfo("[Monster] attack pressed");
-                Send((int)MsgType.SeekerAttack,
+                Send(MsgAttack,
                     SeekerPosition(), view != null ? view.forward : Seeker.transform.forward);
             });
 
@@ -352,7 +352,7 @@ namespace HideAndSeekMonster
                 if (StunnedBlocks()) return;
                 _roarReadyAt = Time.time + Cd(Plugin.RoarCooldown.Value);
                 Plugin.Log.LogInfo("[Monster] roar pressed");
-                Send((int)MsgType.SeekerRoar, SeekerPosition());
+                Send(MsgRoar, SeekerPosition());
             });
 
             Safe("special key", () =>
@@ -371,7 +371,7 @@ namespace HideAndSeekMonster
                     // The local aim updates every frame, but it is sent only every 0.1 s and
                     // unreliably. A lost update is replaced by the next.
                     _aimSendTimer = 0.1f;
-                    Safe("aim", () => SendUnreliable((int)MsgType.LaserAim, _laserAim));
+                    Safe("aim", () => SendUnreliable(MsgAim, _laserAim));
                 }
             }
         }
@@ -539,7 +539,7 @@ namespace HideAndSeekMonster
             if (_hostEndSent) return;
             _hostEndSent = true;
             if (scores) HostSendScores();
-            Send((int)MsgType.RoundEnd, (int)w);
+            Send(MsgEnd, (int)w);
         }
 
         private void HostKill(PlayerAvatar h)
@@ -550,7 +550,7 @@ namespace HideAndSeekMonster
             if (_killCooldown.TryGetValue(view, out float ready) && Time.time < ready) return;
             _killCooldown[view] = Time.time + 2f;
             if (!_roundTest) _seekerKilled.Add(view);
-            Send((int)MsgType.Kill, view);
+            Send(MsgKill, view);
         }
 
         /// <summary>Identity must survive a rejoin. Prefer the Steam ID, else fall back to
@@ -662,7 +662,7 @@ namespace HideAndSeekMonster
                     Send(MsgDebug, 3, Vector3.zero);
                 GUI.enabled = RoundActive;
                 if (Btn(L.Abort, half + gap, half))
-                    Send((int)MsgType.RoundEnd, (int)Winner.Aborted);
+                    Send(MsgEnd, (int)Winner.Aborted);
                 GUI.enabled = true;
                 Row();
                 if (Btn(L.DebugResetCooldowns, 0f, cw))

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Configuration;
 using ExitGames.Client.Photon;
-using HideAndSeekMonster.Patches;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
@@ -211,7 +210,7 @@ public partial class HideAndSeekManager : MonoBehaviour, IOnEventCallback
         _monster = null;
         ThirdPersonCamera.Active = false;
         ThirdPersonCamera.RestoreAll();
-        Phase = Phase.None;
+        Phase = Phase.Lobby;
         Seeker = null;
         _hiderViewIds.Clear();
         _killCooldown.Clear();

@@ -266,7 +266,7 @@ namespace HideAndSeekMonster
             // Re-check instead of caching: a pooled gun can be repurposed between rounds.
             var att = c.GetComponent<ItemAttributes>() ?? c.GetComponentInParent<ItemAttributes>();
             // Ban-listed guns are left out here because HiderMayFire blocks them outright.
-            return att != null && att.item != null && att.item.itemType == SemiFunc.itemType.Gun && !IsBannedWeapon(att.item);
+            return att != null && att.item != null && att.item.itemType == SemiFunc.itemType.gun && !IsBannedWeapon(att.item);
         }
 
         // The player holding `c` - several grabbers can hold it, so take the first one with an

@@ -10,7 +10,6 @@ using Photon.Realtime;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.UI;
 using UnityEngine.SceneManagement;
 
 namespace HideAndSeekMonster
@@ -542,22 +541,15 @@ namespace HideAndSeekMonster
         // =====================================================================
         //          MONSTER SHOWCASE (lobby analysis screen, pictures later)
         // =====================================================================
-        private struct ShowcaseEntry
-        {
-            public string Key;          // ShowcaseArt folder key
-            public string OnlyMonster;  // null = the ability is shared by several monsters
-            public Ability Ability;     // Ability.None = just the movement keys
-        }
-
         private static string ShowcaseTitle(ShowcaseEntry e)
         {
-            if (e.Ability == Ability.None) return L.ShowcaseBasics;
+            if (e.Ability == AbilityType.None) return L.ShowcaseBasics;
             return Abilities.Name(e.Ability) + (e.OnlyMonster != null ? " (" + e.OnlyMonster + ")" : "");
         }
 
         private static string ShowcaseMonsters(ShowcaseEntry e)
         {
-            if (e.Ability == Ability.None) return L.AllMonsters;
+            if (e.Ability == AbilityType.None) return L.AllMonsters;
             if (e.OnlyMonster != null) return e.OnlyMonster;
             var names = MonsterCatalog.Entries.Where(m => Abilities.For(m) == e.Ability).Select(m => m.Name).ToList();
             // A dash stands for no monster having this ability.
@@ -605,7 +597,7 @@ namespace HideAndSeekMonster
                 for (int i = 0; i < ShowcaseEntries.Length; i++)
                 {
                     var e = ShowcaseEntries[i];
-                    string col = e.Ability == Ability.None ? "#ff6b5a" : Abilities.Color(e.Ability);
+                    string col = e.Ability == AbilityType.None ? "#ff6b5a" : Abilities.Color(e.Ability);
                     string title = "<b><color=" + col + ">" + ShowcaseTitle(e) + "</color></b>";
                     if (!GUI.Button(new Rect(0, i * (rowH + rowGap), content.width, rowH), title,
                             i == _showcaseSel ? _cardSelStyle : _cardStyle)) continue;
@@ -649,7 +641,7 @@ namespace HideAndSeekMonster
             var infoArea = new Rect(right.x + pad, box.yMax + pad, right.width - 2 * pad, right.yMax - box.yMax - 2 * pad);
             string keyLine;
             string body2;
-            if (info.Ability == Ability.None)
+            if (info.Ability == AbilityType.None)
             {
                 keyLine = "<b><color=#ff6b5a>" + L.ShowcaseBasics + "</color></b>   ·   " + L.AllMonsters;
                 body2 = L.ShowcaseBasicsText;

@@ -90,7 +90,6 @@ namespace HideAndSeekMonster
         float _tuneA;
         bool _tuneLoop;
         string _tuneLoadedFor;
-        GUIStyle _fitBtnStyle, _fitLabelStyle;
         Vector2 _tuneScroll;
 
         const int MsgBalloon = 23;
@@ -593,7 +592,7 @@ namespace HideAndSeekMonster
                         {
                             foreach (var p in leviVictims)
                                 Send(MsgDamage, p.photonView.ViewID, p.playerAvatarVisuals.spawnPosition.x, p.playerAvatarVisuals.spawnPosition.y, p.playerAvatarVisuals.spawnPosition.z);
-                            foreach (var d in leviDummies) d.transform.position = d.transform.position.Down(2f);
+                            foreach (var d in leviDummies) d.transform.position -= Vector3.up * 2f;
                         });
                     }
                     break;
@@ -743,6 +742,20 @@ namespace HideAndSeekMonster
             if (!pushed) _lungeUntil = Time.time + 0.8f;
             // Always applied, even when MoveForce failed: 6 up plus 4 along the flat heading.
             Compat.Call(pc, "ForceImpulse", new object[] { Vector3.up * 6f + flat * 4f });
+        }
+
+        // The slam lands: a local hider within SlamRadius is knocked back, and the host deals
+        // SlamDamage to every hider and dummy within it.
+        void OnSlam(Vector3 origin)
+        {
+            Effects.Shockwave(origin + Vector3.up * 0.1f, Abilities.SlamRadius * 2f, Abilities.UnityColor(AbilityType.Slam), 0.5f);
+            if (LocalHider(out PlayerAvatar me) && Vector3.Distance(PlayerPos(me), origin) <= Abilities.SlamRadius)
+                LocalPush(Away(origin, PlayerPos(me)) * 7f + Vector3.up * 2.5f);
+            if (!IsHost || Phase != Phase.Hunting) return;
+            foreach (var h in AliveHiders())
+                if (Vector3.Distance(PlayerPos(h), origin) <= Abilities.SlamRadius) HostDamage(h, Abilities.SlamDamage, "slam");
+            foreach (var d in AliveDummies())
+                if (Vector3.Distance(d.transform.position, origin) <= Abilities.SlamRadius) HostDamageDummy(d, Abilities.SlamDamage, origin, "slam");
         }
     }
 }

@@ -764,7 +764,7 @@ internal class MonsterVisual : MonoBehaviour
 
         // Face the camera (the player's look direction), not the movement direction
         float yawTarget = target.eulerAngles.y;
-        var view = _isLocal ? GameRefs.ViewTransform() : null;
+        var view = _isLocal ? GameRefs.ViewTransform(_avatar) : null;
         if (view != null)
         {
             var flat = view.forward; flat.y = 0;

@@ -68,7 +68,7 @@ internal class TestDummy : MonoBehaviour
     }
 
     /// <summary>Cosmetic stun + floating (test mode).</summary>
-    public void Stun(float seconds, bool zeroG)
+    public void Stun(float seconds, bool zeroG = false)
     {
         if (Dead) return;
         // Max means a shorter stun never cuts off a longer one that is still running.

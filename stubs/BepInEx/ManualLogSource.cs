@@ -1,0 +1,18 @@
+// Stand-in for BepInEx's log source: writes "[Level: Source] message" lines to the console.
+using System;
+
+namespace BepInEx.Logging
+{
+    public class ManualLogSource
+    {
+        public string SourceName { get; }
+        public ManualLogSource(string sourceName) => SourceName = sourceName;
+
+        void Write(string level, object data) => Console.Out.WriteLine($"[{level}: {SourceName}] {data}");
+        public void LogInfo(object data) => Write("Info", data);
+        public void LogWarning(object data) => Write("Warning", data);
+        public void LogError(object data) => Write("Error", data);
+        public void LogDebug(object data) => Write("Debug", data);
+        public void LogMessage(object data) => Write("Message", data);
+    }
+}

@@ -1,0 +1,66 @@
+// Stand-in for Photon Realtime and ExitGames types: players, the room, event options and event data.
+using System.Collections.Generic;
+using ExitGames.Client.Photon;
+using Photon.Pun;
+
+namespace Photon.Realtime
+{
+    public class Player
+    {
+        public int ActorNumber { get; }
+        public string NickName { get; set; }
+        public string UserId { get; set; }
+        public bool IsLocal { get; }
+        public bool IsMasterClient => PhotonNetwork.CurrentRoom == null ? IsLocal : PhotonNetwork.CurrentRoom.MasterClientId == ActorNumber;
+
+        public Player(int actorNumber, string nickName, bool isLocal)
+        {
+            ActorNumber = actorNumber; NickName = nickName; IsLocal = isLocal; UserId = "user" + actorNumber;
+        }
+
+        public override string ToString() => $"#{ActorNumber:00} '{NickName}'";
+    }
+
+    public class Room
+    {
+        public string Name { get; }
+        public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
+        public int PlayerCount => Players.Count;
+        public int MasterClientId { get; set; } = 1;
+        public Room(string name) => Name = name;
+        public Player GetPlayer(int id) => Players.TryGetValue(id, out var p) ? p : null;
+    }
+
+    public enum ReceiverGroup { Others = 0, All = 1, MasterClient = 2 }
+    public enum EventCaching { DoNotCache = 0, AddToRoomCache = 4, RemoveFromRoomCache = 6 }
+
+    public class RaiseEventOptions
+    {
+        public static readonly RaiseEventOptions Default = new RaiseEventOptions();
+        public ReceiverGroup Receivers;
+        public int[] TargetActors;
+        public EventCaching CachingOption;
+    }
+
+    public interface IOnEventCallback
+    {
+        void OnEvent(EventData photonEvent);
+    }
+}
+
+namespace ExitGames.Client.Photon
+{
+    public class EventData
+    {
+        public byte Code;
+        public object CustomData { get; set; }
+        public int Sender { get; set; }
+    }
+
+    public struct SendOptions
+    {
+        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
+        public static readonly SendOptions SendUnreliable = new SendOptions { Reliability = false };
+        public bool Reliability;
+    }
+}
