@@ -32,11 +32,14 @@ while ((line = Console.ReadLine()) != null)
         case "slider": GuiRecorder.SetSlider(int.Parse(w[1]), F(w[2])); EngineLoop.Step(); break;
         case "wait": EngineLoop.Run(F(w[1])); break;
         case "move":
-            Transform t = GameStandIn.Players[w.Length > 4 ? int.Parse(w[4]) : 0].transform;
-            t.position = new Vector3(F(w[1]), F(w[2]), F(w[3]));
+            GameStandIn.Move(GameStandIn.Players[w.Length > 4 ? int.Parse(w[4]) : 0], new Vector3(F(w[1]), F(w[2]), F(w[3])));
             EngineLoop.Step();
             break;
-        case "turn": GameStandIn.Players[0].transform.Rotate(0f, F(w[1]), 0f); EngineLoop.Step(); break;
+        case "turn":
+            PlayerAvatar me = GameStandIn.Players[0];
+            GameStandIn.Move(me, me.transform.position, me.transform.eulerAngles.y + F(w[1]));
+            EngineLoop.Step();
+            break;
         case "screen": Console.WriteLine(GuiRecorder.Screen()); break;
         case "quit": return;
         default: Console.WriteLine($"unknown command: {w[0]}"); break;

@@ -119,7 +119,6 @@ namespace HideAndSeekMonster
             if (Time.time < _stunUntil)
                 Compat.Call(PlayerController.instance, "OverrideSpeed", 0.25f, 0.2f);
 
-            RunLater();
             Safe("grab zone", GrabTick);
             Safe("gas", GasTick);
             Safe("minions", MinionTick);

@@ -589,9 +589,8 @@ namespace HideAndSeekMonster
         private IEnumerator HostChangeMap(string levelId, float delay = 3f)
         {
             MapChanging = true;                              // cover the run lobby load
-            // The 60-second timer clears the flag even if the load never finishes or ChangeLevel
-            // fails below.
-            Later(60f, () => MapChanging = false);               // and end it regardless
+            // The wait at the end clears the flag 60 s from here even if the load never finishes or
+            // ChangeLevel fails below, and unlike a Later no round start can drop it.
 
             if (delay > 0f) yield return new WaitForSeconds(delay);
             // A round that started during the delay cancels the change.
@@ -613,6 +612,8 @@ namespace HideAndSeekMonster
 
             if (rm == null || !Compat.Call(rm, "ChangeLevel", false, false, RunManager.ChangeLevelType.RunLevel))
             { PendingLevel = null; Plugin.Log.LogWarning("[AfterRound] could not change the level"); }
+            yield return new WaitForSeconds(60f - delay);
+            MapChanging = false;                             // and end it regardless
         }
 
         /// <summary>Finds the chosen seeker again by key, since view ids change

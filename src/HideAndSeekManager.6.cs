@@ -143,6 +143,7 @@ namespace HideAndSeekMonster
             Safe("inspect keys", InspectKeys);
             Safe("pick", PickTick);
             Safe("owned items", HostOwnedItemsTick);
+            RunLater();
 
             // Keep the cursor free over our menus even between game-input resets.
             if (CursorWanted)

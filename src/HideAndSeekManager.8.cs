@@ -327,6 +327,11 @@ public partial class HideAndSeekManager : MonoBehaviour, IOnEventCallback
             {
                 DrawStunOverlay(w, h);
                 DrawTranqOverlay(w, h);
+                if (Time.time < _flashUntil)
+                {
+                    GUI.color = new Color(1f, 1f, 1f, 0.35f);
+                    GUI.DrawTexture(new Rect(0f, 0f, w, h), _white!);
+                }
             }
             GUI.color = Color.white;
             string timer = Phase == Phase.Hiding

@@ -10,7 +10,6 @@ using Photon.Realtime;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.InputSystem;
-using UnityEngine.SceneManagement;
 
 namespace HideAndSeekMonster
 {

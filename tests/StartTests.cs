@@ -14,4 +14,18 @@ public class StartTests
         Assert.Contains("Invincible = false", cfg);
         Assert.Contains("MenuKey = F8", cfg);
     }
+
+    [Fact]
+    public void ConfigFromBeforeVersion2HasInvincibleForcedOffOnceThenAManualChoiceIsKept()
+    {
+        World.Start(config: "[General]\nConfigVersion = 1\n\n[Seeker]\nInvincible = true\n");
+        string cfg = File.ReadAllText(World.ConfigFile);
+        Assert.Contains("Invincible = false\n", cfg);
+        Assert.Contains("ConfigVersion = 2\n", cfg);
+
+        // the player turns it on by hand afterwards: the stored version 2 keeps that
+        World.Start(config: cfg.Replace("Invincible = false", "Invincible = true"));
+        Assert.Contains("Invincible = true\n", File.ReadAllText(World.ConfigFile));
+        Assert.True(Plugin.SeekerInvincible.Value);
+    }
 }

@@ -21,6 +21,7 @@ static class World
         EngineLoop.Reset();
         PhotonNetwork.ResetStandIn();
         new Harmony(Plugin.Guid).UnpatchAll(Plugin.Guid);
+        MonsterCatalog.Invalidate();   // it caches the last world's prefabs
         ConfigDir = Directory.CreateTempSubdirectory("hnsm").FullName;
         if (config != null) File.WriteAllText(ConfigFile, config);
         Paths.ConfigPath = ConfigDir;

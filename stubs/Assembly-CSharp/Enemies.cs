@@ -255,21 +255,27 @@ public class HurtCollider : MonoBehaviour
             return lo.x <= hi.x && lo.y <= hi.y && lo.z <= hi.z;
         }
         foreach (var p in SemiFunc.PlayerGetAll())
-            if (!p.isDisabled && Touches(p) && CanHit(p.gameObject)) PlayerHurt(p);
+            if (!p.isDisabled && Touches(p)) PlayerHurt(p);
         foreach (var e in FindObjectsOfType<Enemy>())
             if (e.GetComponentInParent<EnemyParent>(true) != GetComponentInParent<EnemyParent>(true) && Touches(e) && CanHit(e.gameObject)) EnemyHurt(e);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool CanHit(GameObject hit)
+    public bool CanHit(GameObject hit) => Due(hit);
+
+    bool Due(GameObject hit)
     {
         if (lastHit.TryGetValue(hit, out float at) && Time.time - at < 0.5f) return false;
         lastHit[hit] = Time.time;
         return true;
     }
 
+    // Players keep their own half-second cooldown here.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void PlayerHurt(PlayerAvatar _player) => _player.playerHealth.Hurt(playerDamage, false);
+    public void PlayerHurt(PlayerAvatar _player)
+    {
+        if (Due(_player.gameObject)) _player.playerHealth.Hurt(playerDamage, false);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool EnemyHurt(Enemy _enemy)

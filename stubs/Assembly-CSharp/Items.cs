@@ -140,11 +140,12 @@ public class ItemMelee : MonoBehaviour
         if (hit) SwingHitRPC(true);
     }
 
+    // A hit that costs durability wears one bar off the weapon.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SwingHitRPC(bool _durabilityLoss)
     {
         hits++;
-        if (_durabilityLoss) GetComponent<ItemBattery>()?.RemoveFullBar(1);
+        if (_durabilityLoss && GetComponent<ItemBattery>() is ItemBattery b) b.batteryLife = Mathf.Max(0f, b.batteryLife - 100f / b.batteryBars);
     }
 }
 

@@ -172,7 +172,7 @@ public class LevelPoint : MonoBehaviour
 
 public class GameDirector : MonoBehaviour
 {
-    public enum gameState { Load, Start, Main, Outro, End }
+    public enum gameState { Load, Main }
     public static GameDirector instance;
     public gameState currentState;
     public Camera MainCamera;

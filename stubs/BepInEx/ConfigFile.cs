@@ -1,5 +1,5 @@
-// Stand-in for BepInEx's configuration: ConfigFile with Bind, ConfigEntry<T>, descriptions and
-// value ranges, kept in a plain text file ([Section], "## description", "Key = value").
+// Stand-in for BepInEx's configuration: Bind, ConfigEntry<T>, descriptions, value ranges.
+// The file is plain text: "[Section]" headers, "## description" lines, "Key = value" lines.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -103,7 +103,6 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         T _value;
-        public event EventHandler SettingChanged;
 
         internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
             : base(file, section, key, defaultValue, description) => _value = (T)Clamp(defaultValue);
@@ -119,7 +118,6 @@ namespace BepInEx.Configuration
                 value = (T)Clamp(value);
                 if (Equals(_value, value)) return;
                 _value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.Save();
             }
         }

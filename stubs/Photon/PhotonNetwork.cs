@@ -1,6 +1,6 @@
-// Stand-in for PUN's PhotonNetwork: offline by default, or one room on this machine in which this
-// process is actor 1 and master client and the other actors are present but silent.
-// Events and RPCs reach this process at once (synchronously) when their target includes it.
+// Stand-in for PUN's PhotonNetwork: offline by default, or one local room with silent other actors.
+// This process is actor 1 and master client; events and RPCs whose target includes it arrive at
+// once (synchronously).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -32,13 +32,8 @@ namespace Photon.Pun
         public static bool OfflineMode { get; set; } = true;
         public static Room CurrentRoom { get; private set; }
         public static bool InRoom => CurrentRoom != null;
-        public static bool IsConnected => OfflineMode || InRoom;
         public static bool IsMasterClient => OfflineMode || (InRoom && LocalPlayer.IsMasterClient);
         public static Player LocalPlayer => s_local;
-        public static Player MasterClient => InRoom ? CurrentRoom.GetPlayer(CurrentRoom.MasterClientId) : OfflineMode ? s_local : null;
-        public static Player[] PlayerList => InRoom ? CurrentRoom.Players.Values.OrderBy(p => p.ActorNumber).ToArray() : new[] { s_local };
-        public static Player[] PlayerListOthers => PlayerList.Where(p => !p.IsLocal).ToArray();
-        public static string NickName { get => s_local.NickName; set => s_local.NickName = value; }
 
         // Stand-in hook: one room here; actor 1 is this process (master), 2..players are silent.
         public static void CreateLocalRoom(int players)

@@ -84,10 +84,4 @@ namespace Photon.Pun
             }
         }
     }
-
-    public class MonoBehaviourPun : MonoBehaviour
-    {
-        PhotonView _view;
-        public PhotonView photonView => _view != null ? _view : (_view = GetComponent<PhotonView>());
-    }
 }

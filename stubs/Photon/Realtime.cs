@@ -9,13 +9,12 @@ namespace Photon.Realtime
     {
         public int ActorNumber { get; }
         public string NickName { get; set; }
-        public string UserId { get; set; }
         public bool IsLocal { get; }
         public bool IsMasterClient => PhotonNetwork.CurrentRoom == null ? IsLocal : PhotonNetwork.CurrentRoom.MasterClientId == ActorNumber;
 
         public Player(int actorNumber, string nickName, bool isLocal)
         {
-            ActorNumber = actorNumber; NickName = nickName; IsLocal = isLocal; UserId = "user" + actorNumber;
+            ActorNumber = actorNumber; NickName = nickName; IsLocal = isLocal;
         }
 
         public override string ToString() => $"#{ActorNumber:00} '{NickName}'";
@@ -32,14 +31,12 @@ namespace Photon.Realtime
     }
 
     public enum ReceiverGroup { Others = 0, All = 1, MasterClient = 2 }
-    public enum EventCaching { DoNotCache = 0, AddToRoomCache = 4, RemoveFromRoomCache = 6 }
 
     public class RaiseEventOptions
     {
         public static readonly RaiseEventOptions Default = new RaiseEventOptions();
         public ReceiverGroup Receivers;
         public int[] TargetActors;
-        public EventCaching CachingOption;
     }
 
     public interface IOnEventCallback
@@ -59,8 +56,6 @@ namespace ExitGames.Client.Photon
 
     public struct SendOptions
     {
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-        public static readonly SendOptions SendUnreliable = new SendOptions { Reliability = false };
-        public bool Reliability;
+        public static readonly SendOptions SendReliable, SendUnreliable;
     }
 }

@@ -70,17 +70,6 @@ namespace UnityEngine.Rendering
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
 }
 
-// src only names these two namespaces (using directives); one type each makes them exist.
-namespace UnityEngine.UI
-{
-    public abstract class Graphic : Behaviour { }
-}
-
-namespace UnityEngine.SceneManagement
-{
-    public enum LoadSceneMode { Single, Additive }
-}
-
 namespace UnityEngine.AI
 {
     public struct NavMeshHit

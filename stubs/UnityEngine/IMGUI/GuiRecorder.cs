@@ -12,7 +12,11 @@ namespace UnityEngine
     {
         // Kind: "label", "button", "toggle", "slider", "texture". Text has rich-text tags removed.
         // Value: the toggle's bool or the slider's float as drawn (before this frame's change), the texture for "texture".
-        public sealed record Item(string Kind, string Text, Rect Rect, object Value, bool Enabled);
+        // Color: GUI.color when it was drawn (the tint of a texture).
+        public sealed record Item(string Kind, string Text, Rect Rect, object Value, bool Enabled)
+        {
+            public Color Color { get; init; }
+        }
 
         static List<Item> s_frame = new List<Item>(), s_last = new List<Item>();
         static readonly List<string> s_clicks = new List<string>();
@@ -74,7 +78,7 @@ namespace UnityEngine
 
         internal static Item Record(string kind, string text, Rect rect, object value)
         {
-            var it = new Item(kind, Plain(text), rect, value, GUI.enabled);
+            var it = new Item(kind, Plain(text), rect, value, GUI.enabled) { Color = GUI.color };
             s_frame.Add(it);
             return it;
         }

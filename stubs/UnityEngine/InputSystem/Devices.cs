@@ -94,9 +94,3 @@ namespace UnityEngine.InputSystem
         }
     }
 }
-
-// src imports this namespace but uses nothing from it; an internal type is enough to make it exist.
-namespace UnityEngine.InputSystem.UI
-{
-    static class NamespaceMarker { }
-}
