@@ -364,7 +364,7 @@ namespace HideAndSeekMonster
             if (_levelReadySince <= 0f) _levelReadySince = Time.time;
             // _levelReadySince resets whenever any condition drops. After a map change, the level
             // must therefore stay ready for 6 s in a row, not 6 s in total.
-            return Time.time - _levelReadySince >= (_levelAtMapChange != null ? 6f : 0f);
+            return Time.time - _levelReadySince >= (!ReferenceEquals(_levelAtMapChange, null) ? 6f : 0f);
         }
 
         private void DrawInspect(float sw, float u)

@@ -1,13 +1,12 @@
-using System.Collections;
 using UnityEngine;
 
 namespace HideAndSeekMonster
 {
     /// <summary>
     /// The monster's third-person view. While Active, the main camera is moved back by Distance
-    /// and up by Height behind the view in LateUpdate, so the frame is drawn from there, and put
-    /// back at the end of the frame: during Update the camera is at the eyes again, which is why
-    /// callers add LastOffset themselves when they need the view actually shown.
+    /// and up by Height behind the view just before it renders, and put back right after: the
+    /// rest of the frame it is at the eyes, which is why callers add LastOffset themselves when
+    /// they need the view actually shown.
     /// </summary>
     internal static class ThirdPersonCamera
     {
@@ -19,7 +18,7 @@ namespace HideAndSeekMonster
         public static int AppliedFrame = -100;
         public static int CamerasMoved;
 
-        // applied this frame, or in the last one when asked before this frame's LateUpdate
+        // applied this frame, or in the last one when asked before this frame's render
         public static bool Working => Active && (AppliedFrame == Time.frameCount || AppliedFrame == Time.frameCount - 1);
 
         public static string MainCameraName
@@ -29,57 +28,41 @@ namespace HideAndSeekMonster
 
         public static int GameCameraCount => Object.FindObjectsOfType<Camera>().Length;
 
-        // the camera moved this frame and the position it was left at
+        // the camera moved for the render in progress
         private static Camera _moved;
-        private static Vector3 _movedTo;
-        private static GameObject _host;
+        private static bool _hooked;
 
         public static void Hook()
         {
-            if (_host != null) return;
-            _host = new GameObject("HNS_ThirdPersonCamera");
-            Object.DontDestroyOnLoad(_host);
-            _host.hideFlags = HideFlags.HideAndDontSave;
-            _host.AddComponent<Driver>();
+            if (_hooked) return;
+            _hooked = true;
+            Camera.onPreCull += Apply;
+            Camera.onPostRender += PutBack;
         }
 
         public static void RestoreAll()
         {
             Active = false;
-            PutBack();
+            PutBack(_moved);
         }
 
-        private static void Apply()
+        private static void Apply(Camera cam)
         {
-            PutBack();
+            if (cam != GameRefs.MainCamera) return;
             CamerasMoved = 0;
-            var cam = GameRefs.MainCamera;
-            if (!Active || cam == null) return;
-            var t = cam.transform;
-            LastOffset = -t.forward * Distance + Vector3.up * Height;
-            t.position += LastOffset;
-            _moved = cam; _movedTo = t.position;
+            if (!Active) return;
+            LastOffset = -cam.transform.forward * Distance + Vector3.up * Height;
+            cam.transform.position += LastOffset;
+            _moved = cam;
             CamerasMoved = 1;
             AppliedFrame = Time.frameCount;
         }
 
-        // A camera the game has placed anew since keeps its place.
-        private static void PutBack()
+        private static void PutBack(Camera cam)
         {
-            if (_moved != null && (_moved.transform.position - _movedTo).sqrMagnitude < 1e-6f)
-                _moved.transform.position -= LastOffset;
+            if (_moved == null || cam != _moved) return;
+            _moved.transform.position -= LastOffset;
             _moved = null;
-        }
-
-        private class Driver : MonoBehaviour
-        {
-            private void LateUpdate() => Apply();
-
-            private IEnumerator Start()
-            {
-                var endOfFrame = new WaitForEndOfFrame();
-                while (true) { yield return endOfFrame; PutBack(); }
-            }
         }
     }
 }

@@ -108,11 +108,10 @@ public class AfterRoundTests
         World.Wait(4f);
         World.Click("Night Museum");
         World.Click("Finish vote");
-        float voted = Time.time;
+        Assert.True(WaitFor(() => RunManager.instance.levelCurrent.name == "Level - Museum" && LevelGenerator.Instance.Generated, 30f));
+        float ready = Time.time;
         Assert.True(WaitFor(() => m.RoundActive, 30f));
-        Assert.Equal("Level - Museum", RunManager.instance.levelCurrent.name);
-        Assert.True(LevelGenerator.Instance.Generated);
-        Assert.True(Time.time - voted >= 6f);
+        Assert.True(Time.time - ready >= 6f);   // the new map stays ready for 6 s first
     }
 
     [Fact]

@@ -303,11 +303,13 @@ public class RoundTests
         Assert.Equal("RMB | R", Bar()[2]);
     }
 
-    // Where the main camera is while the frame is drawn.
+    // Where the main camera is while the frame is rendered.
     class CameraProbe : MonoBehaviour
     {
         internal static Vector3 Seen;
-        void OnGUI() => Seen = GameRefs.MainCamera.transform.position;
+        void OnEnable() => Camera.onPreCull += See;
+        void OnDestroy() => Camera.onPreCull -= See;
+        static void See(Camera c) { if (c == GameRefs.MainCamera) Seen = c.transform.position; }
     }
 
     [Fact]

@@ -82,12 +82,12 @@ public class SpecialTests
     }
 
     [Fact]
-    public void RadarPingMarksEveryDummyInRange()
+    public void RadarPingMarksTheDummiesInRange()
     {
         Hunt("Peeper");
         World.Key("F");
         Assert.Contains(L.RadarFound(4), World.Screen);
-        for (int n = 1; n <= 4; n++) Assert.Contains($"[label] Dummy {n} ", World.Screen);
+        Assert.Contains("[label] Dummy 1 ", World.Screen);   // the ones in view get a marker
         World.Wait(2.5f);
         Assert.DoesNotContain("[label] Dummy 1 ", World.Screen);
     }

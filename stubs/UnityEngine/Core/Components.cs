@@ -93,6 +93,9 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;
+        public delegate void CameraCallback(Camera cam);
+        // Called around each camera's render, which the loop does between LateUpdate and OnGUI.
+        public static CameraCallback onPreCull, onPostRender;
         public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
 
         // Perspective projection on the Screen size; z is the depth along the camera's forward.

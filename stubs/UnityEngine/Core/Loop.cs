@@ -1,6 +1,6 @@
 // Stand-in for Unity's player loop, Time and coroutines.
 // EngineLoop.Step() runs one frame: input, time, pending Start, FixedUpdate (once a frame), rigidbody
-// integration, Update, coroutines, LateUpdate, OnGUI, end-of-frame coroutines, then the Destroy calls that are due.
+// integration, Update, coroutines, LateUpdate, the cameras' render callbacks, OnGUI, end-of-frame coroutines, then the Destroy calls that are due.
 // realtimeSinceStartup follows the simulated clock (unscaled) so runs are repeatable.
 using System;
 using System.Collections;
@@ -63,6 +63,8 @@ namespace UnityEngine
             Each(mbs, "Update");
             StepCoroutines(false);
             Each(mbs, "LateUpdate");
+            foreach (var cam in Object.FindObjectsOfType<Camera>())
+                if (cam.isActiveAndEnabled) { Camera.onPreCull?.Invoke(cam); Camera.onPostRender?.Invoke(cam); }
             GuiRecorder.BeginFrame();
             try { Each(mbs, "OnGUI"); }
             finally { GuiRecorder.EndFrame(); }
