@@ -22,6 +22,7 @@ static class World
         PhotonNetwork.ResetStandIn();
         new Harmony(Plugin.Guid).UnpatchAll(Plugin.Guid);
         MonsterCatalog.Invalidate();   // it caches the last world's prefabs
+        if (ConfigDir != null) Directory.Delete(ConfigDir, true);
         ConfigDir = Directory.CreateTempSubdirectory("hnsm").FullName;
         if (config != null) File.WriteAllText(ConfigFile, config);
         Paths.ConfigPath = ConfigDir;
