@@ -102,6 +102,8 @@ public class MenuTests
                                         "BlindWhileHiding = false", "CanGrab = false", "AfterRound = false", "TestMode = true" })
             Assert.Contains(line + "\n", cfg);
         Assert.Contains("[ON]  Classic mode", World.Screen);
+        World.Click("Classic mode");                   // off again: back to monster mode
+        Assert.Contains("Mode = Monster\n", Cfg);
     }
 
     [Fact]

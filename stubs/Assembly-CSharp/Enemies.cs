@@ -158,6 +158,7 @@ public abstract class EnemyGroup : MonoBehaviour
 {
     internal List<Enemy> members = new List<Enemy>();
     internal abstract void Notice(PlayerAvatar player);
+    public void SetPosition(Vector3 _pos) => transform.position = _pos;
 
     protected void Lead(PlayerAvatar player)
     {
@@ -170,7 +171,6 @@ public class EnemyGnomeDirector : EnemyGroup
 {
     public static EnemyGnomeDirector instance;
     void Awake() => instance = this;
-    public void SetPosition(Vector3 _pos) => transform.position = _pos;
     internal override void Notice(PlayerAvatar player) => SetTarget(player);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -181,7 +181,6 @@ public class EnemyBangDirector : EnemyGroup
 {
     public static EnemyBangDirector instance;
     void Awake() => instance = this;
-    public void SetPosition(Vector3 _pos) => transform.position = _pos;
     internal override void Notice(PlayerAvatar player) => SetTarget(player);
 
     [MethodImpl(MethodImplOptions.NoInlining)]

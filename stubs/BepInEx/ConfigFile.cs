@@ -80,7 +80,7 @@ namespace BepInEx.Configuration
         public string Key { get; }
         public object DefaultValue { get; }
         public ConfigDescription Description { get; }
-        public abstract object BoxedValue { get; set; }
+        public abstract object BoxedValue { get; }
 
         protected ConfigEntryBase(ConfigFile file, string section, string key, object defaultValue, ConfigDescription description)
         {
@@ -122,7 +122,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        public override object BoxedValue { get => Value; set => Value = (T)value; }
+        public override object BoxedValue => Value;
     }
 
     public class ConfigDescription

@@ -1,5 +1,5 @@
 // Stand-in for PUN's PhotonNetwork: offline by default, or one local room with silent other actors.
-// This process is actor 1 and master client; events and RPCs whose target includes it arrive at
+// This process is actor 1 and master client; events whose target includes it arrive at
 // once (synchronously).
 using System;
 using System.Collections.Generic;
@@ -11,11 +11,6 @@ using Object = UnityEngine.Object;
 
 namespace Photon.Pun
 {
-    public enum RpcTarget { All, Others, MasterClient, AllBuffered, OthersBuffered, AllViaServer, AllBufferedViaServer }
-
-    [AttributeUsage(AttributeTargets.Method)]
-    public class PunRPC : Attribute { }
-
     public struct PhotonMessageInfo
     {
         public Player Sender { get; }
@@ -93,6 +88,5 @@ namespace Photon.Pun
         }
 
         public static void Destroy(GameObject targetGo) => Object.Destroy(targetGo);
-        public static void Destroy(PhotonView targetView) { if (targetView != null) Object.Destroy(targetView.gameObject); }
     }
 }

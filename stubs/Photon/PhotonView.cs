@@ -1,7 +1,5 @@
-// Stand-in for PUN's PhotonView: view ids (owner's actor * MAX_VIEW_IDS + n), ownership and local RPCs.
+// Stand-in for PUN's PhotonView: view ids (owner's actor * MAX_VIEW_IDS + n) and ownership.
 using System.Collections.Generic;
-using System.Linq;
-using System.Reflection;
 using Photon.Realtime;
 using UnityEngine;
 
@@ -61,27 +59,5 @@ namespace Photon.Pun
         }
 
         void OnDestroy() { if (s_views.TryGetValue(_id, out var v) && ReferenceEquals(v, this)) s_views.Remove(_id); }
-
-        // Runs the method on this object's behaviours when the target includes this process
-        // (the master); a trailing PhotonMessageInfo parameter gets the sender and this view.
-        public void RPC(string methodName, RpcTarget target, params object[] parameters)
-        {
-            if (!PhotonNetwork.ReachesMe(target == RpcTarget.Others || target == RpcTarget.OthersBuffered, null)) return;
-            parameters ??= new object[0];
-            var info = new PhotonMessageInfo(PhotonNetwork.LocalPlayer, this);
-            foreach (MonoBehaviour mb in GetComponents<MonoBehaviour>())
-            {
-                foreach (MethodInfo m in mb.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                {
-                    ParameterInfo[] ps = m.GetParameters();
-                    if (m.Name != methodName) continue;
-                    if (ps.Length == parameters.Length + 1 && ps[^1].ParameterType == typeof(PhotonMessageInfo))
-                        m.Invoke(mb, parameters.Append(info).ToArray());
-                    else if (ps.Length == parameters.Length) m.Invoke(mb, parameters);
-                    else continue;
-                    break;
-                }
-            }
-        }
     }
 }

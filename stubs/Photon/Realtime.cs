@@ -24,8 +24,7 @@ namespace Photon.Realtime
     {
         public string Name { get; }
         public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
-        public int PlayerCount => Players.Count;
-        public int MasterClientId { get; set; } = 1;
+        public int MasterClientId { get; } = 1;
         public Room(string name) => Name = name;
         public Player GetPlayer(int id) => Players.TryGetValue(id, out var p) ? p : null;
     }

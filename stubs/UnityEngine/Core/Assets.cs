@@ -1,4 +1,4 @@
-// Stand-in for Unity's asset types: Texture/Texture2D (PNG size from IHDR), Sprite, Font, Shader, Material, Mesh, AudioClip, Resources.
+// Stand-in for Unity's asset types: Texture/Texture2D (PNG size from IHDR), Sprite, Shader, Material, Mesh, AudioClip, Resources.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,8 +12,8 @@ namespace UnityEngine
     public class Texture : Object
     {
         internal int m_w, m_h;
-        public virtual int width { get => m_w; set => m_w = value; }
-        public virtual int height { get => m_h; set => m_h = value; }
+        public virtual int width => m_w;
+        public virtual int height => m_h;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
     }
@@ -57,7 +57,6 @@ namespace UnityEngine
 
     public static class ImageConversion
     {
-        public static bool LoadImage(this Texture2D tex, byte[] data) => tex.LoadPng(data);
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable) => tex.LoadPng(data);
     }
 
@@ -69,7 +68,6 @@ namespace UnityEngine
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
     }
 
-    public class Font : Object { }
 
     public sealed class Shader : Object
     {

@@ -92,7 +92,7 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        public float fieldOfView { get; set; } = 60f;
+        public float fieldOfView { get; } = 60f;
         public delegate void CameraCallback(Camera cam);
         // Called around each camera's render, which the loop does between LateUpdate and OnGUI.
         public static CameraCallback onPreCull, onPostRender;
@@ -121,8 +121,8 @@ namespace UnityEngine
 
     public class AnimatorControllerParameter
     {
-        public string name { get; set; }
-        public AnimatorControllerParameterType type { get; set; }
+        public string name { get; }
+        public AnimatorControllerParameterType type { get; }
         public int nameHash => Animator.StringToHash(name);
     }
 
@@ -130,8 +130,6 @@ namespace UnityEngine
     {
         internal readonly List<AnimatorControllerParameter> m_parameters = new List<AnimatorControllerParameter>();
         public AnimationClip[] animationClips { get; set; } = new AnimationClip[0];
-        // Stand-in hook (named like the editor's AnimatorController.AddParameter): declares a parameter the Animator lists.
-        public void AddParameter(string name, AnimatorControllerParameterType type) => m_parameters.Add(new AnimatorControllerParameter { name = name, type = type });
     }
 
     public class Animator : Behaviour
@@ -146,11 +144,8 @@ namespace UnityEngine
         internal override void ResetForClone(GameObject go) { base.ResetForClone(go); m_values = new Dictionary<int, object>(); }
         public void Update(float deltaTime) => m_time += deltaTime * speed;
         public void Rebind() { m_time = 0; m_values.Clear(); }
-        public void SetBool(string name, bool v) => m_values[StringToHash(name)] = v;
         public void SetBool(int id, bool v) => m_values[id] = v;
-        public void SetFloat(string name, float v) => m_values[StringToHash(name)] = v;
         public void SetFloat(int id, float v) => m_values[id] = v;
-        public void SetTrigger(string name) => m_values[StringToHash(name)] = true;
         public void SetTrigger(int id) => m_values[id] = true;
         public static int StringToHash(string name) { unchecked { int h = 17; foreach (var c in name) h = h * 31 + c; return h; } }
     }
@@ -163,7 +158,7 @@ namespace UnityEngine
     // Legacy animation component: enumerating it gives one state per clip.
     public class Animation : Behaviour, System.Collections.IEnumerable
     {
-        public AnimationClip clip { get; set; }
+        public AnimationClip clip { get; }
         public System.Collections.IEnumerator GetEnumerator() =>
             (clip != null ? new[] { new AnimationState { clip = clip } } : new AnimationState[0]).GetEnumerator();
     }
@@ -175,7 +170,7 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public float spatialBlend { get; set; }
-        public bool loop { get; set; }
+        public bool loop { get; }
         public bool playOnAwake { get; set; } = true;
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;

@@ -8,7 +8,7 @@ namespace UnityEngine
     {
         public static Color color = Color.white;
         public static bool enabled = true;
-        public static GUISkin skin { get; set; } = new GUISkin();
+        public static GUISkin skin { get; } = new GUISkin();
 
         // Origin of the current scroll view / layout area, in screen coordinates.
         static readonly Stack<Vector2> s_origins = new Stack<Vector2>();
@@ -24,10 +24,8 @@ namespace UnityEngine
         internal static void PushOrigin(Vector2 local) { s_origins.Push(s_origin); s_origin += local; }
         internal static void PopOrigin() { if (s_origins.Count > 0) s_origin = s_origins.Pop(); }
 
-        public static void Label(Rect position, string text) => Label(position, text, skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => GuiRecorder.Record("label", text, Abs(position), null);
 
-        public static bool Button(Rect position, string text) => Button(position, text, skin.button);
         public static bool Button(Rect position, string text, GUIStyle style) => GuiRecorder.Pressed("button", text, Abs(position), null);
         public static bool Button(Rect position, GUIContent content, GUIStyle style) => Button(position, content?.text, style);
 

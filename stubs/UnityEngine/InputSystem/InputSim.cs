@@ -8,7 +8,7 @@ namespace UnityEngine.InputSystem
 {
     public static class InputSim
     {
-        static readonly List<(ButtonControl c, float seconds)> s_queued = new List<(ButtonControl, float)>();   // seconds < 0: release
+        static readonly List<(ButtonControl c, float seconds)> s_queued = new List<(ButtonControl, float)>();
         static readonly Dictionary<ButtonControl, float> s_held = new Dictionary<ButtonControl, float>();    // seconds still to hold, this frame included
 
         internal static int Frame { get; private set; }
@@ -22,9 +22,6 @@ namespace UnityEngine.InputSystem
         // Down from the next frame on, for that many seconds of game time (at least one frame).
         public static void Hold(string control, float seconds) => s_queued.Add((Find(control), Math.Max(0f, seconds)));
 
-        // Up from the next frame on.
-        public static void Release(string control) => s_queued.Add((Find(control), -1f));
-
         // Called by EngineLoop at the start of every frame.
         public static void BeginFrame()
         {
@@ -34,7 +31,6 @@ namespace UnityEngine.InputSystem
                 if ((s_held[c] -= EngineLoop.DeltaTime) < 1e-4f) Up(c);
             foreach (var (c, seconds) in s_queued)
             {
-                if (seconds < 0f) { Up(c); continue; }
                 if (!c.down)
                 {
                     c.down = true; c.downFrame = Frame;

@@ -28,6 +28,5 @@ namespace UnityEngine.TextCore
     public struct GlyphRect
     {
         public int x, y, width, height;
-        public GlyphRect(int x, int y, int width, int height) { this.x = x; this.y = y; this.width = width; this.height = height; }
     }
 }
