@@ -204,10 +204,10 @@ public static class GameStandIn
         item.itemName = label;
         item.itemType = type;
         item.emojiIcon = emoji;
-        item.prefab = new PrefabRef { PrefabName = key, ResourcePath = "Items/" + key };
         StatsManager.instance.itemDictionary[key] = item;
 
         var go = Body(key, PrimitiveType.Cube, 0.3f);
+        item.prefab = Register("Items", go);
         go.GetComponent<PhysGrabObject>().isCart = type == SemiFunc.itemType.cart || type == SemiFunc.itemType.pocket_cart;
         var att = go.AddComponent<ItemAttributes>();
         att.item = item;
@@ -224,14 +224,19 @@ public static class GameStandIn
         if (type == SemiFunc.itemType.melee) go.AddComponent<ItemMelee>();
         if (!(type is SemiFunc.itemType.cart or SemiFunc.itemType.item_upgrade or SemiFunc.itemType.player_upgrade or SemiFunc.itemType.power_crystal))
             go.AddComponent<ItemEquippable>();
-        Resources.Register(item.prefab.ResourcePath, go);
     }
 
     static PrefabRef Valuable(string name, float size)
     {
         var go = Body("Valuable " + name, PrimitiveType.Sphere, size);
         go.AddComponent<ValuableObject>();
-        var pr = new PrefabRef { PrefabName = go.name, ResourcePath = "Valuables/" + go.name };
+        return Register("Valuables", go);
+    }
+
+    // Makes a prefab loadable by its resource path, as the game's PrefabRef expects.
+    static PrefabRef Register(string folder, GameObject go)
+    {
+        var pr = new PrefabRef { PrefabName = go.name, ResourcePath = folder + "/" + go.name };
         Resources.Register(pr.ResourcePath, go);
         return pr;
     }
@@ -260,7 +265,7 @@ public static class GameStandIn
             var prefab = EnemyPrefab(name, float.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture));
             var setup = ScriptableObject.CreateInstance<EnemySetup>();
             setup.name = prefab.name;
-            var pr = new PrefabRef { PrefabName = prefab.name, ResourcePath = "Enemies/" + prefab.name };
+            var pr = Register("Enemies", prefab);
             // Gnomes and Bangers come as a group of several led by their director.
             int count = name == "Gnome" ? 4 : name == "Banger" ? 3 : 1;
             if (count > 1) setup.spawnObjects.Add(Director(name));
@@ -274,9 +279,7 @@ public static class GameStandIn
         var go = Node("Enemy " + name + " Director", prefabs, Vector3.zero);
         go.AddComponent<PhotonView>();
         if (name == "Gnome") go.AddComponent<EnemyGnomeDirector>(); else go.AddComponent<EnemyBangDirector>();
-        var pr = new PrefabRef { PrefabName = go.name, ResourcePath = "Enemies/" + go.name };
-        Resources.Register(pr.ResourcePath, go);
-        return pr;
+        return Register("Enemies", go);
     }
 
     // Enemy - <Name>: parent, a hidden "Enable" holding the body (vision, health, voice, rigidbody)
@@ -326,7 +329,6 @@ public static class GameStandIn
             laser.hurtCollider.playerDamage = 20;
             hurt.SetActive(false);
         }
-        Resources.Register("Enemies/" + root.name, root);
         return root;
     }
 
