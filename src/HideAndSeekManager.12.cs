@@ -514,7 +514,8 @@ namespace HideAndSeekMonster;
                 Send(MsgLaunch, 0, dir);
                 return;
             }
-            // -1 tells the seeker's client to show the "none" banner and apply a short cooldown.
+            // -1 tells the seeker's client to show the "none" banner and, for a plain Launch (not a
+            // gamble roll), apply a short cooldown.
             if (h == null) { Plugin.Log.LogInfo("[Launch] no hider within range"); Send(MsgLaunch, -1, dir); return; }
             Plugin.Log.LogInfo($"[Launch] launching {h.photonView.ViewID}");
             Send(MsgLaunch, h.photonView.ViewID, dir);
@@ -530,7 +531,7 @@ namespace HideAndSeekMonster;
             bool me = Seeker != null && GameRefs.IsLocal(Seeker);
             if (viewId == -1)
             {
-                if (me) { Banner(L.LaunchNone, Abilities.UnityColor(AbilityType.Launch), 1.2f); _specialReadyAt = Time.time + Cd(0.5f); }
+                if (me) { Banner(L.LaunchNone, Abilities.UnityColor(AbilityType.Launch), 1.2f); if (CurrentAbility == AbilityType.Launch) _specialReadyAt = Time.time + Cd(0.5f); }
                 return;
             }
             if (_monster != null) _monster.PlayAttack();

@@ -261,7 +261,7 @@ namespace HideAndSeekMonster
                     break;
                 // end the hiding phase
                 case 3:
-                    if (RoundActive && Phase == Phase.Hiding) _phaseEndTime = Time.time;
+                    if (RoundActive && Phase == Phase.Hiding) { _phaseEndTime = Time.time; _pickEndAt = 0f; }
                     break;
                 // reset the monster's ability cooldowns
                 case 4:

@@ -486,7 +486,7 @@ namespace HideAndSeekMonster
         /// </summary>
         public static string BanWeaponsToggle => De ? "Waffen verboten (Schuss + Nahkampf)" : "Ban weapons (guns + melee)";
         public static string FreeItemToggle => De ? "Gratis-Item für Hider (Taste I)" : "Free item for hiders (I key)";
-        public static string TheHunter => De ? "der Jäger" : "the hunter";
+        public static string TheHunter => De ? "der Jäger" : "hunter";
         public static string StartWeaponPress => De ? "Drück I und wähl deine Startwaffe!" : "Press I and pick your start weapon!";
         public static string StartWeaponTitle => De ? "Deine Startwaffe" : "Your start weapon";
         public static string StartWeaponHint => De

@@ -95,6 +95,21 @@ public class DebugTests
     }
 
     [Fact]
+    public void DebugSkipEndsHidingDuringTheItemPick()
+    {
+        var m = World.Start(2, "[Round]\nSeekerChoosesMonster = false\n");   // a 60 s pick and free items
+        World.Key("F8");
+        World.Click("Player 1");
+        World.Click("START");
+        World.Wait(0.5f);
+        Assert.True(m.Picking);
+        World.Key("F7");
+        World.Click("Skip hiding phase");
+        World.Wait(0.5f);
+        Assert.Equal(Phase.Hunting, m.Phase);
+    }
+
+    [Fact]
     public void DebugMenuSpawnsAndRemovesEnemiesValuablesItemsAndDummies()
     {
         World.Start();

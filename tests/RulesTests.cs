@@ -137,6 +137,14 @@ public class RulesTests
     }
 
     [Fact]
+    public void ClassicHidersAreToldWhoTheHunterIs()
+    {
+        Round(2, "Player 2", Classic);
+        World.Wait(0.1f);
+        Assert.Contains("HIDE! Player 2 is the hunter – ", World.Screen);
+    }
+
+    [Fact]
     public void ClassicMeleeHitsCostNoDurability()
     {
         Round(2, "Player 1", Classic);

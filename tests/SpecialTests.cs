@@ -81,6 +81,24 @@ public class SpecialTests
         Assert.Equal(100, Dummy(1).Hp);
     }
 
+    // A gamble that rolls Launch with no hider in range keeps Gamble's cooldown: the host's
+    // "no hider" reply shortens only a plain Launch's.
+    [Fact]
+    public void GambleKeepsItsCooldownWhenARolledLaunchFindsNoHider()
+    {
+        World.Start(2, Quick);
+        World.Key("F8");
+        World.Click("Player 1");
+        World.Click("Gambit");
+        World.Click("START");
+        World.Wait(5.5f);
+        GameStandIn.Move(P(1), new Vector3(-60f, 0f, 0f));
+        World.Key("F");
+        PhotonNetwork.SimulateEvent(147, new object[] { "HNSM", 21, -1, Vector3.forward }, PhotonNetwork.LocalPlayer.ActorNumber);
+        World.Wait(1f);
+        Assert.Matches(@"\[label\] 2\d\.\ds", World.Screen);
+    }
+
     [Fact]
     public void RadarPingMarksTheDummiesInRange()
     {
