@@ -2,10 +2,12 @@
 // frames from commands read on standard input, one a line (see README.md).
 using System;
 using System.Globalization;
+using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using Object = UnityEngine.Object;
 
 int players = 1;
 for (int i = 0; i < args.Length - 1; i++)
@@ -19,6 +21,11 @@ GameStandIn.Setup(players);
 EngineLoop.Step();
 
 float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+PlayerAvatar Me() => GameStandIn.Players[0];
+// The live item of that key (as in StatsManager.itemDictionary) nearest to the local player.
+GameObject Nearest(string key) => Object.FindObjectsOfType<ItemAttributes>().Where(a => a.item.name == key)
+    .OrderBy(a => Vector3.Distance(a.transform.position, Me().transform.position)).FirstOrDefault()?.gameObject;
+string Key(PhysGrabObject o) => o == null ? "nothing" : o.GetComponent<ItemAttributes>()?.item.name ?? o.name;
 string line;
 while ((line = Console.ReadLine()) != null)
 {
@@ -39,6 +46,29 @@ while ((line = Console.ReadLine()) != null)
             PlayerAvatar me = GameStandIn.Players[0];
             GameStandIn.Move(me, me.transform.position, me.transform.eulerAngles.y + F(w[1]));
             EngineLoop.Step();
+            break;
+        case "spawn": GameStandIn.SpawnItem(line.Trim().Substring(6), Me().transform.position + Me().transform.forward); EngineLoop.Step(); break;
+        case "grab":
+            var item = Nearest(line.Trim().Substring(5));
+            if (item == null || !GameStandIn.Grab(Me(), item)) Console.WriteLine("grab refused");
+            EngineLoop.Step();
+            break;
+        case "use": if (!GameStandIn.Use(Me())) Console.WriteLine("nothing to use"); EngineLoop.Step(); break;
+        case "equip":
+            if (Nearest(line.Trim().Substring(6)) is GameObject pocket) GameStandIn.Equip(Me(), pocket);
+            EngineLoop.Step();
+            break;
+        case "hurt": GameStandIn.Players[int.Parse(w[1])].playerHealth.Hurt(int.Parse(w[2]), false); EngineLoop.Step(); break;
+        case "level": RunManager.instance.ChangeLevel(false, false, Enum.Parse<RunManager.ChangeLevelType>(w[1])); EngineLoop.Step(); break;
+        case "look": PlayerController.instance.cameraGameObject.transform.Rotate(F(w[1]), 0f, 0f); EngineLoop.Step(); break;
+        case "status":
+            foreach (var p in GameStandIn.Players.Where(p => p != null))
+                Console.WriteLine($"player {p.playerName}: health {p.playerHealth.health}, {(p.deadSet ? "dead" : p.isTumbling ? "tumbling" : "alive")}, holds {Key(p.physGrabber.grabbedPhysGrabObject)}, "
+                    + $"map {(p.GetComponentInChildren<MapToolController>().Active ? "open" : "closed")}, at {p.transform.position}");
+            foreach (var e in Object.FindObjectsOfType<EnemyParent>())
+                Console.WriteLine($"enemy {e.enemyName}: {e.Enemy.CurrentState}, at {e.Enemy.transform.position}");
+            foreach (var o in Object.FindObjectsOfType<PhysGrabObject>())
+                Console.WriteLine($"item {Key(o)}: at {o.transform.position}" + (o.GetComponent<ItemBattery>() is ItemBattery b ? $", battery {b.batteryLife:0}" : ""));
             break;
         case "screen": Console.WriteLine(GuiRecorder.Screen()); break;
         case "quit": return;

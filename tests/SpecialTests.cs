@@ -155,7 +155,8 @@ public class SpecialTests
         Aim(World.Me, d.transform.position, 1.6f);
         World.Key("F");
         World.Wait(1f);
-        Assert.Equal(41, d.Hp);   // 15 + 1.2 a m/s of its 32 + 6 a kg
+        float kg = v.GetComponent<Rigidbody>().mass;
+        Assert.Equal(100 - Mathf.Clamp(Mathf.RoundToInt(15f + 32f * 1.2f + kg * 6f), 20, 90), d.Hp);   // 15 + 1.2 a m/s of its 32 + 6 a kg
     }
 
     // Gnomes and bangers call real ones of their kind through the game's enemy spawn. The other

@@ -230,6 +230,7 @@ public static class GameStandIn
     {
         var go = Body("Valuable " + name, PrimitiveType.Sphere, size);
         go.AddComponent<ValuableObject>();
+        go.GetComponent<Rigidbody>().mass = 2f * size * size * size;   // grows with its volume
         return Register("Valuables", go);
     }
 

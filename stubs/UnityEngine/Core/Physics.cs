@@ -70,7 +70,7 @@ namespace UnityEngine
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
         public bool freezeRotation { get; set; }
-        public float mass { get; } = 1f;
+        public float mass { get; set; } = 1f;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Vector3 worldCenterOfMass => transform.position;
 

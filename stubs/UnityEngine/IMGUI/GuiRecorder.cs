@@ -54,7 +54,7 @@ namespace UnityEngine
         public static void SetSlider(int index, float value) => s_sliders[index] = value;
 
         // One line a control: "[button] START", "[toggle] Loop = True", "[slider 0] 30 (5..120)", "(disabled)" when greyed out.
-        // Textures are left out; a line equal to the one before (a shadowed label) is shown once.
+        // A texture over the whole screen is "[tint] <GUI colour>", other textures are left out; a line equal to the one before (a shadowed label) is shown once.
         public static string Screen()
         {
             var sb = new StringBuilder();
@@ -62,9 +62,11 @@ namespace UnityEngine
             int slider = 0;
             foreach (var it in s_last)
             {
-                if (it.Kind == "texture") continue;
+                bool tint = it.Kind == "texture" && it.Rect.width >= UnityEngine.Screen.width && it.Rect.height >= UnityEngine.Screen.height;
+                if (it.Kind == "texture" && !tint) continue;
                 string text = it.Text.Replace("\r", "").Replace("\n", " | ").Trim();
-                string line = it.Kind == "slider" ? $"[slider {slider++}] {text}"
+                string line = tint ? $"[tint] {it.Color}"
+                    : it.Kind == "slider" ? $"[slider {slider++}] {text}"
                     : it.Kind == "toggle" ? $"[toggle] {text} = {it.Value}"
                     : $"[{it.Kind}] {text}";
                 if (!it.Enabled) line += " (disabled)";
