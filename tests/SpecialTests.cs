@@ -141,7 +141,7 @@ public class SpecialTests
     [Fact]
     public void ItemThrowGrabsANearbyValuableAndThrowsItAtTheAim()
     {
-        Hunt("Rugrat");
+        var m = Hunt("Rugrat");
         World.Key("F");
         Assert.Contains(L.ItemNone, World.Screen);
         var v = Object.FindObjectsOfType<ValuableObject>().First();
@@ -149,13 +149,14 @@ public class SpecialTests
         World.Wait(0.5f);
         World.Key("F");
         Assert.Contains(L.ItemPicked, World.Screen);
+        // The nearest valuable is taken, which may be another one lying beside v.
+        float kg = ((Rigidbody)typeof(HideAndSeekManager).GetField("_heldItem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(m)).mass;
         var d = Dummy(1);
         GameStandIn.Move(World.Me, d.transform.position - Vector3.right * 4f);
         // Eye level: a look down would meet the held item.
         Aim(World.Me, d.transform.position, 1.6f);
         World.Key("F");
         World.Wait(1f);
-        float kg = v.GetComponent<Rigidbody>().mass;
         Assert.Equal(100 - Mathf.Clamp(Mathf.RoundToInt(15f + 32f * 1.2f + kg * 6f), 20, 90), d.Hp);   // 15 + 1.2 a m/s of its 32 + 6 a kg
     }
 
