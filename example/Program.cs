@@ -43,8 +43,7 @@ while ((line = Console.ReadLine()) != null)
             EngineLoop.Step();
             break;
         case "turn":
-            PlayerAvatar me = GameStandIn.Players[0];
-            GameStandIn.Move(me, me.transform.position, me.transform.eulerAngles.y + F(w[1]));
+            GameStandIn.Move(Me(), Me().transform.position, Me().transform.eulerAngles.y + F(w[1]));
             EngineLoop.Step();
             break;
         case "spawn": GameStandIn.SpawnItem(line.Trim().Substring(6), Me().transform.position + Me().transform.forward); EngineLoop.Step(); break;
