@@ -208,9 +208,10 @@ internal static class AnimProfiles
 
     // clip[@from-to][*speed][~]; a role's expression chains steps through '>' and offers
     // alternatives through '|' (the first alternative whose clip is found is used).
-    // from/to are fractions of the clip; "~" marks the track as looping.
+    // from/to are fractions of the clip; "~" marks the track as looping. A number has at most one
+    // dot and at least one digit.
     static readonly System.Text.RegularExpressions.Regex StepRx =
-        new System.Text.RegularExpressions.Regex(@"^(?<k>.*?)(?:@(?<a>[0-9.]+)\s*-\s*(?<b>[0-9.]+))?(?:\*(?<s>[0-9.]+))?\s*(?<l>~)?\s*$");
+        new System.Text.RegularExpressions.Regex(@"^(?<k>.*?)(?:@(?<a>(?=\.?[0-9])[0-9]*\.?[0-9]*)\s*-\s*(?<b>(?=\.?[0-9])[0-9]*\.?[0-9]*))?(?:\*(?<s>(?=\.?[0-9])[0-9]*\.?[0-9]*))?\s*(?<l>~)?\s*$");
     internal class Step
     {
         public AnimationClip Clip; public int Input;

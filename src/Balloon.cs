@@ -85,6 +85,10 @@ namespace HideAndSeekMonster
         public void Pop(bool exploded)
         {
             if (exploded) Effects.Shockwave(Pos, 1.2f, Color.white, 0.2f);
+            // The materials made for this balloon go with it.
+            var r = _ball != null ? _ball.GetComponent<Renderer>() : null;
+            if (r != null) Object.Destroy(r.material);
+            if (_string != null) Object.Destroy(_string.material);
             if (_root != null) Object.Destroy(_root);
             if (_ball != null) Object.Destroy(_ball);
         }

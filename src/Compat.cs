@@ -161,14 +161,15 @@ namespace HideAndSeekMonster
                 switch (m)
                 {
                     case FieldInfo f:
-                        // A failed conversion is caught and logged below, and the call returns
-                        // false.
-                        f.SetValue(inst, Convert.ChangeType(value, f.FieldType));
+                        // A value the field can already hold is set as it is. Any other is
+                        // converted; a failed conversion is caught and logged below, and the call
+                        // returns false.
+                        f.SetValue(inst, f.FieldType.IsInstanceOfType(value) ? value : Convert.ChangeType(value, f.FieldType));
                         return true;
                     // A read-only property or a missing member falls through to false without a
                     // warning.
                     case PropertyInfo p when p.CanWrite:
-                        p.SetValue(inst, Convert.ChangeType(value, p.PropertyType));
+                        p.SetValue(inst, p.PropertyType.IsInstanceOfType(value) ? value : Convert.ChangeType(value, p.PropertyType));
                         return true;
                 }
             }

@@ -113,7 +113,7 @@ public partial class HideAndSeekManager : MonoBehaviour, IOnEventCallback
         }
 
         // These stay null on non-hosts. The delayed action returns before iterating them unless
-        // IsHost.
+        // they were filled, also when this client has become the host during the delay.
         List<PlayerAvatar> victims = null;
         List<TestDummy> dummies = null;
         if (IsHost)
@@ -141,7 +141,7 @@ public partial class HideAndSeekManager : MonoBehaviour, IOnEventCallback
             }
 
             // Damage is skipped if the round has left the hunting phase during the delay.
-            if (!IsHost || Phase != Phase.Hunting) return;
+            if (!IsHost || victims == null || Phase != Phase.Hunting) return;
             foreach (var h in victims)
                 if (h != null && IsAlive(h)) HostDamage(h, 40, "impulse");
             foreach (var d in dummies)

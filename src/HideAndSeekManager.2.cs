@@ -557,6 +557,8 @@ namespace HideAndSeekMonster
 
         private void HostZeroG(Vector3 c, float r)
         {
+            // Every hider still on the ground is asked in the same frame.
+            bool ask = Time.time >= _zeroGRequestAt;
             foreach (var item in AliveHiders())
             {
                 int id = item.photonView.ViewID;
@@ -591,7 +593,7 @@ namespace HideAndSeekMonster
                         Plugin.Log.LogInfo($"[Zero-G] host floats {id}: height {tr.position.y - c.y:0.0} m");
                     }
                 }
-                else if (Time.time >= _zeroGRequestAt)
+                else if (ask)
                 {
                     // ground / settling: ask, and re-ask less often
                     _zeroGRequestAt = Time.time + 0.4f;

@@ -70,7 +70,7 @@ namespace HideAndSeekMonster
                 Vector3 delta = hp - pos;
                 Vector3 flat = new Vector3(delta.x, 0, delta.z);
                 float flatDist = flat.magnitude;
-                if (flatDist > _roundAttackRange || Mathf.Abs(delta.y) > ItemFlyTime) continue;
+                if (flatDist > _roundAttackRange || Mathf.Abs(delta.y) > AttackHeight) continue;
                 if (flatDist > 1.2f && flat.sqrMagnitude > 0.001f
                     && Vector3.Dot(flat.normalized, forward) < 0.35f) continue;
                 HostDamage(h, dmg, "attack");

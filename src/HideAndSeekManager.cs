@@ -140,12 +140,14 @@ namespace HideAndSeekMonster
         bool _roundSeekerChooses;
         bool _choiceOpen;
         Vector2 _choiceScroll;
+        int _choiceCols = 3;            // the grid's columns, as last drawn
 
         GUIStyle _cardStyle, _cardSelStyle, _chTitle, _chBody, _chBtn, _chBtnMain;
 
         // ---- seeker stuff
         float _aimSendTimer;
         const float LaserCharge = 0.6f;
+        const float AttackHeight = 2.5f;    // vertical reach of the attack
 
         // ---- test mode
         bool _roundTest;
@@ -591,7 +593,7 @@ namespace HideAndSeekMonster
                         Later(suspendSecs, () =>
                         {
                             foreach (var p in leviVictims)
-                                Send(MsgDamage, p.photonView.ViewID, p.playerAvatarVisuals.spawnPosition.x, p.playerAvatarVisuals.spawnPosition.y, p.playerAvatarVisuals.spawnPosition.z);
+                                HostDamage(p, Abilities.LevitateDamage, "levitate");
                             foreach (var d in leviDummies) d.transform.position -= Vector3.up * 2f;
                         });
                     }

@@ -52,7 +52,7 @@ public partial class HideAndSeekManager : MonoBehaviour, IOnEventCallback
 
         // For example, a viewport 800 wide at u = 1 gives three columns, each (800 - 18 - 2 * 10)
         // / 3 = 254 wide; the 18u is kept free for the scrollbar.
-        int cols = viewport.width > 700f * u ? 3 : 2;
+        int cols = _choiceCols = viewport.width > 700f * u ? 3 : 2;
         float gap = 10f * u;
         float cardH = 66f * u;
         float cardW = (viewport.width - 18f * u - gap * (cols - 1)) / cols;
@@ -117,9 +117,9 @@ public partial class HideAndSeekManager : MonoBehaviour, IOnEventCallback
 
         IReadOnlyList<MonsterCatalog.Entry> all = MonsterCatalog.Entries;
         if (all.Count == 0) return;
-        // Up and down move by three entries; moves stop at the first and last entry rather than
-        // wrapping.
-        const int cols = 3;
+        // Up and down move by one row of the grid as last drawn; moves stop at the first and last
+        // entry rather than wrapping.
+        int cols = _choiceCols;
         int step = 0;
         if (k.dKey.wasPressedThisFrame || k.rightArrowKey.wasPressedThisFrame) step = 1;
         else if (k.aKey.wasPressedThisFrame || k.leftArrowKey.wasPressedThisFrame) step = -1;

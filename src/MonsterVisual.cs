@@ -797,8 +797,9 @@ internal class MonsterVisual : MonoBehaviour
 
         // Re-measure twice, after animators/other monsters have settled, so the size is right
         _age += Time.deltaTime;
-        // The body is re-grounded exactly twice, at 0.6 s and at 2 s of age.
-        if (_body != null && ((_regrounds == 0 && _age > 0.6f) || (_regrounds == 1 && _age > 2f)))
+        // The body is re-grounded exactly twice, at 0.6 s and at 2 s of age, or later once it is
+        // shown: a hidden or stealthed body has nothing to fit.
+        if (_body != null && _bodyVisible && !_stealthHidden && ((_regrounds == 0 && _age > 0.6f) || (_regrounds == 1 && _age > 2f)))
         {
             _regrounds++;
             var fit = GroundBody();

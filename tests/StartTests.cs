@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using HideAndSeekMonster;
 using Xunit;
@@ -27,5 +28,19 @@ public class StartTests
         World.Start(config: cfg.Replace("Invincible = false", "Invincible = true"));
         Assert.Contains("Invincible = true\n", File.ReadAllText(World.ConfigFile));
         Assert.True(Plugin.SeekerInvincible.Value);
+    }
+
+    class Holder { public Exception Error; public float? Scale { get; set; } }
+
+    // Compat.Set writes a value that the member's type already holds as it is, as a field or a
+    // property: a subclass, or a plain value into a nullable.
+    [Fact]
+    public void CompatSetsAValueTheMemberCanHoldAsItIs()
+    {
+        var h = new Holder();
+        Assert.True(Compat.Set(h, "Error", new ArgumentException("x")));
+        Assert.True(Compat.Set(h, "Scale", 2f));
+        Assert.Equal("x", h.Error.Message);
+        Assert.Equal(2f, h.Scale);
     }
 }

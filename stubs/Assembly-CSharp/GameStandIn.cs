@@ -140,7 +140,6 @@ public static class GameStandIn
             float yaw = i * 360f / live.Count;
             var pos = truck + Quaternion.Euler(0f, yaw, 0f) * Vector3.forward * 2f;
             Move(live[i], pos, yaw);
-            live[i].playerAvatarVisuals.spawnPosition = pos;
         }
     }
 

@@ -60,7 +60,6 @@ public class PlayerAvatar : MonoBehaviour
 public class PlayerAvatarVisuals : MonoBehaviour
 {
     public GameObject meshParent;
-    public Vector3 spawnPosition;
 }
 
 public class PlayerHealth : MonoBehaviour
