@@ -210,8 +210,9 @@ internal static class AnimProfiles
     // alternatives through '|' (the first alternative whose clip is found is used).
     // from/to are fractions of the clip; "~" marks the track as looping. A number has at most one
     // dot and at least one digit.
+    const string StepNum = @"(?=\.?[0-9])[0-9]*\.?[0-9]*";
     static readonly System.Text.RegularExpressions.Regex StepRx =
-        new System.Text.RegularExpressions.Regex(@"^(?<k>.*?)(?:@(?<a>(?=\.?[0-9])[0-9]*\.?[0-9]*)\s*-\s*(?<b>(?=\.?[0-9])[0-9]*\.?[0-9]*))?(?:\*(?<s>(?=\.?[0-9])[0-9]*\.?[0-9]*))?\s*(?<l>~)?\s*$");
+        new System.Text.RegularExpressions.Regex(@"^(?<k>.*?)(?:@(?<a>" + StepNum + @")\s*-\s*(?<b>" + StepNum + @"))?(?:\*(?<s>" + StepNum + @"))?\s*(?<l>~)?\s*$");
     internal class Step
     {
         public AnimationClip Clip; public int Input;
