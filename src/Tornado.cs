@@ -52,6 +52,7 @@ namespace HideAndSeekMonster
 
         public void Destroy()
         {
+            if (_r != null) Object.Destroy(_r.material);
             if (_go != null) Object.Destroy(_go);
         }
     }
