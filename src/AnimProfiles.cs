@@ -66,7 +66,7 @@ internal static class AnimProfiles
         ["bella"] = "hidepart=Whole mesh CODE Main*, Hand ANIM*, Feet ANIM*, Foot ANIM*; proc=spin rotation_transform:x:300, spin pedal_crank:x:250",
         ["loom"] = "noclips",
         ["oogly"] = "proc=hover @root:y:0.1, idle Hand Left Main*:x:6, idle Finger1_Index_Main:x:10:1, idle Finger1_middle_Main:x:10:2, idle Finger1_little_Main:x:10:3, idle Thumb1_Main:x:10:1.5, chomp Hand Left Main*:x:-30",
-        ["snatcher"] = "proc=swing L Front Upper Leg Main:x:38:0, swing R Front Upper Leg Main:x:38:30, swing L Hind Thigh Main:x:34:180, swing R Hind Thigh Main:x:34:210, swing L Front Forearm Main:x:30:70, swing R Front Forearm Main:x:30:100, swing L Hind Gaskin Main:x:26:250, swing R Hind Gaskin Main:x:26:280, swing @root:x:2:90, bounce @root:y:0.03, swing Neck Main:x:4:270, idle Neck Main:x:3, act @root:x:-20, act Neck Main:x:-25, chomp Head Main:x:-35",
+        ["snatcher"] = Pony,
         ["pony"] = Pony,
         ["spewer"] = "proc=hover @root:y:0.12, idle Head:z:5, idle Start Source:x:15:0, idle Mid Source:x:12:1, idle End Source:x:12:2, spec enemy slow mouth flying top:x:30, spec enemy slow mouth flying bot:x:-30, chomp enemy slow mouth flying top:x:25, chomp enemy slow mouth flying bot:x:-25",
         ["heart hugger"] = "proc=idle Segment 1:z:4:0, idle Segment 2:z:5:1, idle Segment 3:z:6:2, idle Segment 4:z:6:3, idle Segment 5:x:5:1, idle Arm Left Segment 1:z:10:0, idle Arm Right Segment 1:z:10:2, breathe Breathe Scale Parent 1::0.04, breathe Breathe Scale Parent 2::0.04:1, chomp Head Segment 1:y:-30, chomp Head Segment 2:y:30, spec Head Segment 1:y:-20, spec Head Segment 2:y:20",
@@ -215,7 +215,7 @@ internal static class AnimProfiles
         new System.Text.RegularExpressions.Regex(@"^(?<k>.*?)(?:@(?<a>" + StepNum + @")\s*-\s*(?<b>" + StepNum + @"))?(?:\*(?<s>" + StepNum + @"))?\s*(?<l>~)?\s*$");
     internal class Step
     {
-        public AnimationClip Clip; public int Input;
+        public AnimationClip Clip; public int ClipIndex;
         public float A = 0f, B = 1f, Speed = 1f;
         public float Seconds => Speed > 0 ? Mathf.Max(0.05f, (B - A) * Clip.length / Speed) : float.PositiveInfinity;
         public string Text;
@@ -238,9 +238,9 @@ internal static class AnimProfiles
                 AnimationClip clip = FindClip(m.Groups["k"].Value, clips);
                 if (clip == null) continue;
                 var cul = CultureInfo.InvariantCulture;
-                // Input is the clip's index in the list passed in, so it only has meaning against
+                // ClipIndex is the clip's index in the list passed in, so it only has meaning against
                 // that same list.
-                step = new Step { Clip = clip, Input = clips.IndexOf(clip), Text = raw.Trim() };
+                step = new Step { Clip = clip, ClipIndex = clips.IndexOf(clip), Text = raw.Trim() };
                 if (m.Groups["a"].Success)
                 {
                     step.A = Mathf.Clamp01(float.Parse(m.Groups["a"].Value, cul));
@@ -276,13 +276,13 @@ internal static class AnimProfiles
         string[] need = words.Where(w => w[0] != '!').ToArray(), not = words.Where(w => w[0] == '!' && w.Length > 1).Select(w => w.Substring(1)).ToArray();
         // Exclusions alone never select a clip.
         if (need.Length == 0) return null;
-        return clips.Where(c => need.All(w => ed(c.name, w)) && !not.Any(w => ed(c.name, w)))
+        return clips.Where(c => need.All(w => WordMatches(c.name, w)) && !not.Any(w => WordMatches(c.name, w)))
                     .OrderBy(c => c.name.Length).FirstOrDefault();
     }
 
     // Word match: a whole alphanumeric component of the name, or (for words of six or more
     // characters) a substring of the punctuation-free name.
-    internal static bool ed(string name, string w)
+    internal static bool WordMatches(string name, string w)
     {
         string lower = name.ToLowerInvariant();
         // Example: "Chase_Begin" splits into chase and begin, so "chase" matches it but "bite"

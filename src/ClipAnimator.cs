@@ -321,7 +321,7 @@ namespace HideAndSeekMonster
             if (_action != null && (!ReferenceEquals(_cur, _action) || (_finished && !_action.Loop) || Time.time >= _actionUntil))
                 _action = null; // non-looping actions end when they run out, looping ones when their time is up
 
-            float mix = 1f;
+            float rate = 1f;
             if (_preview == null && _action == null)
             {
                 string p = Carrying ? "c-" : "";
@@ -335,7 +335,7 @@ namespace HideAndSeekMonster
                 if (want == null && speed > 4.5f && !Carrying && Has("run"))
                 {
                     want = TrackOf("run");
-                    mix = Mathf.Clamp(speed / 6f, 0.8f, 1.6f);
+                    rate = Mathf.Clamp(speed / 6f, 0.8f, 1.6f);
                 }
                 // Walking starts above 0.6 and stops only below 0.15, so a speed near one
                 // threshold does not flicker.
@@ -344,12 +344,12 @@ namespace HideAndSeekMonster
                 {
                     want = TrackOf(p + "walk") ?? TrackOf("walk") ?? TrackOf("run");
                     // Example: speed 3 plays at 1×, speed 1.5 is clamped to 0.6.
-                    mix = Mathf.Clamp(speed / 3f, 0.6f, 1.8f);
+                    rate = Mathf.Clamp(speed / 3f, 0.6f, 1.8f);
                 }
                 // Without an idle role the walk track stands in.
                 if (want == null) want = TrackOf(p + "idle") ?? TrackOf("idle") ?? TrackOf("walk");
                 if (want != null && !ReferenceEquals(want, _cur)) Start(want);
-                if (ReferenceEquals(want, TrackOf("charge"))) mix = 1f; // charge plays at its own speed
+                if (ReferenceEquals(want, TrackOf("charge"))) rate = 1f; // charge plays at its own speed
             }
             // With no track the pose is left as the last frame set it.
             if (_cur == null) return;
@@ -357,7 +357,7 @@ namespace HideAndSeekMonster
             var s = _cur.Steps[Mathf.Clamp(_step, 0, _cur.Steps.Count - 1)];
             if (!_finished)
             {
-                _t += dt * mix;
+                _t += dt * rate;
                 // Steps advance by their own length. Looping tracks and the locomotion roles wrap
                 // the last step, and a near-zero step breaks out so the loop cannot spin forever.
                 // Other tracks hold the end and mark themselves finished. A step of infinite

@@ -134,8 +134,8 @@ namespace HideAndSeekMonster
             float frac = Mathf.Clamp01(Age / fuse);
             // The value is used as an angular rate inside Sin, not as Hz. At 6 one on/off cycle
             // lasts about 1.05 s; at 40 it lasts about 0.16 s.
-            float flashHz = Mathf.Lerp(6f, 40f, frac);
-            l.intensity = Mathf.Sin(Age * flashHz) > 0f ? 3f : 0.4f;
+            float flashRate = Mathf.Lerp(6f, 40f, frac);
+            l.intensity = Mathf.Sin(Age * flashRate) > 0f ? 3f : 0.4f;
         }
 
         public void Step(float dt)
@@ -457,42 +457,37 @@ namespace HideAndSeekMonster
             return ByMonster.TryGetValue(e.Name.ToLowerInvariant(), out var a) ? a : AbilityType.Sprint;
         }
 
-        /// <summary>
-        /// Several cases reuse unrelated constants (BalloonRecharge, RadarRange, ImpulseBlastSpeed)
-        /// only for their numeric values, as the trailing comments show. Changing one of those
-        /// constants also changes these cooldowns, in seconds.
-        /// </summary>
         public static float Cooldown(AbilityType a)
         {
             switch (a)
             {
-                case AbilityType.Laser: return BalloonRecharge;  // 40
-                case AbilityType.Shot: return ImpulseBlastSpeed;       // 15
-                case AbilityType.Sprint: return BalloonRecharge;       // 40
-                case AbilityType.FlyingCharge: return RadarRange;      // 30
-                case AbilityType.Bomb: return BalloonRecharge;         // 40
-                case AbilityType.Puke: return RadarRange;              // 30
+                case AbilityType.Laser: return 40f;
+                case AbilityType.Shot: return 15f;
+                case AbilityType.Sprint: return 40f;
+                case AbilityType.FlyingCharge: return 30f;
+                case AbilityType.Bomb: return 40f;
+                case AbilityType.Puke: return 30f;
                 case AbilityType.Levitate: return 20f;
                 case AbilityType.Slam: return 10f;
                 case AbilityType.Pull: return 16f;
-                case AbilityType.Gamble: return RadarRange;        // 30
-                case AbilityType.FlyingGrab: return RadarRange;    // 30
-                case AbilityType.ZeroGGrab: return RadarRange;     // 30
-                case AbilityType.NoxiousGas: return BalloonRecharge; // 40
+                case AbilityType.Gamble: return 30f;
+                case AbilityType.FlyingGrab: return 30f;
+                case AbilityType.ZeroGGrab: return 30f;
+                case AbilityType.NoxiousGas: return 40f;
                 case AbilityType.Swarm: return 70f;
-                case AbilityType.Charge: return RadarRange;        // 30
-                case AbilityType.Lunge: return RadarRange;         // 30
+                case AbilityType.Charge: return 30f;
+                case AbilityType.Lunge: return 30f;
                 case AbilityType.ItemThrow: return 6f;
-                case AbilityType.Tornado: return BalloonRecharge;  // 40
-                case AbilityType.Launch: return RadarRange;        // 30
-                case AbilityType.Impulse: return RadarRange;       // 30
+                case AbilityType.Tornado: return 40f;
+                case AbilityType.Launch: return 30f;
+                case AbilityType.Impulse: return 30f;
                 case AbilityType.Lasso: return 25f;
-                case AbilityType.BalloonMines: return 3f;
-                case AbilityType.Leap: return RadarRange;          // 30
-                case AbilityType.TumbleBash: return RadarRange;    // 30
+                case AbilityType.BalloonMines: return BalloonReplace;
+                case AbilityType.Leap: return 30f;
+                case AbilityType.TumbleBash: return 30f;
                 case AbilityType.Reveal: return 120f;
                 case AbilityType.Throw: return 5f;
-                case AbilityType.Shockwave: return ImpulseBlastSpeed;    // 15
+                case AbilityType.Shockwave: return 15f;
                 default: return 5f;
             }
         }

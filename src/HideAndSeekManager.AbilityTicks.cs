@@ -90,19 +90,19 @@ namespace HideAndSeekMonster
                         if (FlatDistance(sp, PlayerPos(item)) <= 2.4f
                             && Mathf.Abs(PlayerPos(item).y - sp.y) < 2.5f
                             && _leapHit.Add(item.photonView.ViewID))
-                            HostDamage(item, 40, "leap");
+                            HostDamage(item, Abilities.LeapDamage, "leap");
                     // Dummies share the same set under the key -1000 minus their instance ID, and
                     // get no height check.
                     foreach (var td in AliveDummies())
                         if (FlatDistance(sp, td.transform.position) <= 2.4f
                             && _leapHit.Add(-1000 - td.GetInstanceID()))
-                            HostDamageDummy(td, 40, sp, "leap");
+                            HostDamageDummy(td, Abilities.LeapDamage, sp, "leap");
                 }
                 if (Charging && Time.time >= _chargeTickAt)
                 {
                     // Charge damage lands every 0.5 s. A ChargeDamage of 10 therefore means 20 per
                     // second.
-                    _chargeTickAt = Time.time + 0.5f;
+                    _chargeTickAt = Time.time + Abilities.DamageTick;
                     int dmg = Abilities.ChargeDamage(_chargeType);
                     string src = Abilities.Name(_chargeType);
                     foreach (var item in AliveHiders())
@@ -223,11 +223,11 @@ namespace HideAndSeekMonster
             var c = Abilities.UnityColor(AbilityType.Bomb);
             Effects.Shockwave(pos, 8.8f, new Color(1f, 0.85f, 0.4f), 0.45f);
             Effects.Shockwave(pos, 6f, new Color(c.r, c.g, c.b, 0.5f), 5f);
-            _clouds.Add((pos, Time.time + 5f));
+            _clouds.Add((pos, Time.time + Abilities.CloudTime));
             if (_monster != null) _monster.PlayRoar();
             // Distance is measured from chest height, 0.9 m above the feet, against a 4 m blast.
             // The push is 8 m/s outward plus 4 m/s up.
-            if (LocalHider(out var me) && Vector3.Distance(PlayerPos(me) + Vector3.up * 0.9f, pos) <= 4f)
+            if (LocalHider(out var me) && Vector3.Distance(PlayerPos(me) + Vector3.up * 0.9f, pos) <= Abilities.BombRadius)
             {
                 LocalPush(Away(pos, PlayerPos(me)) * 8f + Vector3.up * 4f);
                 _flashUntil = Time.time + 0.4f;
@@ -236,11 +236,11 @@ namespace HideAndSeekMonster
             // the host while Hunting.
             if (!IsHost || Phase != Phase.Hunting) return;
             foreach (var item in AliveHiders())
-                if (Vector3.Distance(PlayerPos(item) + Vector3.up * 0.9f, pos) <= 4f)
-                    HostDamage(item, 50, "bomb");
+                if (Vector3.Distance(PlayerPos(item) + Vector3.up * 0.9f, pos) <= Abilities.BombRadius)
+                    HostDamage(item, Abilities.BombDamage, "bomb");
             foreach (var td in AliveDummies())
-                if (Vector3.Distance(td.transform.position + Vector3.up * 0.9f, pos) <= 4f)
-                    HostDamageDummy(td, 50, pos, "bomb");
+                if (Vector3.Distance(td.transform.position + Vector3.up * 0.9f, pos) <= Abilities.BombRadius)
+                    HostDamageDummy(td, Abilities.BombDamage, pos, "bomb");
         }
 
         private void CloudTick()
@@ -251,13 +251,13 @@ namespace HideAndSeekMonster
             if (_clouds.Count == 0) return;
             // Damage is 10 per 0.5 s. Any() means overlapping clouds do not stack.
             if (!IsHost || Phase != Phase.Hunting || Time.time < _cloudTickAt) return;
-            _cloudTickAt = Time.time + 0.5f;
+            _cloudTickAt = Time.time + Abilities.DamageTick;
             foreach (var item in AliveHiders())
-                if (_clouds.Any(c => Vector3.Distance(PlayerPos(item) + Vector3.up * 0.9f, c.Item1) <= 3f))
-                    HostDamage(item, 10, "uranium cloud");
+                if (_clouds.Any(c => Vector3.Distance(PlayerPos(item) + Vector3.up * 0.9f, c.Item1) <= Abilities.CloudRadius))
+                    HostDamage(item, Abilities.CloudDamage, "uranium cloud");
             foreach (var td in AliveDummies())
-                if (_clouds.Any(c => Vector3.Distance(td.transform.position + Vector3.up * 0.9f, c.Item1) <= 3f))
-                    HostDamageDummy(td, 10, td.transform.position, "uranium cloud");
+                if (_clouds.Any(c => Vector3.Distance(td.transform.position + Vector3.up * 0.9f, c.Item1) <= Abilities.CloudRadius))
+                    HostDamageDummy(td, Abilities.CloudDamage, td.transform.position, "uranium cloud");
         }
 
         private bool InPukeCone(Vector3 mouth, Vector3 fwd, Vector3 target)
@@ -265,7 +265,7 @@ namespace HideAndSeekMonster
             Vector3 to = target - mouth;
             Vector3 flat = new Vector3(to.x, 0f, to.z);
             // The cone reaches 7 m flat and ±3 m in height, with a 35° half-angle.
-            if (flat.magnitude > 7f || Mathf.Abs(to.y) > 3f) return false;
+            if (flat.magnitude > Abilities.PukeRange || Mathf.Abs(to.y) > 3f) return false;
             // Within 1 m every direction counts, since the angle of a near-zero vector is
             // unreliable.
             return flat.magnitude < 1f || Vector3.Angle(flat, fwd) < 35f;
@@ -293,13 +293,13 @@ namespace HideAndSeekMonster
                 && InPukeCone(mouth, fwd, PlayerPos(me) + Vector3.up * 0.9f))
                 Compat.Call(PlayerController.instance, "OverrideSpeed", 0.5f, 0.2f);
             if (!IsHost || Phase != Phase.Hunting || Time.time < _pukeTickAt) return;
-            _pukeTickAt = Time.time + 0.5f;
+            _pukeTickAt = Time.time + Abilities.DamageTick;
             foreach (var item in AliveHiders())
                 if (InPukeCone(mouth, fwd, PlayerPos(item) + Vector3.up * 0.9f))
-                    HostDamage(item, 10, "puke");
+                    HostDamage(item, Abilities.PukeDamage, "puke");
             foreach (var td in AliveDummies())
                 if (InPukeCone(mouth, fwd, td.transform.position + Vector3.up * 0.9f))
-                    HostDamageDummy(td, 10, mouth, "puke");
+                    HostDamageDummy(td, Abilities.PukeDamage, mouth, "puke");
         }
 
         private void PullTick()
@@ -367,7 +367,7 @@ namespace HideAndSeekMonster
             var col = Abilities.UnityColor(_chargeType);
             // This uses the same 2.2 × scale radius, never below 2.2, that InChargeRadius uses for
             // damage.
-            float radius = 2.2f * Mathf.Max(1f, _roundScale);
+            float radius = Abilities.ChargeRadius * Mathf.Max(1f, _roundScale);
             Effects.Ring(body + Vector3.up * 0.05f, radius * 2f,
                          new Color(col.r, col.g, col.b, 0.30f), 0.4f);
             if (first) return;   // first person: the ground ring alone
@@ -449,7 +449,7 @@ namespace HideAndSeekMonster
                     if (_dashType == AbilityType.Charge) moved.y = 0f;
                     // The dash covers 24 m/s times its DashTime. For example, 0.5 s gives 12 m. A
                     // Charge counts only horizontal distance.
-                    bool crossed = moved.magnitude >= 24f * Abilities.DashTime(_dashType);
+                    bool crossed = moved.magnitude >= Abilities.DashSpeed * Abilities.DashTime(_dashType);
                     if (crossed)
                     {
                         _dashLocalDone = true;
@@ -458,14 +458,14 @@ namespace HideAndSeekMonster
                     }
                     else
                     {
-                        Vector3 push = _dashDir * 24f;
+                        Vector3 push = _dashDir * Abilities.DashSpeed;
                         if (_dashType == AbilityType.Charge)
                         {
                             // grounded: run along the surface (uphill over steps/ramps);
                             // airborne: keep the run going but let it fall
                             if (GroundBelow(rb.position, out var gn))
                             {
-                                push = Vector3.ProjectOnPlane(_dashDir, gn).normalized * 24f;
+                                push = Vector3.ProjectOnPlane(_dashDir, gn).normalized * Abilities.DashSpeed;
                                 // The uphill component is capped at 3 m/s. A step ahead raises it
                                 // to at least 6 m/s so the run climbs it.
                                 push.y = Mathf.Min(push.y, 3f);
@@ -490,21 +490,21 @@ namespace HideAndSeekMonster
             Vector3 pos = SeekerPosition();
             // Hiders are compared at 0.8 m height. Dummies are compared at their base with 0.4 m
             // extra reach.
-            float radius = 1.8f * Mathf.Max(1f, _roundScale);
+            float radius = Abilities.DashHitRadius * Mathf.Max(1f, _roundScale);
             foreach (var item in AliveHiders())
                 if (Vector3.Distance(PlayerPos(item) + Vector3.up * 0.8f, pos + Vector3.up * 0.8f) <= radius
                     && _dashHit.Add(item.photonView.ViewID))
-                    HostDamage(item, 50, Abilities.Name(_dashType));
+                    HostDamage(item, Abilities.DashDamage, Abilities.Name(_dashType));
             foreach (var td in AliveDummies())
                 if (Vector3.Distance(td.transform.position, pos) <= radius + 0.4f
                     && _dashHit.Add(-1000 - td.GetInstanceID()))
-                    HostDamageDummy(td, 50, pos, Abilities.Name(_dashType));
+                    HostDamageDummy(td, Abilities.DashDamage, pos, Abilities.Name(_dashType));
         }
 
         private bool InChargeRadius(Vector3 seekerPos, Vector3 target)
         {
             float dy = Mathf.Abs(target.y - seekerPos.y);
-            float radius = 2.2f * Mathf.Max(1f, _roundScale);
+            float radius = Abilities.ChargeRadius * Mathf.Max(1f, _roundScale);
             if (FlatDistance(seekerPos, target) > radius) return false;
             // The vertical tolerance is 3 m for a flying charge and 2.5 m otherwise.
             return dy < (_chargeType == AbilityType.FlyingCharge ? 3f : 2.5f);
@@ -529,11 +529,10 @@ namespace HideAndSeekMonster
                 if (_gas.Any(g => g.Contains(td.transform.position + Vector3.up * 0.9f)))
                     td.Stun(0.3f, false);
             if (!LocalHider(out var me)) return;
-            bool inIt = _gas.Any(g => g.Contains(PlayerPos(me) + Vector3.up * 0.9f));
-            if (!inIt) return;
+            if (!_gas.Any(g => g.Contains(PlayerPos(me) + Vector3.up * 0.9f))) return;
             // The 5 s spell is not extended while active. Staying in the gas starts a new one once
             // it ends.
-            if (Time.time >= _tranqUntil) _tranqUntil = Time.time + 5f;
+            if (Time.time >= _tranqUntil) _tranqUntil = Time.time + Abilities.TranqTime;
             // The banner shows once per spell, because _tranqShown is cleared only when the spell
             // ends.
             if (!_tranqShown)

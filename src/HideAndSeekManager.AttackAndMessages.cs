@@ -19,12 +19,12 @@ namespace HideAndSeekMonster
             if (_roundTest || _roundSeekerId < 0) return;
             // Make sure nobody stayed unrecorded.
             RecordEliminations(AliveHiders());
-            int hidersAlive = _hiderViewIds.Count;
+            int hiderCount = _hiderViewIds.Count;
             var round = new Dictionary<int, int>();                  // viewID → points
             foreach (int id in _hiderViewIds)
             {
                 if (!_hiderOutTime.TryGetValue(id, out float t))
-                    round[id] = hidersAlive;                                           // never caught: full points
+                    round[id] = hiderCount;                                           // never caught: full points
                 else
                     round[id] = _hiderOutTime.Count(kv => kv.Key != id && kv.Value < t - 0.05f); // who was caught before them
             }
@@ -43,7 +43,7 @@ namespace HideAndSeekMonster
             int[] totals = keys.Select(k => _totals[k]).ToArray();
             bool[] isSeeker = keys.Select(k => keyToId.TryGetValue(k, out int id) && id == _roundSeekerId).ToArray();
             Plugin.Log.LogInfo("[Score] " + string.Join(", ", names.Select((n, i) => $"{n} +{roundPts[i]} = {totals[i]}")));
-            Send(9, names, roundPts, totals, isSeeker, true);
+            Send(MsgScore, names, roundPts, totals, isSeeker, true);
             _roundSeekerId = -1;
         }
 
@@ -51,7 +51,7 @@ namespace HideAndSeekMonster
         {
             _totals.Clear();
             _totalNames.Clear();
-            Send(9, Array.Empty<string>(), Array.Empty<int>(), Array.Empty<int>(), Array.Empty<bool>(), false);
+            Send(MsgScore, Array.Empty<string>(), Array.Empty<int>(), Array.Empty<int>(), Array.Empty<bool>(), false);
         }
 
         /// <summary>The seeker pressed RMB: hit anyone in range & view cone.</summary>
@@ -206,7 +206,7 @@ namespace HideAndSeekMonster
                 try
                 {
                     if (Compat.Get(e, "Spawned", false)) Compat.Call(e, "Despawn");
-                    if (Compat.Get(e, "DespawnedTimer", 0f) < MinionLife) Compat.Set(e, "DespawnedTimer", MinionLife);
+                    if (Compat.Get(e, "DespawnedTimer", 0f) < 30f) Compat.Set(e, "DespawnedTimer", 30f);
                 }
                 catch (Exception ex) { Plugin.Log.LogDebug("Despawn failed: " + ex.Message); }
             }
@@ -315,7 +315,7 @@ namespace HideAndSeekMonster
             args.CopyTo(msg, 2);
             if (SemiFunc.IsMultiplayer() && PhotonNetwork.InRoom)
             {
-                PhotonNetwork.RaiseEvent(147, msg,
+                PhotonNetwork.RaiseEvent(EventCode, msg,
                     new RaiseEventOptions { Receivers = ReceiverGroup.All },
                     ExitGames.Client.Photon.SendOptions.SendReliable);
             }
@@ -332,14 +332,14 @@ namespace HideAndSeekMonster
             msg[0] = Magic;
             msg[1] = type;
             args.CopyTo(msg, 2);
-            PhotonNetwork.RaiseEvent(147, msg,
+            PhotonNetwork.RaiseEvent(EventCode, msg,
                 new RaiseEventOptions { Receivers = ReceiverGroup.Others },
                 ExitGames.Client.Photon.SendOptions.SendUnreliable);
         }
 
         public void OnEvent(ExitGames.Client.Photon.EventData photonEvent)
         {
-            if (photonEvent.Code != 147) return;
+            if (photonEvent.Code != EventCode) return;
             if (!(photonEvent.CustomData is object[] data)) return;
             Handle(data, photonEvent.Sender);
         }
@@ -372,26 +372,26 @@ namespace HideAndSeekMonster
             {
                 switch ((int)data[1])
                 {
-                    case 1: // match setup
+                    case MsgStart: // match setup
                     {
                         if (!SenderIsMaster(sender)) return;
                         OnStart((int)data[2], (float)data[3], (float)data[4], (float)data[5],
-                                (bool)data[6], (bool)data[7], (bool)data[8], (float)data[9], (int[])data[10], (string)data[MsgDamage], (float)data[MsgMinionState],
-                                data.Length > MsgMinionDie && (bool)data[MsgMinionDie]);
-                        _roundBanWeapons = data.Length > MsgReveal && (bool)data[MsgReveal];
-                        _roundFreeItem = data.Length > MsgRegroup && (bool)data[MsgRegroup];
-                        ApplyClassic(data.Length > MsgVoteStart && (bool)data[MsgVoteStart]);
+                                (bool)data[6], (bool)data[7], (bool)data[8], (float)data[9], (int[])data[10], (string)data[11], (float)data[12],
+                                data.Length > 13 && (bool)data[13]);
+                        _roundBanWeapons = data.Length > 14 && (bool)data[14];
+                        _roundFreeItem = data.Length > 15 && (bool)data[15];
+                        ApplyClassic(data.Length > 16 && (bool)data[16]);
                         if (IsHost) Later(1.5f, HostReturnOwnedItems);
                         break;
                     }
-                    case 2: if (!SenderIsMaster(sender)) return; OnKill((int)data[2]); break;
-                    case 3: if (!SenderIsMaster(sender)) return; EndRoundLocal((Winner)(int)data[2], true); break;
-                    case 4:
+                    case MsgKill: if (!SenderIsMaster(sender)) return; OnKill((int)data[2]); break;
+                    case MsgEnd: if (!SenderIsMaster(sender)) return; EndRoundLocal((Winner)(int)data[2], true); break;
+                    case MsgAttack:
                         if (!SenderIsSeeker(sender) || Phase != HideAndSeekMonster.Phase.Hunting) { Plugin.Log.LogInfo($"[Monster] attack ignored (sender {sender} is seeker: {SenderIsSeeker(sender)}, phase {Phase})"); return; }
                         if (_monster != null) _monster.PlayAttack();
                         if (IsHost) HostHandleAttack((Vector3)data[2], (Vector3)data[3]);
                         break;
-                    case 10: // special ability
+                    case MsgSpecial: // special ability
                         if (!SenderIsSeeker(sender) || Phase != HideAndSeekMonster.Phase.Hunting) return;
                         AbilityType sa = (AbilityType)(int)data[2];
                         Vector3 sp = (Vector3)data[3], sf = (Vector3)data[4];
@@ -399,26 +399,26 @@ namespace HideAndSeekMonster
                         if (data.Length > 5 && data[5] is bool b0) { svis = b0; }
                         OnSpecial(sa, sp, sf, svis);
                         break;
-                    case 14: if (!SenderIsMaster(sender)) return; OnReveal((int[])data[2], (float)data[3]); break;
-                    case 15: if (!SenderIsMaster(sender)) return; OnRegroup((Vector3)data[2]); break;
-                    case 16: if (!SenderIsMaster(sender) || OutsideLevels()) return; OnVoteStart((string[])data[2], (float)data[3]); break;
-                    case 17: // a player's vote
-                        if (IsHost && (int)data[2] == 2) HostOnSkip(sender, (int)data[3] != 0);
-                        else if (IsHost && (int)data[2] == 3) HostOnPickSkip(sender, (int)data[3] != 0);
+                    case MsgReveal: if (!SenderIsMaster(sender)) return; OnReveal((int[])data[2], (float)data[3]); break;
+                    case MsgRegroup: if (!SenderIsMaster(sender)) return; OnRegroup((Vector3)data[2]); break;
+                    case MsgVoteStart: if (!SenderIsMaster(sender) || OutsideLevels()) return; OnVoteStart((string[])data[2], (float)data[3]); break;
+                    case MsgVote: // a player's vote
+                        if (IsHost && (int)data[2] == VoteSkip) HostOnSkip(sender, (int)data[3] != 0);
+                        else if (IsHost && (int)data[2] == VotePickSkip) HostOnPickSkip(sender, (int)data[3] != 0);
                         else if (IsHost) HostOnVote(sender, (int)data[2], (int)data[3]);
                         break;
-                    case 18: if (!SenderIsMaster(sender)) return; OnVoteState((string[])data[2], (int[])data[3], (float)data[4]); break;
-                    case 31: if (!SenderIsMaster(sender)) return; OnPick((float)data[2], (int)data[3], (int)data[4]); break;
-                    case 30: if (!SenderIsMaster(sender) || OutsideLevels()) return; OnInspect((float)data[2], (int)data[3], (int)data[4]); break;
-                    case 19: if (!SenderIsMaster(sender)) return; OnVoteResult((string)data[2], (int)data[3]); break;
-                    case 20: if (!SenderIsMaster(sender)) return; OnItemState((int)data[2], data.Length > 3 ? (int)data[3] : 0); break;
-                    case 23: if (!SenderIsMaster(sender)) return; OnBalloonExplode((int)data[2]); break;
-                    case 22: if (!SenderIsMaster(sender)) return; OnLassoResult((int)data[2]); break;
-                    case 21: if (!SenderIsMaster(sender)) return; OnLaunch((int)data[2], (Vector3)data[3]); break;
-                    case 12: if (!SenderIsMaster(sender)) return; OnMinionState((float[])data[2]); break;
-                    case 13: if (!SenderIsMaster(sender)) return; OnMinionDie((int)data[2], (bool)data[3], (Vector3)data[4]); break; // a minion fell
-                    case 11: if (!SenderIsMaster(sender)) return; OnDamage((int)data[2], (int)data[3], (int)data[4]); break;
-                    case 6: // laser fired
+                    case MsgVoteState: if (!SenderIsMaster(sender)) return; OnVoteState((string[])data[2], (int[])data[3], (float)data[4]); break;
+                    case MsgPick: if (!SenderIsMaster(sender)) return; OnPick((float)data[2], (int)data[3], (int)data[4]); break;
+                    case MsgInspect: if (!SenderIsMaster(sender) || OutsideLevels()) return; OnInspect((float)data[2], (int)data[3], (int)data[4]); break;
+                    case MsgVoteResult: if (!SenderIsMaster(sender)) return; OnVoteResult((string)data[2], (int)data[3]); break;
+                    case MsgItem: if (!SenderIsMaster(sender)) return; OnItemState((int)data[2], data.Length > 3 ? (int)data[3] : 0); break;
+                    case MsgBalloon: if (!SenderIsMaster(sender)) return; OnBalloonExplode((int)data[2]); break;
+                    case MsgLasso: if (!SenderIsMaster(sender)) return; OnLassoResult((int)data[2]); break;
+                    case MsgLaunch: if (!SenderIsMaster(sender)) return; OnLaunch((int)data[2], (Vector3)data[3]); break;
+                    case MsgMinionState: if (!SenderIsMaster(sender)) return; OnMinionState((float[])data[2]); break;
+                    case MsgMinionDie: if (!SenderIsMaster(sender)) return; OnMinionDie((int)data[2], (bool)data[3], (Vector3)data[4]); break; // a minion fell
+                    case MsgDamage: if (!SenderIsMaster(sender)) return; OnDamage((int)data[2], (int)data[3], (int)data[4]); break;
+                    case MsgLaser: // laser fired
                         if (!SenderIsSeeker(sender) || Phase != HideAndSeekMonster.Phase.Hunting) return;
                         _laserAim = (Vector3)data[2];
                         _laserChargeUntil = Time.time + LaserCharge;
@@ -427,11 +427,11 @@ namespace HideAndSeekMonster
                         if (_monster != null) { _monster.PlayRoar(); _monster.PlaySpecial(AbilityType.Laser, LaserCharge + Plugin.LaserDuration.Value); }
                         Plugin.Log.LogInfo("[Monster] laser fired");
                         break;
-                    case 9: // round result
+                    case MsgScore: // round result
                         if (!SenderIsMaster(sender)) return;
                         _sbNames = (string[])data[2]; _sbRound = (int[])data[3]; _sbTotal = (int[])data[4]; _sbSeeker = (bool[])data[5];
                         _resultsUntil = (bool)data[6] ? Time.time + 10f : 0f; break;
-                    case 8: // seeker picked a monster
+                    case MsgChoose: // seeker picked a monster
                     {
                         if (!IsHost) return;
                         if (!SenderIsSeeker(sender) || !_roundSeekerChooses) return;
@@ -446,7 +446,7 @@ namespace HideAndSeekMonster
                         Send(MsgMonsterSet, pick);
                         break;
                     }
-                    case 24:  // host announced the monster of this round
+                    case MsgMonsterSet:  // host announced the monster of this round
                     {
                         if (!SenderIsMaster(sender)) return;
                         string monsterName = (string)data[2];
@@ -458,21 +458,21 @@ namespace HideAndSeekMonster
                         }
                         break;
                     }
-                    case 7: // aim of the current ability
+                    case MsgAim: // aim of the current ability
                         if (!SenderIsSeeker(sender)) return;
                         if (Seeker != null && !GameRefs.IsLocal(Seeker)) _laserAim = (Vector3)data[2];
                         break;
-                    case 5: // roar
+                    case MsgRoar: // roar
                         if (!SenderIsSeeker(sender) || Phase != HideAndSeekMonster.Phase.Hunting) return;
                         if (_monster != null)
                         { _monster.PlayRoar(); Plugin.Log.LogInfo("[Monster] roar -> " + _monster.LastSoundInfo); }
                         OnRoarScan((Vector3)data[2]);
                         break;
-                    case 29: if (!SenderIsMaster(sender)) return; OnItemLock((int[])data[2]); break;
-                    case 28: if (!SenderIsSeeker(sender)) return; OnBashStop(); break;
-                    case 27: if (!SenderIsMaster(sender)) return; OnOwner((int)data[2], (int)data[3]); break;
-                    case 26: if (IsHost) HostGiveFreeItem(sender, (string)data[2]); break;
-                    case 25: if (!SenderIsMaster(sender)) return; OnDebug((int)data[2], (Vector3)data[3]); break;
+                    case MsgItemLock: if (!SenderIsMaster(sender)) return; OnItemLock((int[])data[2]); break;
+                    case MsgBashStop: if (!SenderIsSeeker(sender)) return; OnBashStop(); break;
+                    case MsgOwner: if (!SenderIsMaster(sender)) return; OnOwner((int)data[2], (int)data[3]); break;
+                    case MsgFreeItem: if (IsHost) HostGiveFreeItem(sender, (string)data[2]); break;
+                    case MsgDebug: if (!SenderIsMaster(sender)) return; OnDebug((int)data[2], (Vector3)data[3]); break;
                 }
             }
             catch (Exception ex) { Plugin.Log.LogError($"Bad Hide&Seek message: {ex}"); }

@@ -71,7 +71,7 @@ public partial class HideAndSeekManager : MonoBehaviour, IOnEventCallback
             string label = "<b>" + e.Name + "</b>\n<size=" + Mathf.RoundToInt(15f * u) + ">" + desc + "</size>";
             // Clicking the card already selected sends nothing.
             if (GUI.Button(r, label, sel ? _cardSelStyle : _cardStyle) && !sel)
-                Send(8, e.Name);
+                Send(MsgChoose, e.Name);
         }
         GUI.EndScrollView();
 
@@ -100,7 +100,7 @@ public partial class HideAndSeekManager : MonoBehaviour, IOnEventCallback
         float by = br.yMax - 128f * u;
         // The count check keeps Random.Range from being asked for a pick from an empty list.
         if (GUI.Button(new Rect(rx, by, rw, 52f * u), L.RandomMonster, _chBtn) && all.Count > 0)
-            Send(8, all[UnityEngine.Random.Range(0, all.Count)].Name);
+            Send(MsgChoose, all[UnityEngine.Random.Range(0, all.Count)].Name);
         if (GUI.Button(new Rect(rx, by + 62f * u, rw, 56f * u), L.Done + "  (Enter)", _chBtnMain))
             _choiceOpen = false;
     }
@@ -132,7 +132,7 @@ public partial class HideAndSeekManager : MonoBehaviour, IOnEventCallback
         for (int n = 0; n < all.Count; n++) if (all[n].Name == _monsterName) i = n;
         i = Mathf.Clamp(i + step, 0, all.Count - 1);
         // Sends only on a real change, so pressing against an edge sends nothing.
-        if (all[i].Name != _monsterName) Send(8, all[i].Name);
+        if (all[i].Name != _monsterName) Send(MsgChoose, all[i].Name);
     }
 
     private static string BindName(InputAction a)

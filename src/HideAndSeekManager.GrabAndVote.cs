@@ -48,7 +48,7 @@ namespace HideAndSeekMonster
                     int caught = AliveHiders().Count(h =>
                         Vector3.Distance(PlayerPos(h), center) <= r) + AliveDummies().Count(d =>
                         Vector3.Distance(d.transform.position, center) <= r);
-                    Banner(L.GrabCaught(Abilities.Name(_grabType), caught), c, LaserCharge);
+                    Banner(L.GrabCaught(Abilities.Name(_grabType), caught), c, 0.6f);
                 }
                 return;
             }
@@ -141,14 +141,14 @@ namespace HideAndSeekMonster
             if (climb > 0f && Physics.SphereCast(headRef, 0.3f, Vector3.up, out RaycastHit up, 1.2f,
                                                  ~0, QueryTriggerInteraction.Ignore)
                 && !IsPlayerCollider(up.collider))
-                climb = up.distance < LaserCharge ? -0.3f : 0f;
+                climb = up.distance < 0.6f ? -0.3f : 0f;
 
             Rigidbody rb = Compat.Get<Rigidbody>(pc, "rb");
             if (rb == null) return;
             Vector3 v = rb.velocity;
             // The target vertical speed is climb * 6: +6 climbing, -6 sinking, 0 hovering (or both
             // keys held), and -1.8 when pushed down from a close ceiling.
-            v.y = Mathf.MoveTowards(v.y, climb * 6f, MinionLife * Time.deltaTime);
+            v.y = Mathf.MoveTowards(v.y, climb * 6f, 30f * Time.deltaTime);
             rb.velocity = v;
         }
 
@@ -169,10 +169,10 @@ namespace HideAndSeekMonster
                 // Cleared first, so markers from an earlier ping do not linger.
                 _radarTargets.Clear();
                 foreach (PlayerAvatar h in AliveHiders())
-                    if (Vector3.Distance(PlayerPos(h), from) <= MinionLife)
+                    if (Vector3.Distance(PlayerPos(h), from) <= Abilities.RadarRange)
                         _radarTargets.Add((PlayerPos(h) + Vector3.up * 1.9f, NameOf(h)));
                 foreach (TestDummy d in AliveDummies())
-                    if (Vector3.Distance(d.transform.position, from) <= MinionLife)
+                    if (Vector3.Distance(d.transform.position, from) <= Abilities.RadarRange)
                         _radarTargets.Add((d.transform.position + Vector3.up * 2f, d.DummyName));
 
                 _revealUntil = Time.time + Abilities.Duration(AbilityType.Reveal);
@@ -184,7 +184,7 @@ namespace HideAndSeekMonster
                 // Only living players on the hider list get a detected or safe banner. The seeker
                 // and spectators see just the shockwave.
                 if (me == null || !IsAlive(me) || !_hiderViewIds.Contains(me.photonView.ViewID)) return;
-                if (Vector3.Distance(PlayerPos(me), from) <= MinionLife)
+                if (Vector3.Distance(PlayerPos(me), from) <= Abilities.RadarRange)
                 {
                     _flashUntil = Time.time + 0.8f;
                     Banner(L.RadarDetected, new Color(1f, 0.25f, 0.25f), 3f);
@@ -267,18 +267,18 @@ namespace HideAndSeekMonster
                 if (Vector3.Distance(origin + dir * along, c) >= 0.7f) continue;
                 best = along; bestDummy = d; bestPlayer = null;
             }
-            if (bestPlayer != null) HostDamage(bestPlayer, 60, "shot");
-            if (bestDummy != null) HostDamageDummy(bestDummy, 60, origin, "shot");
+            if (bestPlayer != null) HostDamage(bestPlayer, Abilities.ShotDamage, "shot");
+            if (bestDummy != null) HostDamageDummy(bestDummy, Abilities.ShotDamage, origin, "shot");
         }
 
         private void HostProjectileHits(Projectile p)
         {
             foreach (PlayerAvatar h in AliveHiders())
                 if (Vector3.Distance(PlayerPos(h) + Vector3.up * 0.9f, p.Position) < 1.1f)
-                { HostDamage(h, 40, "throw"); p.Dead = true; return; }
+                { HostDamage(h, Abilities.ThrowDamage, "throw"); p.Dead = true; return; }
             foreach (TestDummy d in AliveDummies())
                 if (Vector3.Distance(d.transform.position + Vector3.up * 0.9f, p.Position) < 1.1f)
-                { HostDamageDummy(d, 40, p.Position, "throw"); p.Dead = true; return; }
+                { HostDamageDummy(d, Abilities.ThrowDamage, p.Position, "throw"); p.Dead = true; return; }
         }
         private void DrawRevealMarkers(float u)
         {
@@ -308,7 +308,7 @@ namespace HideAndSeekMonster
                 GUI.color = Color.white;
                 // Distance is measured from the real camera position, not the shifted one.
                 float d = Vector3.Distance(camReal, world);
-                GUI.Label(new Rect(g.x - 120f * u, g.y + size * LaserCharge, 240f * u, 40f * u),
+                GUI.Label(new Rect(g.x - 120f * u, g.y + size * 0.6f, 240f * u, 40f * u),
                           $"{label}  {d:0}m", labelStyle);
             }
             cam.transform.position = camReal;
@@ -324,10 +324,10 @@ namespace HideAndSeekMonster
                 (BindName(_attackAction), L.Attack,
                  AttackBlocked ? Mathf.Max(_attackReadyAt, AttackBlockedUntil) : _attackReadyAt,
                  AttackBlocked ? (Charging ? Abilities.Duration(_chargeType) : Grabbing ? Abilities.Duration(_grabType)
-                    : 0.5f + Abilities.DashTime(_dashType)) : Plugin.AttackCooldown.Value,
+                    : Abilities.DashWindup + Abilities.DashTime(_dashType)) : Plugin.AttackCooldown.Value,
                  new Color(1f, 0.35f, 0.3f)),
                 (BindName(_roarAction), L.Roar, _roarReadyAt, Plugin.RoarCooldown.Value,
-                 new Color(1f, LaserCharge, 0.3f)),
+                 new Color(1f, 0.6f, 0.3f)),
             };
             if (ability != AbilityType.None)
                 buttons.Add((BindName(_specialAction), "★ " + Abilities.Name(ability),
@@ -364,7 +364,7 @@ namespace HideAndSeekMonster
                 GUI.DrawTexture(new Rect(r.x, r.yMax - 5f * u, r.width * (ready ? 1f : 1f - Mathf.Clamp01(left / Mathf.Max(0.01f, b.duration))), 5f * u), _white);
                 GUI.color = ready ? new Color(b.color.r, b.color.g, b.color.b, 0.9f) : new Color(1f, 1f, 1f, 0.4f);
                 GUI.Label(new Rect(r.x + 8f * u, r.y + 4f * u, r.width, 20f * u), b.key, keyStyle);
-                GUI.color = ready ? Color.white : new Color(0.75f, 0.75f, 0.75f, LaserCharge);
+                GUI.color = ready ? Color.white : new Color(0.75f, 0.75f, 0.75f, 0.6f);
                 GUI.Label(new Rect(r.x + 4f * u, r.y + 10f * u, r.width - 8f * u, r.height - 14f * u), b.name, nameStyle);
                 GUI.color = Color.white;
                 if (!ready)
@@ -395,12 +395,12 @@ namespace HideAndSeekMonster
         /// <summary>After the round: reveal · revive -> inspect -> regroup -> vote.</summary>
         private IEnumerator HostAfterRound(List<int> hiders)
         {
-            yield return new WaitForSeconds(SwarmTouch);
+            yield return new WaitForSeconds(1.5f);
 
             float revealAdded = Plugin.InspectSeconds.Value;
             if (hiders.Count > 0)
                 Send(MsgReveal, hiders.ToArray(),
-                     revealAdded > 0f ? revealAdded + 2f : 6f);
+                     revealAdded > 0f ? revealAdded + 2f : RevealSeconds);
 
             // A round started during any wait cancels the rest of the sequence. The same check
             // follows each later wait.
@@ -447,14 +447,14 @@ namespace HideAndSeekMonster
 
             // Send everyone back to the truck together.
             Send(MsgRegroup, TruckPosition());
-            yield return new UnityEngine.WaitForSeconds(SwarmTouch);
+            yield return new UnityEngine.WaitForSeconds(1.5f);
 
             if (RoundActive) yield break;
             if (!InLevel()) { _afterRound = null; yield break; }
 
             // Vote for the next round.
             HostStartVote();
-            float end2 = Time.time + 15f;
+            float end2 = Time.time + VoteSeconds;
             while (Time.time < end2 && _voteOpen && !RoundActive) yield return null;
             if (!RoundActive) HostFinishVote();
 
@@ -505,8 +505,8 @@ namespace HideAndSeekMonster
 
             _voteMapIds = ids.ToArray();
             _voteOpen = true;
-            _voteEndAt = Time.time + 15f;
-            Send(MsgVoteStart, labels.ToArray(), 15f);
+            _voteEndAt = Time.time + VoteSeconds;
+            Send(MsgVoteStart, labels.ToArray(), VoteSeconds);
         }
 
         private int ActorOf(PlayerAvatar p) =>

@@ -143,9 +143,9 @@ public partial class HideAndSeekManager : MonoBehaviour, IOnEventCallback
             // Damage is skipped if the round has left the hunting phase during the delay.
             if (!IsHost || victims == null || Phase != Phase.Hunting) return;
             foreach (var h in victims)
-                if (h != null && IsAlive(h)) HostDamage(h, 40, "impulse");
+                if (h != null && IsAlive(h)) HostDamage(h, Abilities.ImpulseDamage, "impulse");
             foreach (var d in dummies)
-                if (d != null) HostDamageDummy(d, 40, pos, "impulse");
+                if (d != null) HostDamageDummy(d, Abilities.ImpulseDamage, pos, "impulse");
         });
     }
 
@@ -153,7 +153,7 @@ public partial class HideAndSeekManager : MonoBehaviour, IOnEventCallback
     /// A flat radius of 9 with a vertical band under 3. A hider 2 m away but 3 m higher is outside.
     /// </summary>
     private static bool InImpulse(Vector3 center, Vector3 p) =>
-        FlatDistance(center, p) <= 9f && Mathf.Abs(p.y - center.y) < 3f;
+        FlatDistance(center, p) <= Abilities.ImpulseRange && Mathf.Abs(p.y - center.y) < 3f;
 
     private void ImpulseTick()
     {
@@ -175,10 +175,10 @@ public partial class HideAndSeekManager : MonoBehaviour, IOnEventCallback
             var to = center - pos;
             to.y = 0f;
             var d = to.magnitude;
-            // Horizontal pull toward the center, capped at 9. Inside SwarmTouch it stops so the
+            // Horizontal pull toward the center, capped at 9. Inside 1.5 it stops so the
             // hider is not jittered across the center.
-            var target = d > SwarmTouch
-                ? (to / d) * Mathf.Min(d * ItemFlyTime, 9f)
+            var target = d > 1.5f
+                ? (to / d) * Mathf.Min(d * 2.5f, 9f)
                 : Vector3.zero;
             if (rb != null && !rb.isKinematic)
             {
@@ -206,14 +206,14 @@ public partial class HideAndSeekManager : MonoBehaviour, IOnEventCallback
         var tc2 = LocalTumble(out var rb2);
         var pos2 = rb2 != null ? rb2.position : PlayerPos(GameRefs.LocalAvatar);
         // 15 outward plus 6 upward, from the stored blast center.
-        var v2 = Away(_impulseCenter, pos2) * 15f + Vector3.up * 6f;
+        var v2 = Away(_impulseCenter, pos2) * Abilities.ImpulseBlastSpeed + Vector3.up * 6f;
         if (tc2 != null && rb2 != null && !rb2.isKinematic)
         {
             Compat.Call(tc2, "TumbleOverrideTime", 1f);
             rb2.velocity = v2;
             rb2.angularVelocity = Random.insideUnitSphere * 6f;
         }
-        else LocalPush(v2 * LaserCharge);
+        else LocalPush(v2 * 0.6f);
         _impulseBlastUntil = 0f;
     }
 
@@ -312,7 +312,7 @@ public partial class HideAndSeekManager : MonoBehaviour, IOnEventCallback
 
     private int _selectedViewId = -1;
 
-    private string _selectedMonster = "<random>";
+    private string _selectedMonster = RandomMonster;
 
     private Color _bannerColor = Color.white;
 
@@ -375,7 +375,7 @@ public partial class HideAndSeekManager : MonoBehaviour, IOnEventCallback
         /// <summary>
         /// Horizontal launch speed unless set otherwise. HostLaunchTick multiplies it by Dir.
         /// </summary>
-        public float Speed = 22f;
+        public float Speed = Abilities.LaunchSpeed;
         public float Start;
         public float Pushed;   // seconds of actual tumble travel
         public float LogAt;

@@ -78,8 +78,8 @@ namespace HideAndSeekMonster
             {
                 // At most one hit per second, 10 damage each.
                 m.NextHit = Time.time + 1f;
-                if (hider != null) HostDamage(hider, 10, "gnome");
-                if (dummy != null) HostDamageDummy(dummy, 10, m.Pos, "gnome");
+                if (hider != null) HostDamage(hider, GnomeDamage, "gnome");
+                if (dummy != null) HostDamageDummy(dummy, GnomeDamage, m.Pos, "gnome");
                 if (m.Anim != null)
                     foreach (var p in m.Anim.parameters)
                         if (p.type == AnimatorControllerParameterType.Trigger && p.name.ToLowerInvariant().Contains("attack"))
@@ -130,9 +130,9 @@ namespace HideAndSeekMonster
             if (m.Exploded) return;
             m.Exploded = true;
             foreach (var p in AliveHiders())
-                if (Vector3.Distance(PlayerPos(p), m.Pos) <= 3f) HostDamage(p, 35, "banger");
+                if (Vector3.Distance(PlayerPos(p), m.Pos) <= BangerRadius) HostDamage(p, BangerDamage, "banger");
             foreach (var t in AliveDummies())
-                if (Vector3.Distance(t.transform.position, m.Pos) <= 3f) HostDamageDummy(t, 35, m.Pos, "banger");
+                if (Vector3.Distance(t.transform.position, m.Pos) <= BangerRadius) HostDamageDummy(t, BangerDamage, m.Pos, "banger");
             Send(MsgMinionDie, m.Id, true, m.Pos);
         }
 
@@ -145,7 +145,7 @@ namespace HideAndSeekMonster
                     Effects.Shockwave(m.Pos + Vector3.up * 0.4f, 6.6000004f, new Color(1f, 0.7f, 0.3f), 0.45f);
                     // Same 3 m radius as the host's damage. The push and flash are only local
                     // effects for this machine's own hider.
-                    if (LocalHider(out var me) && Vector3.Distance(PlayerPos(me), m.Pos) <= 3f)
+                    if (LocalHider(out var me) && Vector3.Distance(PlayerPos(me), m.Pos) <= BangerRadius)
                     {
                         LocalPush(Away(m.Pos, PlayerPos(me)) * 7f + Vector3.up * 3.5f);
                         _flashUntil = Time.time + 0.4f;
@@ -245,7 +245,7 @@ namespace HideAndSeekMonster
             // was hurt just now. Never a per-frame heal here: reviving a hider mid-round
             // leaves a brief gap where Inspecting can flip back to false and a per-frame
             // heal would also override a hit from the very first seconds.
-            Later(SwarmTouch, HealLocalFull);
+            Later(1.5f, HealLocalFull);
             Later(3.5f, HealLocalFull);
             Later(6f, HealLocalFull);
             Banner(L.InspectStart, new Color(0.5f, 0.85f, 1f), 4f);
@@ -270,7 +270,7 @@ namespace HideAndSeekMonster
             _mySkip = !_mySkip;
             // vote back to the host over the dumb photon pipe - the same path the whole menu
             // uses - instead of calling a host-only method directly
-            Send(MsgVote, 2, _mySkip ? 1 : 0);
+            Send(MsgVote, VoteSkip, _mySkip ? 1 : 0);
         }
 
         private void HostOnSkip(int actor, bool skip)
@@ -374,7 +374,7 @@ namespace HideAndSeekMonster
                         + L.InspectSkip(Plugin.SkipKey.Value.ToString(), _mySkip, _inspectSkip, _inspectTotal);
             var style = new GUIStyle(GUI.skin.label) { alignment = TextAnchor.UpperCenter, fontStyle = FontStyle.Bold, fontSize = Mathf.RoundToInt(20 * u), richText = true };
             GUI.color = new Color(0f, 0f, 0f, 0.7f);
-            GUI.Label(new Rect(sw * 0f + 2 * u, 62 * u, sw, 80 * u), text, style);
+            GUI.Label(new Rect(2 * u, 62 * u, sw, 80 * u), text, style);
             GUI.color = Color.white;
             GUI.Label(new Rect(0, 60 * u, sw, 80 * u), text, style);
         }
@@ -465,7 +465,7 @@ namespace HideAndSeekMonster
                 // the hide countdown starts NOW, when the seekers are actually let loose -
                 // the synced round timer before was still running out in the background
                 if (Phase == Phase.Hiding) _phaseEndTime = Time.time + _hideDuration;
-                Banner(L.PickOver, new Color(0.4f, 1f, 0.5f), ItemFlyTime);
+                Banner(L.PickOver, new Color(0.4f, 1f, 0.5f), 2.5f);
             }
         }
 
@@ -485,12 +485,12 @@ namespace HideAndSeekMonster
             if (kb != null && kb[Plugin.SkipKey.Value].wasPressedThisFrame && !GameRefs.IsTyping && !_menuOpen && !_debugOpen && !_freePickOpen)
             {
                 _myPickSkip = !_myPickSkip;
-                Send(MsgVote, 3, _myPickSkip ? 1 : 0);
+                Send(MsgVote, VotePickSkip, _myPickSkip ? 1 : 0);
             }
             else if (done && !_myPickSkip)
             {
                 _myPickSkip = true;
-                Send(MsgVote, 3, 1);
+                Send(MsgVote, VotePickSkip, 1);
             }
         }
 
@@ -538,7 +538,7 @@ namespace HideAndSeekMonster
         }
 
         // =====================================================================
-        //          MONSTER SHOWCASE (lobby analysis screen, pictures later)
+        //          MONSTER SHOWCASE (lobby analysis screen)
         // =====================================================================
         private static string ShowcaseTitle(ShowcaseEntry e)
         {
@@ -656,8 +656,8 @@ namespace HideAndSeekMonster
             _showcaseInfoScroll = UiUtil.VScroll(infoArea, _showcaseInfoScroll, infoContent);
             try
             {
-                GUI.Label(new Rect(0, 0, infoContent.width, MinionLife * u), keyLine, _mSmall);
-                GUI.Label(new Rect(0, ItemThrowSpeed * u, infoContent.width, 220 * u), body2, _mSmall);
+                GUI.Label(new Rect(0, 0, infoContent.width, 30 * u), keyLine, _mSmall);
+                GUI.Label(new Rect(0, 32 * u, infoContent.width, 220 * u), body2, _mSmall);
             }
             finally { GUI.EndScrollView(); }
         }

@@ -291,7 +291,7 @@ namespace HideAndSeekMonster
             // Hiders get two shots per pistol. The counter goes 0 → 1 on the first shot and 1 → 2
             // on the second, and the third call sees 2 and returns false. Counts persist until
             // ResetPistolShots clears them.
-            if (n >= 2) return false; // cap reached - the shot never fires (or hits)
+            if (n >= PistolShots) return false; // cap reached - the shot never fires (or hits)
             _pistolShots[inst] = n + 1;
             return true;
         }
@@ -333,7 +333,7 @@ namespace HideAndSeekMonster
                 Vector3 mp = PlayerPos(Seeker) + Vector3.up;
                 // Only valuables within 4 m of a point one unit above the monster's position
                 // qualify, and the nearest one is taken.
-                Rigidbody best = null; float bestD = 4f; // valuables only
+                Rigidbody best = null; float bestD = ItemPickRange; // valuables only
                 foreach (var v in UnityEngine.Object.FindObjectsOfType<ValuableObject>())
                 {
                     if (v == null) continue;

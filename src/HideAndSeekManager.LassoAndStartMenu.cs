@@ -13,9 +13,6 @@ using Photon.Realtime;
 
 namespace HideAndSeekMonster;
 
-    // ============================================================
-    // GAMEPLAY LOGIC
-    // ============================================================
     public partial class HideAndSeekManager : MonoBehaviour, IOnEventCallback
     {
         #region Lasso
@@ -29,7 +26,7 @@ namespace HideAndSeekMonster;
             // The rope reaches at most 18 m, shorter if RayToWall hits something first. Every peer
             // records the flight so it can draw the rope, but only the host goes on to pick a
             // target.
-            RayToWall(origin, dir, 18f, out _lassoMaxDist);
+            RayToWall(origin, dir, Abilities.LassoRange, out _lassoMaxDist);
             _lassoFlying = true;
             _lassoVictim = null;
             _lassoDummy = null;
@@ -50,7 +47,7 @@ namespace HideAndSeekMonster;
                 if (along < 0f || along > best) continue;
                 // A hit needs the point 0.9 m above the feet to lie within 1 m of the ray. Taking
                 // a hider clears any dummy picked earlier, so only one catch is ever pending.
-                if (Vector3.Distance(origin + dir * along, c) < 1f) { best = along; victim = h; dummy = null; }
+                if (Vector3.Distance(origin + dir * along, c) < Abilities.LassoHitRadius) { best = along; victim = h; dummy = null; }
             }
             // and any test dummies stand in there too
             foreach (var d in AliveDummies())
@@ -59,10 +56,10 @@ namespace HideAndSeekMonster;
                 float along = Vector3.Dot(c - origin, dir);
                 if (along < 0f || along > best) continue;
                 // A dummy nearer than the best hider replaces it and clears the hider.
-                if (Vector3.Distance(origin + dir * along, c) < 1f) { best = along; dummy = d; victim = null; }
+                if (Vector3.Distance(origin + dir * along, c) < Abilities.LassoHitRadius) { best = along; dummy = d; victim = null; }
             }
             // The rope travels at 35 m/s, so a target 14 m away is reported 0.4 s after the throw.
-            float flyTime = best / 35f;                                     // when the rope reaches it
+            float flyTime = best / Abilities.LassoSpeed;                                     // when the rope reaches it
             if (victim != null)
             {
                 int id = victim.photonView.ViewID;
@@ -75,9 +72,9 @@ namespace HideAndSeekMonster;
                 _lassoPendingDummy = dummy;
                 // The message carries only -2 and not which dummy. The receiving side uses
                 // whatever it stored in _lassoPendingDummy.
-                Later(flyTime, () => Send(MsgLasso, -2));
+                Later(flyTime, () => Send(MsgLasso, LassoDummy));
             }
-            else Later(flyTime, () => Send(MsgLasso, -1));
+            else Later(flyTime, () => Send(MsgLasso, LassoMiss));
             string what = victim != null ? "hits player " + victim.photonView.ViewID
                         : dummy != null ? "hits a dummy" : "misses";
             Plugin.Log.LogInfo($"[Lasso] thrown, {what} after {best:0.0} m");
@@ -87,8 +84,8 @@ namespace HideAndSeekMonster;
         {
             _lassoFlying = false;
             // On a miss the rope stays drawn at the wall for 0.25 s and nothing is held.
-            if (id == -1) { _lassoMissHideAt = Time.time + 0.25f; return; }   // straight to the wall
-            if (id == -2)
+            if (id == LassoMiss) { _lassoMissHideAt = Time.time + 0.25f; return; }   // straight to the wall
+            if (id == LassoDummy)
             {
                 _lassoDummy = _lassoPendingDummy; _lassoPendingDummy = null;
             }
@@ -131,7 +128,7 @@ namespace HideAndSeekMonster;
             {
                 // The visible rope grows at the same 35 m/s the host used for timing, and stops at
                 // the wall.
-                float along = Mathf.Min((Time.time - _lassoFlyStart) * 35f, _lassoMaxDist);
+                float along = Mathf.Min((Time.time - _lassoFlyStart) * Abilities.LassoSpeed, _lassoMaxDist);
                 end = _lassoOrigin + _lassoDir * along;
                 // 1.5142858 equals 18 / 35 + 1, one second past the longest possible flight. This
                 // ends the flight visual if no result ever arrives.
@@ -158,14 +155,14 @@ namespace HideAndSeekMonster;
                 float dist = toward.magnitude;
                 // The pull stops within 2 m horizontally, so the victim is not pushed into the
                 // seeker.
-                if (rb != null && dist > 2f)
+                if (rb != null && dist > Abilities.LassoStopDistance)
                 {
                     // step toward the monster unless something blocks the way
-                    Vector3 move = toward / dist * ItemFlyTime * Time.deltaTime;
+                    Vector3 move = toward / dist * Abilities.LassoPullSpeed * Time.deltaTime;
                     // Sweeps a 0.3 m sphere over the step plus 0.3 m, against all layers, ignoring
                     // triggers. When blocked, position stays put but the velocity clamp below
                     // still applies.
-                    if (!Physics.SphereCast(rb.position + Vector3.up * LaserCharge, 0.3f,
+                    if (!Physics.SphereCast(rb.position + Vector3.up * 0.6f, 0.3f,
                             move.normalized, out RaycastHit lhit, move.magnitude + 0.3f,
                             ~0, QueryTriggerInteraction.Ignore))
                         rb.position += move;
@@ -185,8 +182,8 @@ namespace HideAndSeekMonster;
             {
                 Vector3 toward = target - _lassoDummy.transform.position; toward.y = 0f;
                 // A dummy is moved on the host with no obstacle check, and stops at the same 2 m.
-                if (toward.magnitude > 2f)
-                    _lassoDummy.transform.position += toward.normalized * ItemFlyTime * Time.deltaTime;
+                if (toward.magnitude > Abilities.LassoStopDistance)
+                    _lassoDummy.transform.position += toward.normalized * Abilities.LassoPullSpeed * Time.deltaTime;
             }
         }
 
@@ -202,7 +199,7 @@ namespace HideAndSeekMonster;
                 var go = new GameObject("HNS_Lasso");
                 _lassoLine = go.AddComponent<LineRenderer>();
                 // The loop below uses t = i / 11, so point 11 sits exactly on the rope end.
-                _lassoLine.positionCount = MsgMinionState;      // MsgMinionState reused as a plain count
+                _lassoLine.positionCount = 12;
                 _lassoLine.startWidth = _lassoLine.endWidth = 0.04f;
                 // If neither shader is found, the line keeps its default material.
                 var shader = Shader.Find("Sprites/Default") ?? Shader.Find("Unlit/Color");
@@ -217,7 +214,7 @@ namespace HideAndSeekMonster;
             // Sag is 6% of the length, clamped to 0.05–0.8 m, and cut to 30% while holding. For
             // example, 10 m slack sags 0.6 m, or 0.18 m when held; 20 m slack caps at 0.8 m.
             float sag = Mathf.Clamp(dist * 0.06f, 0.05f, 0.8f) * (LassoHolding ? 0.3f : 1f);
-            for (int i = 0; i < MsgMinionState; i++)
+            for (int i = 0; i < 12; i++)
             {
                 float t = i / 11f;
                 // 4t(1-t) is 0 at both ends and 1 at t = 0.5, so the rope dips by the full sag at
@@ -270,7 +267,7 @@ namespace HideAndSeekMonster;
                 _pillOff.normal.textColor  = _pillOff.hover.textColor  = new Color(0.80f, 0.75f, 0.76f);
             }
             // Sizes are reapplied on every call, since u changes with screen size.
-            _mHead.fontSize    = Mathf.RoundToInt(ItemThrowSpeed * u);
+            _mHead.fontSize    = Mathf.RoundToInt(32f * u);
             _mSection.fontSize = Mathf.RoundToInt(20f * u);
             _mSmall.fontSize   = Mathf.RoundToInt(16f * u);
             _mValue.fontSize   = Mathf.RoundToInt(16f * u);
@@ -302,9 +299,9 @@ namespace HideAndSeekMonster;
 
             float w = wide ? Mathf.Min(sw - 40f * u, 1400f * u) : Mathf.Min(sw - 40f * u, 1100f * u);
             // This is one row per scoreboard name, at least one. The host gets two extra rows.
-            int cols = Mathf.Max(1, _sbNames.Length) + (IsHost && _sbNames.Length > 0 ? 2 : 0);
+            int rows = Mathf.Max(1, _sbNames.Length) + (IsHost && _sbNames.Length > 0 ? 2 : 0);
             float naturalH = 74f * u + 40f * u + (RoundActive ? (IsHost ? 130f * u : 70f * u) : 40f * u) + 50f * u
-                             + cols * MsgFreeItem * u + MinionLife * u;
+                             + rows * 26 * u + 30f * u;
             // Only the narrow plate sizes itself to content. Both are capped at the screen height
             // minus 40u.
             float h = wide ? Mathf.Min(sh - 40f * u, 860f * u) : Mathf.Min(sh - 40f * u, naturalH);
@@ -389,7 +386,7 @@ namespace HideAndSeekMonster;
         private void DrawSeekerColumn(Rect r, float u)
         {
             float pad = 14f * u;
-            GUI.Label(new Rect(r.x + pad, r.y + 8f * u, r.width, ItemThrowSpeed * u), "1 · " + L.ChooseSeekerShort, _mSection);
+            GUI.Label(new Rect(r.x + pad, r.y + 8f * u, r.width, 32f * u), "1 · " + L.ChooseSeekerShort, _mSection);
 
             var avatars = AllPlayers().Where(IsAlive).ToList();
             // If the picked seeker is gone or dead, the selection goes back to random; -1 means
@@ -427,7 +424,7 @@ namespace HideAndSeekMonster;
         private void DrawMonsterColumn(Rect r, float u)
         {
             float pad = 14f * u;
-            GUI.Label(new Rect(r.x + pad, r.y + 8f * u, r.width, ItemThrowSpeed * u), "2 · " + L.ChooseMonster, _mSection);
+            GUI.Label(new Rect(r.x + pad, r.y + 8f * u, r.width, 32f * u), "2 · " + L.ChooseMonster, _mSection);
 
             bool seekerChooses = Plugin.SeekerChoosesMonster.Value;
             var toggleR = new Rect(r.x + pad, r.y + 46f * u, r.width - 2f * pad, 40f * u);
@@ -485,7 +482,7 @@ namespace HideAndSeekMonster;
         private void DrawRulesColumn(Rect r, float u)
         {
             float pad = 14f * u;
-            GUI.Label(new Rect(r.x + pad, r.y + 8f * u, r.width, ItemThrowSpeed * u), "3 · " + L.Rules, _mSection);
+            GUI.Label(new Rect(r.x + pad, r.y + 8f * u, r.width, 32f * u), "3 · " + L.Rules, _mSection);
 
             float startBarH = 64f * u;
             var scrollR = new Rect(r.x + pad, r.y + 46f * u, r.width - 2f * pad,
@@ -502,10 +499,10 @@ namespace HideAndSeekMonster;
             {
                 // Every setting is written back each frame, even when nothing changed.
                 Plugin.HideTime.Value          = MenuSlider(L.HideTime, Plugin.HideTime.Value, 5f, 120f, "s", 0, u);
-                Plugin.RoundTime.Value         = MenuSlider(L.RoundTime, Plugin.RoundTime.Value, MinionLife, 900f, "s", 0, u);
+                Plugin.RoundTime.Value         = MenuSlider(L.RoundTime, Plugin.RoundTime.Value, 30f, 900f, "s", 0, u);
                 DrawTimeRecommendation(u);
                 Plugin.AttackRange.Value       = MenuSlider(L.AttackRange, Plugin.AttackRange.Value, 1f, 5f, "m", 1, u);
-                Plugin.SeekerSpeed.Value       = MenuSlider(L.SeekerSpeed, Plugin.SeekerSpeed.Value, 0.5f, ItemFlyTime, "x", 2, u);
+                Plugin.SeekerSpeed.Value       = MenuSlider(L.SeekerSpeed, Plugin.SeekerSpeed.Value, 0.5f, 2.5f, "x", 2, u);
                 Plugin.MonsterScale.Value      = MenuSlider(L.MonsterSize, Plugin.MonsterScale.Value, 0.5f, 2.0f, "x", 2, u);
                 GUILayout.Space(6f * u);
                 Plugin.SeekerInvincible.Value  = MenuToggle(L.Invincible, Plugin.SeekerInvincible.Value, u);
@@ -545,7 +542,7 @@ namespace HideAndSeekMonster;
             var startR = new Rect(r.x + pad, r.yMax - startBarH - pad, r.width - 2f * pad, startBarH);
             if (!enough)
             {
-                GUI.color = new Color(1f, LaserCharge, 0.5f);
+                GUI.color = new Color(1f, 0.6f, 0.5f);
                 GUI.Label(new Rect(startR.x, startR.y - 26f * u, startR.width, 24f * u), L.NotEnoughPlayers, _mSmall);
                 GUI.color = Color.white;
             }

@@ -30,7 +30,7 @@ namespace HideAndSeekMonster
                 if (Seeker != null) GUILayout.Label(L.MonsterSpecialInfo(NameOf(Seeker) + ": " + _monsterName,
                                                                           _monster != null ? Abilities.Name(_monster.Ability) : "-"), _mSmall);
                 if (IsHost && GUILayout.Button(L.Abort, _chBtnMain, GUILayout.Height(44 * u)))
-                    Send(3, new object[] { 2 });
+                    Send(MsgEnd, (int)Winner.Aborted);
             }
 
             GUILayout.Space(12 * u);
@@ -88,10 +88,10 @@ namespace HideAndSeekMonster
         // longer head start.
         internal static float RecommendedHuntTime(int phase) => Mathf.Min(480f, 180f + 60f * phase);
         /// <summary>
-        /// Capped at 75 s. The hide time never drops below MinionLife. For the hunt time: phase 0
+        /// Capped at 75 s. The hide time never drops below 30 s. For the hunt time: phase 0
         /// gives 180 s, phase 2 gives 300 s, and from phase 5 on it stays at the 480 s cap.
         /// </summary>
-        internal static float RecommendedHideTime(int phase) => Mathf.Min( 75f, MinionLife + 10f * phase);
+        internal static float RecommendedHideTime(int phase) => Mathf.Min( 75f, 30f + 10f * phase);
 
         void DrawTimeRecommendation(float u)
         {
@@ -204,7 +204,7 @@ namespace HideAndSeekMonster
                 if (e == null) continue;
                 // Enemies beyond the eighth are tagged but removed 4 s later. The lambda captures
                 // this enemy.
-                if (k >= 8) { var extra = e; Later(4f, () => KillSummoned(extra)); continue; }
+                if (k >= MaxSwarmKeep) { var extra = e; Later(4f, () => KillSummoned(extra)); continue; }
                 // The angle is -90° + k·25°: k=0 gives -90° and k=7 gives 85°, so eight enemies
                 // span 175° around fwd. The spot snaps to the navmesh within 2 m, otherwise the
                 // raw point is kept.
@@ -223,8 +223,8 @@ namespace HideAndSeekMonster
             // Re-apply the director position and the spots a few times in case the game moved them.
             for (int tries = 0; tries < 3; tries++)
             {
-                // The first pass waits 0.4 s, and the later passes wait LaserCharge seconds.
-                yield return new WaitForSeconds(tries == 0 ? 0.4f : LaserCharge);
+                // The first pass waits 0.4 s, and the later passes wait 0.6 s.
+                yield return new WaitForSeconds(tries == 0 ? 0.4f : 0.6f);
                 foreach (var d in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().Where(IsGroupDirector)
                                              .Where(d => !directorsBefore.Contains(d)))
                     Compat.Call(d, "SetPosition", center);
@@ -257,9 +257,9 @@ namespace HideAndSeekMonster
                 if (e == null) { Plugin.Log.LogInfo("[Swarm]  - (destroyed)"); continue; }
                 var en = Compat.Get<Enemy>(e, "Enemy", null);
                 var pos = en != null ? en.transform.position : e.transform.position;
-                var en2 = e.transform.Find("Enable");
+                var enableChild = e.transform.Find("Enable");
                 Plugin.Log.LogInfo($"[Swarm]  - {e.name}: spawned={Compat.Get<bool>(e, "Spawned", false)} " +
-                    $"enable={(en2 != null ? en2.gameObject.activeInHierarchy.ToString() : "?")} " +
+                    $"enable={(enableChild != null ? enableChild.gameObject.activeInHierarchy.ToString() : "?")} " +
                     $"dist to monster={Vector3.Distance(pos, center):0.0}m " +
                     $"state={(en != null ? Compat.Get<object>(en, "CurrentState", null)?.ToString() : "?")}");
             }
@@ -346,15 +346,15 @@ namespace HideAndSeekMonster
                 bool banger = p.GetComponentInChildren<EnemyBang>(true) != null;
 
                 // Nearest hider that the enemy can actually see (line cast to head height)
-                PlayerAvatar best = null; float bestD = 15f;
+                PlayerAvatar best = null; float bestD = SwarmSight;
                 foreach (var h in hiders)
                 {
-                    var hp = PlayerPos(h) + Vector3.up * 0.8f;
-                    float d = Vector3.Distance(ep, hp);
+                    var hiderPos = PlayerPos(h) + Vector3.up * 0.8f;
+                    float d = Vector3.Distance(ep, hiderPos);
                     if (d >= bestD) continue;
                     // Sight is blocked only when the line hits something that is neither a player
                     // nor part of an enemy. Hitting nothing counts as a clear view.
-                    if (Physics.Linecast(ep + Vector3.up * 0.4f, hp, out var hit, ~0, QueryTriggerInteraction.Ignore) &&
+                    if (Physics.Linecast(ep + Vector3.up * 0.4f, hiderPos, out var hit, ~0, QueryTriggerInteraction.Ignore) &&
                         !IsPlayerCollider(hit.collider) && hit.collider.GetComponentInParent<EnemyParent>() == null)
                         continue;
                     best = h; bestD = d;
@@ -382,11 +382,11 @@ namespace HideAndSeekMonster
                 if (banger)
                 {
                     Plugin.Log.LogInfo($"[Swarm] Banger {p.name} explodes next to a hider");
-                    Effects.Shockwave(ep + Vector3.up * 0.5f, 6f, new Color(1f, LaserCharge, 0.2f), 0.4f);
+                    Effects.Shockwave(ep + Vector3.up * 0.5f, 6f, new Color(1f, 0.6f, 0.2f), 0.4f);
                     foreach (var h in hiders)
-                        if (Vector3.Distance(PlayerPos(h), ep) <= 3f) HostDamage(h, 35, "banger");
+                        if (Vector3.Distance(PlayerPos(h), ep) <= BangerRadius) HostDamage(h, SwarmBangerDamage, "banger");
                     foreach (var d in dummies)
-                        if (d != null && Vector3.Distance(d.transform.position, ep) <= 3f) HostDamageDummy(d, 35, ep, "banger");
+                        if (d != null && Vector3.Distance(d.transform.position, ep) <= BangerRadius) HostDamageDummy(d, SwarmBangerDamage, ep, "banger");
                     _swarmHitAt[p] = float.MaxValue;
                     KillSummoned(p);
                 }
@@ -395,7 +395,7 @@ namespace HideAndSeekMonster
                     // 10 damage every 1 s, so each gnome in contact deals 10 damage per second.
                     _swarmHitAt[p] = Time.time + 1f;
 
-                    if (hurt != null) HostDamage(hurt, 10, "gnome"); else HostDamageDummy(dummy, 10, ep, "gnome");
+                    if (hurt != null) HostDamage(hurt, SwarmGnomeDamage, "gnome"); else HostDamageDummy(dummy, SwarmGnomeDamage, ep, "gnome");
                 }
             }
             // Advanced only after the whole pass, so every swarm member logs in the same pass.
@@ -423,11 +423,11 @@ namespace HideAndSeekMonster
             }
 
             bool banger = MonsterIsBanger;
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < MinionCount; i++)
             {
-                // Five offsets at -60°, -30°, 0°, 30° and 60° from fwd, each SwarmTouch metres
+                // Five offsets at -60°, -30°, 0°, 30° and 60° from fwd, each 1.5 m
                 // from the center.
-                Vector3 off = Quaternion.Euler(0, -60f + i * 30f, 0) * fwd * SwarmTouch;
+                Vector3 off = Quaternion.Euler(0, -60f + i * 30f, 0) * fwd * 1.5f;
                 Vector3 wp = c + off;
                 if (NavMesh.SamplePosition(wp, out var nh, 2f, NavMesh.AllAreas)) wp = nh.position;
 
@@ -446,10 +446,10 @@ namespace HideAndSeekMonster
                 m.Anim = m.Go.GetComponentInChildren<Animator>();
                 m.Go.transform.position = wp;
                 _minions.Add(m);
-                Effects.Shockwave(wp + Vector3.up * 0.3f, SwarmTouch, Abilities.UnityColor(AbilityType.Swarm), 0.4f);
+                Effects.Shockwave(wp + Vector3.up * 0.3f, 1.5f, Abilities.UnityColor(AbilityType.Swarm), 0.4f);
             }
             if (_monster != null) _monster.PlayRoar();
-            Plugin.Log.LogInfo($"[Monster] swarm: {5} {(banger ? "bangers" : "minions")} summoned");
+            Plugin.Log.LogInfo($"[Monster] swarm: {MinionCount} {(banger ? "bangers" : "minions")} summoned");
         }
 
         void MinionTick()

@@ -102,7 +102,7 @@ namespace HideAndSeekMonster
             Compat.Call(pg, "ReleaseObject", pv != null ? pv.ViewID : -1, 0.5f);
             Compat.Set(pg, "grabDisableTimer", 0.3f);
             // The banner shows at most once every 2 s while the grab keeps being retried.
-            if (Time.time >= _banMsgAt) { _banMsgAt = Time.time + 2f; Banner(classicBan ? L.ItemLockedInTruck : L.HunterMeleeNo, new Color(1f, 0.4f, 0.3f), SwarmTouch); }
+            if (Time.time >= _banMsgAt) { _banMsgAt = Time.time + 2f; Banner(classicBan ? L.ItemLockedInTruck : L.HunterMeleeNo, new Color(1f, 0.4f, 0.3f), 1.5f); }
         }
 
         // ---- host: never let an owned item stay lost ----
@@ -126,8 +126,8 @@ namespace HideAndSeekMonster
             {
                 if (PhotonView.Find(kv.Key) != null) { _ownedMissing.Remove(kv.Key); continue; }
                 // HashSet.Add is false when the view was already missed on the previous pass, so
-                // only the second miss in a row gets past here. A view found again at 114 drops
-                // out of the set, so the two misses must be consecutive.
+                // only the second miss in a row gets past here. A view found again by the Find check
+                // above drops out of the set, so the two misses must be consecutive.
                 if (_ownedMissing.Add(kv.Key)) continue;       // first sighting of the miss: confirm next pass
                 _itemOwner.Remove(kv.Key); _ownedMissing.Remove(kv.Key);
                 string key; if (!_hostItemKey.TryGetValue(kv.Key, out key)) key = "?";
@@ -145,7 +145,7 @@ namespace HideAndSeekMonster
         {
             // every owned item goes back to its owner: a held one is moved in front of him, a lost
             // one is spawned fresh; hider weapons are parked in the truck and locked there.
-            int spawned = 0, returned = 0; var weaponPos = new List<int>();
+            int returnedCount = 0, spawnedCount = 0; var parkedWeapons = new List<int>();
             foreach (KeyValuePair<int, int> kv in _itemOwner.ToList())
             {
                 PhotonView pv = PhotonView.Find(kv.Key);
@@ -168,34 +168,34 @@ namespace HideAndSeekMonster
                     // world forward stands in. Without it, normalizing would give zero.
                     Vector3 fwd = owner.transform.forward; fwd.y = 0f; if (fwd.sqrMagnitude < 0.01f) fwd = Vector3.forward;
                     // Each return stacks higher by 0.3 m, and the counter includes moved items
-                    // too. For example, the third item (spawned = 2) appears 1.6 m up and 1.2 m in
+                    // too. For example, the third item (returnedCount = 2) appears 1.6 m up and 1.2 m in
                     // front of the owner.
-                    GameObject copy = SpawnPrefabAt(ItemLabel(key), def.prefab, PlayerPos(owner) + fwd.normalized * 1.2f + Vector3.up * (1f + 0.3f * spawned), true);
+                    GameObject copy = SpawnPrefabAt(ItemLabel(key), def.prefab, PlayerPos(owner) + fwd.normalized * 1.2f + Vector3.up * (1f + 0.3f * returnedCount), true);
                     HostRegisterOwner(copy, kv.Value, key);
-                    spawned++;
-                    returned++;
+                    returnedCount++;
+                    spawnedCount++;
                     continue;
                 }
                 Vector3 f = owner.transform.forward; f.y = 0f; if (f.sqrMagnitude < 0.01f) f = Vector3.forward;
-                Vector3 p = PlayerPos(owner) + f.normalized * 1.2f + Vector3.up * (1f + 0.3f * spawned);
+                Vector3 p = PlayerPos(owner) + f.normalized * 1.2f + Vector3.up * (1f + 0.3f * returnedCount);
                 // a hider's weapon is parked in the truck instead of handed back.
                 if (owner != Seeker && IsWeaponItem(ItemOf(pv)))
                 {
                     // Hider weapons go in a ring around the truck, 40° apart at radius 1.2 m, each
                     // 0.2 m higher than the last. The third (Count = 2) sits at 80° and 1.4 m up.
-                    p = TruckPosition() + Quaternion.Euler(0f, weaponPos.Count * 40f, 0f) * Vector3.forward * 1.2f + Vector3.up * (1f + 0.2f * weaponPos.Count);
-                    weaponPos.Add(kv.Key);
+                    p = TruckPosition() + Quaternion.Euler(0f, parkedWeapons.Count * 40f, 0f) * Vector3.forward * 1.2f + Vector3.up * (1f + 0.2f * parkedWeapons.Count);
+                    parkedWeapons.Add(kv.Key);
                 }
                 Rigidbody rb = pv.GetComponent<Rigidbody>();
                 // The rigidbody position and the transform are both set, and velocity is zeroed so
                 // the item does not carry its old speed to the new spot.
                 if (rb != null) { rb.position = p; rb.velocity = Vector3.zero; }
                 pv.transform.position = p;
-                spawned++;
+                returnedCount++;
             }
             // The lock list of parked weapon ViewIDs is sent on every call, even when it is empty.
-            Send(MsgItemLock, (object)weaponPos.ToArray());
-            if (spawned > 0) Plugin.Log.LogInfo(string.Format("[Items] {0} item(s) returned to their owners ({1} spawned new, {2} hider weapon(s) parked in the truck)", spawned, returned, weaponPos.Count));
+            Send(MsgItemLock, (object)parkedWeapons.ToArray());
+            if (returnedCount > 0) Plugin.Log.LogInfo(string.Format("[Items] {0} item(s) returned to their owners ({1} spawned new, {2} hider weapon(s) parked in the truck)", returnedCount, spawnedCount, parkedWeapons.Count));
         }
 
         // debug menu, toggled by the configured key.
@@ -225,7 +225,7 @@ namespace HideAndSeekMonster
             Plugin.Log.LogInfo(string.Format("[Debug] revived {0} player(s)", n));
             // Action 1 is broadcast so every receiving client revives itself if still down and
             // heals to full.
-            Later(1.5f, () => Send(MsgDebug, 1, Vector3.zero));
+            Later(1.5f, () => Send(MsgDebug, DbgHeal, Vector3.zero));
             Banner(L.DebugRevived(n), Color.green, 2f);
         }
         private void OnDebug(int action, Vector3 pos)
@@ -234,7 +234,7 @@ namespace HideAndSeekMonster
             switch (action)
             {
                 // revive if down, then heal to full
-                case 1:
+                case DbgHeal:
                     if (me != null && me.playerHealth != null)
                     {
                         // Health is read before the revive, so the heal amount uses the value from
@@ -246,7 +246,7 @@ namespace HideAndSeekMonster
                     }
                     break;
                 // revive and teleport next to the given spot
-                case 2:
+                case DbgTeleport:
                     if (me != null)
                     {
                         if (!IsAlive(me)) Compat.Call(me, "Revive", true);
@@ -260,11 +260,11 @@ namespace HideAndSeekMonster
                     }
                     break;
                 // end the hiding phase
-                case 3:
+                case DbgSkipHide:
                     if (RoundActive && Phase == Phase.Hiding) { _phaseEndTime = Time.time; _pickEndAt = 0f; }
                     break;
                 // reset the monster's ability cooldowns
-                case 4:
+                case DbgResetCooldowns:
                     _specialReadyAt = _roarReadyAt = _attackReadyAt = 0f; _balloonRecharge.Clear();
                     break;
             }
@@ -396,7 +396,7 @@ namespace HideAndSeekMonster
                 else
                     go = UnityEngine.Object.Instantiate<GameObject>(pr.Prefab, pos, Quaternion.identity);
                 Plugin.Log.LogInfo("[Debug] spawned '" + name + "' (" + pr.ResourcePath + ") -> " + (go != null ? go.name : "null"));
-                if (!quiet) Banner(go != null ? L.DebugSpawned(name) : L.DebugCantSpawn, Color.white, SwarmTouch);
+                if (!quiet) Banner(go != null ? L.DebugSpawned(name) : L.DebugCantSpawn, Color.white, 1.5f);
                 return go;
             }
             catch (Exception e)

@@ -74,7 +74,7 @@ namespace HideAndSeekMonster
                 // The ragdoll body is only moved when it is not kinematic.
                 if (trb != null && !trb.isKinematic) { trb.position = pos; trb.velocity = Vector3.zero; }
                 // wait until the ragdoll has actually let go, so the game does not drag us along
-                for (float w = 0f; w < SwarmTouch && (Compat.Get(me, "isTumbling", false)
+                for (float w = 0f; w < 1.5f && (Compat.Get(me, "isTumbling", false)
                                                       || Compat.Get(tumble, "isTumbling", false)); w += 0.1f)
                     yield return new WaitForSeconds(0.1f);
             }
@@ -191,7 +191,7 @@ namespace HideAndSeekMonster
                 GUI.color = new Color(0.4f, 1f, 0.5f, pulse);
                 GUI.DrawTexture(new Rect(x - size / 2f, y - size / 2f, size, size), _white);
                 GUI.color = Color.white;
-                GUI.Label(new Rect(x - 140f * u, y + size * LaserCharge, 280f * u, 40f * u),
+                GUI.Label(new Rect(x - 140f * u, y + size * 0.6f, 280f * u, 40f * u),
                           $"{NameOf(pa)}  {Vector3.Distance(saved, p):0}m", labelStyle);
             }
             cam.transform.position = saved;
@@ -233,7 +233,7 @@ namespace HideAndSeekMonster
             GUI.Label(new Rect(r.x + pad, y, w - 2 * pad, 26f * u), "<color=#a89a9c>" + names + "</color>", _mSmall);
             y += 36f * u;
 
-            GUI.Label(new Rect(r.x + pad, y, w - 2 * pad, MinionLife * u), L.VoteMap, _mSection);
+            GUI.Label(new Rect(r.x + pad, y, w - 2 * pad, 30f * u), L.VoteMap, _mSection);
             y += 36f * u;
             for (int i = 0; i < _voteMaps.Length; i++)
             {
@@ -319,13 +319,13 @@ namespace HideAndSeekMonster
             float w = Mathf.Min(560f * u, sw * 0.45f), h = Mathf.Min(sh - 40f * u, 700f * u);
             var r = new Rect(20f * u, (sh - h) / 2f, w, h);
             GUI.DrawTexture(r, Tex(new Color(0.06f, 0.06f, 0.08f, 0.97f)));
-            GUI.DrawTexture(new Rect(r.x, r.y, r.width, 4f * u), Tex(new Color(0.9f, LaserCharge, 0.2f, 1f)));
+            GUI.DrawTexture(new Rect(r.x, r.y, r.width, 4f * u), Tex(new Color(0.9f, 0.6f, 0.2f, 1f)));
 
             GUI.Label(new Rect(r.x + 16f * u, r.y + 10f * u, r.width - 140f * u, 36f * u), "ANIMATION TUNER", _mSection);
-            if (FitButton(new Rect(r.xMax - 116f * u, r.y + 10f * u, 100f * u, ItemThrowSpeed * u), L.Close)) _animTunerOpen = false;
+            if (FitButton(new Rect(r.xMax - 116f * u, r.y + 10f * u, 100f * u, 32f * u), L.Close)) _animTunerOpen = false;
 
             // Inside a scroll view all drawing is relative to the view.
-            var view = new Rect(r.x + 16f * u, r.y + 54f * u, r.width - ItemThrowSpeed * u, r.height - 64f * u);
+            var view = new Rect(r.x + 16f * u, r.y + 54f * u, r.width - 32f * u, r.height - 64f * u);
             _tuneScroll = UiUtil.VScroll(view, _tuneScroll, new Rect(0, 0, view.width - 18f * u, 640f * u));
             // finally makes sure EndScrollView always matches the scroll view opened by VScroll.
             try { DrawAnimTunerBody(view.width - 18f * u, u, r.height); }
@@ -354,7 +354,7 @@ namespace HideAndSeekMonster
             if (_tuneLoadedFor != mv.MonsterName + "/" + role) LoadTuneRole(mv);
 
             FitLabel(new Rect(x, y, cw, 28f * u), "<b>" + mv.MonsterName + "</b>   playing: " + mv.Clips.Current, _mSmall);
-            y += ItemThrowSpeed * u;
+            y += 32f * u;
 
             // Role picker.
             if (FitButton(new Rect(x, y, 44f * u, bh), "◀")) { _tuneRole = (_tuneRole - 1 + AnimProfiles.Roles.Length) % AnimProfiles.Roles.Length; LoadTuneRole(mv); }
@@ -364,7 +364,7 @@ namespace HideAndSeekMonster
 
             role = AnimProfiles.Roles[_tuneRole];
             mv.Profile.Specs.TryGetValue(role, out var cur);
-            GUI.color = new Color(1f, 1f, 1f, LaserCharge);
+            GUI.color = new Color(1f, 1f, 1f, 0.6f);
             GUI.Label(new Rect(x, y, cw, 44f * u), "now: " + (string.IsNullOrEmpty(cur) ? "(none)" : cur), _mSmall);
             GUI.color = Color.white;
             y += 46f * u;
@@ -391,7 +391,7 @@ namespace HideAndSeekMonster
             }
             TuneSlider("Start", ref _tuneA, 0f, 1f);
             TuneSlider("End", ref _tuneB, 0f, 1f);
-            TuneSlider("Speed", ref _tuneSpeed, 0f, ItemFlyTime);
+            TuneSlider("Speed", ref _tuneSpeed, 0f, 2.5f);
             // This keeps the end after the start, by at least 0.05 where room allows. For example,
             // start 0.97 gives end 1.0.
             if (_tuneB <= _tuneA) _tuneB = Mathf.Min(1f, _tuneA + 0.05f);
@@ -433,16 +433,16 @@ namespace HideAndSeekMonster
 
             if (FitButton(new Rect(x, y, cw, bh), "Dump all monster clips to the log")) { AnimProfiles.DumpAll(); _tuneMsg = "Written to LogOutput.log"; }
             y += bh + gap;
-            GUI.Label(new Rect(x, y, cw, MinionLife * u), _tuneMsg, _mSmall);
-            y += MinionLife * u;
-            GUI.color = new Color(1f, 1f, 1f, LaserCharge);
+            GUI.Label(new Rect(x, y, cw, 30f * u), _tuneMsg, _mSmall);
+            y += 30f * u;
+            GUI.color = new Color(1f, 1f, 1f, 0.6f);
             GUI.Label(new Rect(x, y, cw, 90f * u), "Only this PC. Saved in BepInEx/config/HideAndSeekMonster.animations.cfg – send that file in to make it the default for everyone.", _mSmall);
             GUI.color = Color.white;
         }
 
         // ----- balloon mines -----
 
-        internal int BalloonsLeft => 5 - _balloons.Count - _balloonRecharge.Count(t => Time.time < t);
+        internal int BalloonsLeft => Abilities.BalloonMax - _balloons.Count - _balloonRecharge.Count(t => Time.time < t);
         /// <summary>
         /// This is the time until the earliest recharge ends, or 0 when none is running.
         /// </summary>
@@ -452,7 +452,7 @@ namespace HideAndSeekMonster
         void PlaceBalloon(Vector3 origin, bool move)
         {
             Vector3 pos = origin;
-            Vector3 at = pos + Vector3.up * 1.6f;
+            Vector3 at = pos + Vector3.up * Abilities.BalloonHeight;
             // The ceiling check casts 2 m up from 0.5 m above the origin. On a hit, the balloon
             // hangs 0.5 m under the ceiling, otherwise 1.6 m above the origin. For example, a
             // ceiling 1.8 m up puts it at 1.3 m.
@@ -461,7 +461,7 @@ namespace HideAndSeekMonster
 
             bool replaced = false;
             // When moving, or at the cap of 5, the oldest balloon is removed without exploding.
-            if (move || _balloons.Count >= 5)
+            if (move || _balloons.Count >= Abilities.BalloonMax)
             {
                 // place one, pick one up: pick up the oldest
                 if (_balloons.Count > 0)
@@ -473,10 +473,10 @@ namespace HideAndSeekMonster
                 }
             }
             // A new balloon arms 1 s after placing.
-            _balloons.Add(new Balloon(_balloonNextId++, at, Time.time + 1.0f));
+            _balloons.Add(new Balloon(_balloonNextId++, at, Time.time + Abilities.BalloonArmTime));
             if (_monster != null) _monster.PlayAttack();
             if (Seeker != null && GameRefs.IsLocal(Seeker))
-                Banner(replaced ? L.BalloonMoved : L.BalloonsPlaced(BalloonsLeft, 5),
+                Banner(replaced ? L.BalloonMoved : L.BalloonsPlaced(BalloonsLeft, Abilities.BalloonMax),
                        Abilities.UnityColor(AbilityType.BalloonMines), 1.2f);
         }
 
@@ -499,10 +499,10 @@ namespace HideAndSeekMonster
                 if (Time.time < b.ArmedAt) continue;
                 bool trigger = false;
                 foreach (var p in AliveHiders())
-                    if (Vector3.Distance(PlayerPos(p) + Vector3.up * 0.9f, b.Pos) <= 1.8f) { trigger = true; break; }
+                    if (Vector3.Distance(PlayerPos(p) + Vector3.up * 0.9f, b.Pos) <= Abilities.BalloonTriggerRange) { trigger = true; break; }
                 if (!trigger)
                     foreach (var d in AliveDummies())
-                        if (Vector3.Distance(d.transform.position + Vector3.up * 0.9f, b.Pos) <= 1.8f) { trigger = true; break; }
+                        if (Vector3.Distance(d.transform.position + Vector3.up * 0.9f, b.Pos) <= Abilities.BalloonTriggerRange) { trigger = true; break; }
                 // At most one balloon is sent per check.
                 if (trigger) { Send(MsgBalloon, b.Id); return; }
             }
@@ -518,25 +518,25 @@ namespace HideAndSeekMonster
             // Expired timers are dropped before the new one is added, so the list only holds
             // running recharges.
             _balloonRecharge.RemoveAll(t => Time.time >= t);
-            _balloonRecharge.Add(Time.time + Cd(40f));
+            _balloonRecharge.Add(Time.time + Cd(Abilities.BalloonRecharge));
 
             Effects.Shockwave(b.Pos, 5f, b.Color, 0.4f);
             if (_monster != null) _monster.PlayRoar();
 
             // Each client applies the knockback to its own hider. Damage further down is the
             // host's alone.
-            if (LocalHider(out var me) && Vector3.Distance(PlayerPos(me) + Vector3.up * 0.9f, b.Pos) <= ItemFlyTime)
+            if (LocalHider(out var me) && Vector3.Distance(PlayerPos(me) + Vector3.up * 0.9f, b.Pos) <= Abilities.BalloonRadius)
             {
                 LocalPush(Away(b.Pos, PlayerPos(me)) * 6f + Vector3.up * 3f);
                 _flashUntil = Time.time + 0.25f;
             }
             if (!IsHost || Phase != Phase.Hunting) return;
             foreach (var p in AliveHiders())
-                if (Vector3.Distance(PlayerPos(p) + Vector3.up * 0.9f, b.Pos) <= ItemFlyTime)
-                    HostDamage(p, 40, "balloon");
+                if (Vector3.Distance(PlayerPos(p) + Vector3.up * 0.9f, b.Pos) <= Abilities.BalloonRadius)
+                    HostDamage(p, Abilities.BalloonDamage, "balloon");
             foreach (var d in AliveDummies())
-                if (Vector3.Distance(d.transform.position + Vector3.up * 0.9f, b.Pos) <= ItemFlyTime)
-                    HostDamageDummy(d, 40, b.Pos, "balloon");
+                if (Vector3.Distance(d.transform.position + Vector3.up * 0.9f, b.Pos) <= Abilities.BalloonRadius)
+                    HostDamageDummy(d, Abilities.BalloonDamage, b.Pos, "balloon");
         }
 
         void ClearBalloons()
@@ -587,7 +587,7 @@ namespace HideAndSeekMonster
             // Listed banned weapons always count. Other items are judged by name only within the
             // two categories checked below.
             if (IsBannedWeapon(it)) return true;
-            if (it.itemType == (SemiFunc.itemType)6 || it.itemType == (SemiFunc.itemType)MsgDamage)
+            if (it.itemType == (SemiFunc.itemType)6 || it.itemType == (SemiFunc.itemType)11)
             {
                 string s = (it.itemName + " " + it.name).ToLowerInvariant();
                 // A lowercase substring match on the item name plus the object name.
@@ -608,7 +608,7 @@ namespace HideAndSeekMonster
                 case (SemiFunc.itemType)6:
                 case (SemiFunc.itemType)7:
                 case (SemiFunc.itemType)9:
-                case (SemiFunc.itemType)MsgDamage:
+                case (SemiFunc.itemType)11:
                     return true;
                 default:
                     return false;
@@ -626,7 +626,7 @@ namespace HideAndSeekMonster
             if (m == null || !m.RoundActive || c == null) return false;
             var it = ItemOf(c);
             return it != null && (it.itemType == (SemiFunc.itemType)9 || it.itemType == (SemiFunc.itemType)7
-                || it.itemType == (SemiFunc.itemType)MsgRegroup);
+                || it.itemType == (SemiFunc.itemType)15);
         }
     }
 }

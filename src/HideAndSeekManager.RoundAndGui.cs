@@ -57,7 +57,7 @@ public partial class HideAndSeekManager : MonoBehaviour, IOnEventCallback
 
         // Test mode caps the hiding time at 15 s when the seeker chooses a monster, otherwise at 3
         // s. For example, HideTime 60 becomes 15 or 3. Weapons are banned only in Monster mode.
-        Send(1, seeker.photonView.ViewID,
+        Send(MsgStart, seeker.photonView.ViewID,
             testMode
                 ? Mathf.Min(Plugin.HideTime.Value, Plugin.SeekerChoosesMonster.Value ? 15f : 3f)
                 : Plugin.HideTime.Value,

@@ -80,16 +80,16 @@ namespace HideAndSeekMonster;
             // pager row
             float btnW = 140 * u;
             float y = imgRect.yMax + gap;
-            // Keys and buttons both feed kb/kn, so the same bounds checks apply to both.
-            bool kb = false, kn = false;
+            // Keys and buttons both feed goBack/goNext, so the same bounds checks apply to both.
+            bool goBack = false, goNext = false;
             var e = Event.current;
-            if (e.type == EventType.KeyDown && (e.keyCode == KeyCode.LeftArrow || e.keyCode == KeyCode.A)) kb = true;
-            if (e.type == EventType.KeyDown && (e.keyCode == KeyCode.RightArrow || e.keyCode == KeyCode.D)) kn = true;
+            if (e.type == EventType.KeyDown && (e.keyCode == KeyCode.LeftArrow || e.keyCode == KeyCode.A)) goBack = true;
+            if (e.type == EventType.KeyDown && (e.keyCode == KeyCode.RightArrow || e.keyCode == KeyCode.D)) goNext = true;
 
             GUI.enabled = _htpPage > 1;
-            if (GUI.Button(new Rect(body.center.x - btnW * 1.5f - 10 * u, y, btnW, barH - gap), "◀  " + L.PrevPage, _chBtn)) kb = true;
+            if (GUI.Button(new Rect(body.center.x - btnW * 1.5f - 10 * u, y, btnW, barH - gap), "◀  " + L.PrevPage, _chBtn)) goBack = true;
             GUI.enabled = _htpPage < pages;
-            if (GUI.Button(new Rect(body.center.x + btnW * 0.5f + 10 * u, y, btnW, barH - gap), L.NextPage + "  ▶", _chBtn)) kn = true;
+            if (GUI.Button(new Rect(body.center.x + btnW * 0.5f + 10 * u, y, btnW, barH - gap), L.NextPage + "  ▶", _chBtn)) goNext = true;
             GUI.enabled = true;
             GUI.Label(new Rect(body.center.x - btnW / 2, y, btnW, barH - gap),
                 $"{_htpPage} / {pages}", CenterStyle(u));
@@ -99,8 +99,8 @@ namespace HideAndSeekMonster;
             GUI.color = Color.white;
 
             // Only key events are consumed here. Button clicks are already used by GUI.Button.
-            if (kb && _htpPage > 1) { _htpPage--; if (e.type == EventType.KeyDown) e.Use(); }
-            if (kn && _htpPage < pages) { _htpPage++; if (e.type == EventType.KeyDown) e.Use(); }
+            if (goBack && _htpPage > 1) { _htpPage--; if (e.type == EventType.KeyDown) e.Use(); }
+            if (goNext && _htpPage < pages) { _htpPage++; if (e.type == EventType.KeyDown) e.Use(); }
         }
 
         private void UnloadHowToPlay()
@@ -119,7 +119,7 @@ namespace HideAndSeekMonster;
             // point.
             if (Physics.Raycast(pos + Vector3.up * 1.5f, Vector3.down, out var hit, 6f, ~0, QueryTriggerInteraction.Ignore))
                 pos = hit.point;
-            _tornados.Add(new Tornado(pos, dir * 2.2f, Time.time + Abilities.Duration(AbilityType.Tornado), Abilities.UnityColor(AbilityType.Tornado)));
+            _tornados.Add(new Tornado(pos, dir * Abilities.TornadoSpeed, Time.time + Abilities.Duration(AbilityType.Tornado), Abilities.UnityColor(AbilityType.Tornado)));
             if (_monster != null) _monster.PlayRoar();
             Plugin.Log.LogInfo($"[Tornado] spawned at {pos}");
         }
@@ -156,7 +156,7 @@ namespace HideAndSeekMonster;
             // hiders not yet trapped. Once set, LocalTrapped stays for that tornado.
             foreach (var t in _tornados)
             {
-                if (!t.LocalTrapped && FlatDistance(mp, t.Pos) <= ItemFlyTime && Mathf.Abs(mp.y - t.Pos.y) < 3f)
+                if (!t.LocalTrapped && FlatDistance(mp, t.Pos) <= Abilities.TornadoTrapRange && Mathf.Abs(mp.y - t.Pos.y) < 3f)
                 {
                     t.LocalTrapped = true;
                     Banner(L.TornadoTrapped, t.Color, 2f);
@@ -171,10 +171,10 @@ namespace HideAndSeekMonster;
             foreach (var t in _tornados)
             {
                 float d = FlatDistance(mp, t.Pos);
-                if (d > 6f || Mathf.Abs(mp.y - t.Pos.y) > 4f) continue;
-                // Slowed to 0.55 inside ItemFlyTime and to 0.8 out to 6 m. This is renewed each
+                if (d > Abilities.TornadoPullRange || Mathf.Abs(mp.y - t.Pos.y) > 4f) continue;
+                // Slowed to 0.55 inside TornadoTrapRange and to 0.8 out to 6 m. This is renewed each
                 // frame for 0.2 s.
-                Compat.Call(PlayerController.instance, "OverrideSpeed", d < ItemFlyTime ? 0.55f : 0.8f, 0.2f);
+                Compat.Call(PlayerController.instance, "OverrideSpeed", d < Abilities.TornadoTrapRange ? 0.55f : 0.8f, 0.2f);
                 if (Time.time >= _tornadoPushAt)
                 {
                     _tornadoPushAt = Time.time + 0.25f;
@@ -182,7 +182,7 @@ namespace HideAndSeekMonster;
                     // with distance, so at 3 m it is half strength and at 6 m zero.
                     var away = -Away(t.Pos, mp);
                     var tan = Vector3.Cross(Vector3.up, away);
-                    LocalPush((away * 1.6f + tan * 0.8f) * (1f - d / 6f));
+                    LocalPush((away * 1.6f + tan * 0.8f) * (1f - d / Abilities.TornadoPullRange));
                 }
                 // Only the first tornado in range slows and drags the hider.
                 break;
@@ -200,7 +200,7 @@ namespace HideAndSeekMonster;
                 {
                     rb.useGravity = true;
                     var a = Away(t.Pos, rb.worldCenterOfMass) + Vector3.up * 0.6f;
-                    rb.velocity = a.normalized * 18f;
+                    rb.velocity = a.normalized * Abilities.TornadoFlingSpeed;
                     rb.angularVelocity = UnityEngine.Random.insideUnitSphere * 12f;
                     TrackFlyingItem(rb, 2f);
                 }
@@ -209,7 +209,7 @@ namespace HideAndSeekMonster;
             }
             // _tornadoScanAt is one field for all tornados. In any 0.3 s window only the first
             // tornado to reach this line scans.
-            if (t.Caught.Count < 10 && Time.time >= _tornadoScanAt)
+            if (t.Caught.Count < Abilities.TornadoMaxItems && Time.time >= _tornadoScanAt)
             {
                 _tornadoScanAt = Time.time + 0.3f;
                 foreach (var o in UnityEngine.Object.FindObjectsOfType<PhysGrabObject>())
@@ -221,10 +221,10 @@ namespace HideAndSeekMonster;
                     if (t.Caught.Contains(rb) || InAnyTornado(rb)) continue;
                     var c = rb.worldCenterOfMass;
                     // Catch zone: within 5 m flat, and from 1 m below to 4.5 m above the base.
-                    if (FlatDistance(c, t.Pos) > 5f || c.y < t.Pos.y - 1f || c.y > t.Pos.y + 4.5f) continue;
+                    if (FlatDistance(c, t.Pos) > Abilities.TornadoCatchRange || c.y < t.Pos.y - 1f || c.y > t.Pos.y + 4.5f) continue;
                     rb.useGravity = false;
                     t.Caught.Add(rb);
-                    if (t.Caught.Count >= 10) break;
+                    if (t.Caught.Count >= Abilities.TornadoMaxItems) break;
                 }
             }
             for (int k = 0; k < t.Caught.Count; k++)
@@ -266,22 +266,22 @@ namespace HideAndSeekMonster;
                     var trb = tumble != null ? Compat.Get<Rigidbody>(tumble, "rb") : null;
                     if (tumble != null) Compat.Call(tumble, "TumbleOverrideTime", 1f);
                     // Release speed is 18 × 0.8 = 14.4 m/s, outward and upward.
-                    if (trb != null && !trb.isKinematic) trb.velocity = (Away(t.Pos, trb.position) + Vector3.up * 0.7f).normalized * 18f * 0.8f;
+                    if (trb != null && !trb.isKinematic) trb.velocity = (Away(t.Pos, trb.position) + Vector3.up * 0.7f).normalized * Abilities.TornadoFlingSpeed * 0.8f;
                 }
                 foreach (var d in t.Dummies)
-                    if (d != null) d.transform.position = new Vector3(d.transform.position.x, t.Pos.y, d.transform.position.z) + Away(t.Pos, d.transform.position) * ItemFlyTime;
+                    if (d != null) d.transform.position = new Vector3(d.transform.position.x, t.Pos.y, d.transform.position.z) + Away(t.Pos, d.transform.position) * 2.5f;
                 t.Players.Clear();
                 t.Dummies.Clear();
                 return;
             }
             foreach (var h in AliveHiders())
-                if (!t.Players.Contains(h) && FlatDistance(PlayerPos(h), t.Pos) <= ItemFlyTime && Mathf.Abs(PlayerPos(h).y - t.Pos.y) < 3f)
+                if (!t.Players.Contains(h) && FlatDistance(PlayerPos(h), t.Pos) <= Abilities.TornadoTrapRange && Mathf.Abs(PlayerPos(h).y - t.Pos.y) < 3f)
                 {
                     t.Players.Add(h);
                     Plugin.Log.LogInfo($"[Tornado] trapped player {h.photonView.ViewID}");
                 }
             foreach (var d in AliveDummies())
-                if (!t.Dummies.Contains(d) && FlatDistance(d.transform.position, t.Pos) <= ItemFlyTime)
+                if (!t.Dummies.Contains(d) && FlatDistance(d.transform.position, t.Pos) <= Abilities.TornadoTrapRange)
                     t.Dummies.Add(d);
 
             float age = Time.time - t.Born;
@@ -295,9 +295,9 @@ namespace HideAndSeekMonster;
                 var trb = Compat.Get<Rigidbody>(tumble, "rb");
                 // Velocity is driven only while the tumble reports tumbling with a non-kinematic
                 // body. Otherwise a tumble is requested instead.
-                bool local = Compat.Get(p, "isTumbling", false) || Compat.Get(tumble, "isTumbling", false);
+                bool tumbling = Compat.Get(p, "isTumbling", false) || Compat.Get(tumble, "isTumbling", false);
                 Compat.Call(tumble, "TumbleOverrideTime", 0.5f);
-                if (!local || trb == null || trb.isKinematic)
+                if (!tumbling || trb == null || trb.isKinematic)
                 {
                     if (Time.time >= t.RequestAt)
                     {
@@ -396,10 +396,10 @@ namespace HideAndSeekMonster;
                         // Steering is limited to 160°/s. Each degree turned costs 0.006 of speed,
                         // down to 0.45. A full-rate turn at 60 fps (about 2.7°) costs about 0.016
                         // per frame.
-                        _bashDir = Vector3.RotateTowards(_bashDir, f.normalized, 160f * Mathf.Deg2Rad * Time.deltaTime, 0f);
+                        _bashDir = Vector3.RotateTowards(_bashDir, f.normalized, Abilities.BashSteer * Mathf.Deg2Rad * Time.deltaTime, 0f);
                         float diff = Vector3.Angle(cur, _bashDir);
                         // the sharper the turn, the more it bleeds off; settles as it straightens
-                        _bashSpeedMul = Mathf.Max(0.45f, _bashSpeedMul - diff * 0.006f);
+                        _bashSpeedMul = Mathf.Max(Abilities.BashTurnMinSpeed, _bashSpeedMul - diff * Abilities.BashTurnDrag);
                     }
                 }
                 if (rb != null)
@@ -407,7 +407,7 @@ namespace HideAndSeekMonster;
                     var fromPoint = rb.position + Vector3.up * 0.3f;
                     // Look-ahead is one frame of travel plus 0.45 m. At full speed and 60 fps that
                     // is about 0.22 + 0.45 = 0.67 m.
-                    float step = 13f * _bashSpeedMul * Time.deltaTime + 0.45f;
+                    float step = Abilities.BashSpeed * _bashSpeedMul * Time.deltaTime + 0.45f;
                     if (Physics.SphereCast(fromPoint, 0.25f, _bashDir, out var wall, step, ~0, QueryTriggerInteraction.Ignore)
                         && !IsPlayerCollider(wall.collider)
                         && wall.normal.y < 0.5f && Time.time >= _bashBounceReadyAt)
@@ -433,17 +433,17 @@ namespace HideAndSeekMonster;
                             }
                             // The 0.2 bias along the normal angles the new path off the wall
                             // instead of parallel to it.
-                            _bashDir = (refl.normalized + n * 0.2f).normalized;
-                            _bashSpeedMul = Mathf.Min(_bashSpeedMul, Mathf.Lerp(0.9f, 0.6f, head));
+                            _bashDir = (refl.normalized + n * Abilities.BashBounce).normalized;
+                            _bashSpeedMul = Mathf.Min(_bashSpeedMul, Mathf.Lerp(0.9f, Abilities.BashWallSlow, head));
                             // The 0.2 s cooldown keeps the same wall from reflecting the direction
                             // again on the next frames.
-                            _bashBounceReadyAt = Time.time + 0.2f;
+                            _bashBounceReadyAt = Time.time + Abilities.BashBounceGap;
                         }
                         if (Time.time >= _bashFxAt) { _bashFxAt = Time.time + 0.15f; Effects.Shockwave(wall.point, 1.2f, Abilities.UnityColor(AbilityType.TumbleBash), 0.25f); }
                     }
                     // settles back to full speed over about a second
                     _bashSpeedMul = Mathf.MoveTowards(_bashSpeedMul, 1f, 0.7f * Time.deltaTime);
-                    float speed = 13f * _bashSpeedMul;
+                    float speed = Abilities.BashSpeed * _bashSpeedMul;
                     // Vertical velocity is kept so gravity and jumps still apply while the
                     // horizontal speed is overwritten.
                     float vy = rb.velocity.y;
@@ -453,7 +453,7 @@ namespace HideAndSeekMonster;
                     // Jump is allowed only if ground is within 0.4 m below the body.
                     if (jumpDown
                         && Physics.Raycast(rb.position + Vector3.up * 0.2f, Vector3.down, 0.6f, ~0, QueryTriggerInteraction.Ignore))
-                        vy = 6.5f;
+                        vy = Abilities.BashJump;
                     rb.velocity = new Vector3(_bashDir.x * speed, vy, _bashDir.z * speed);
                 }
             }
@@ -463,24 +463,24 @@ namespace HideAndSeekMonster;
             if (!IsHost) return;
             var sp = PlayerPos(Seeker);
             // The hit radius grows with _roundScale but never drops below 1.6.
-            float radius = 1.6f * Mathf.Max(1f, _roundScale);
+            float radius = Abilities.BashHitRadius * Mathf.Max(1f, _roundScale);
             foreach (var h in AliveHiders())
             {
                 if (Vector3.Distance(PlayerPos(h) + Vector3.up * 0.8f, sp + Vector3.up * 0.5f) > radius) continue;
                 // A HashSet Add returns false for a repeat, so each hider is hit at most once per
                 // charge. The set is cleared in OnTumbleBash.
                 if (!_bashHit.Add(h.photonView.ViewID)) continue;
-                HostDamage(h, MsgRegroup, "tumble-bash");
+                HostDamage(h, Abilities.BashDamage, "tumble-bash");
                 var d = Away(sp, PlayerPos(h)) + _bashDir * 0.6f;
-                _hostLaunches.Add(new HostLaunchJob { Victim = h, Dir = d.normalized, Start = Time.time, Speed = 10f });
+                _hostLaunches.Add(new HostLaunchJob { Victim = h, Dir = d.normalized, Start = Time.time, Speed = Abilities.BashKnockback });
                 Plugin.Log.LogInfo($"[Tumble-Bash] hit {h.photonView.ViewID}");
             }
             foreach (var d in AliveDummies())
             {
                 if (Vector3.Distance(d.transform.position, sp) > radius + 0.4f || !_bashHit.Add(-1000 - d.GetInstanceID())) continue;
-                d.Stun(SwarmTouch);
-                d.transform.position += Away(sp, d.transform.position) * SwarmTouch;
-                HostDamageDummy(d, MsgRegroup, sp, "tumble-bash");
+                d.Stun(1.5f);
+                d.transform.position += Away(sp, d.transform.position) * 1.5f;
+                HostDamageDummy(d, Abilities.BashDamage, sp, "tumble-bash");
             }
         }
         private Component LocalTumble(out Rigidbody rb)
@@ -498,18 +498,18 @@ namespace HideAndSeekMonster;
             var sp = PlayerPos(Seeker);
             dir = dir.sqrMagnitude > 0.001f ? dir.normalized : MonsterForward();
             var h = AliveHiders()
-                .Where(x => Vector3.Distance(PlayerPos(x), sp) <= 6f)
+                .Where(x => Vector3.Distance(PlayerPos(x), sp) <= Abilities.LaunchRange)
                 .OrderBy(x => Vector3.Distance(PlayerPos(x), sp)).FirstOrDefault();
             var dummy = AliveDummies()
-                .Where(x => Vector3.Distance(x.transform.position, sp) <= 6f)
+                .Where(x => Vector3.Distance(x.transform.position, sp) <= Abilities.LaunchRange)
                 .OrderBy(x => Vector3.Distance(x.transform.position, sp)).FirstOrDefault();
             // A dummy wins only when strictly closer than the nearest hider. A tie goes to the
             // hider.
             if (dummy != null && (h == null || Vector3.Distance(dummy.transform.position, sp) < Vector3.Distance(PlayerPos(h), sp)))
             {
-                dummy.Stun(SwarmTouch);
+                dummy.Stun(1.5f);
                 dummy.transform.position += new Vector3(dir.x, Mathf.Max(dir.y, 0f), dir.z) * 3f;
-                HostDamageDummy(dummy, MsgDebug, sp, "launch");
+                HostDamageDummy(dummy, Abilities.LaunchDamage, sp, "launch");
                 // A view id of 0 plays the attack on clients without matching any local avatar.
                 Send(MsgLaunch, 0, dir);
                 return;
@@ -523,15 +523,15 @@ namespace HideAndSeekMonster;
             var victim = h;
             // Damage lands 0.3 s after the throw starts. The captured victim is rechecked for
             // null.
-            Later(0.3f, () => { if (victim != null) HostDamage(victim, MsgDebug, "launch"); });
+            Later(0.3f, () => { if (victim != null) HostDamage(victim, Abilities.LaunchDamage, "launch"); });
         }
 
         private void OnLaunch(int viewId, Vector3 dir)
         {
-            bool me = Seeker != null && GameRefs.IsLocal(Seeker);
+            bool localSeeker = Seeker != null && GameRefs.IsLocal(Seeker);
             if (viewId == -1)
             {
-                if (me) { Banner(L.LaunchNone, Abilities.UnityColor(AbilityType.Launch), 1.2f); if (CurrentAbility == AbilityType.Launch) _specialReadyAt = Time.time + Cd(0.5f); }
+                if (localSeeker) { Banner(L.LaunchNone, Abilities.UnityColor(AbilityType.Launch), 1.2f); if (CurrentAbility == AbilityType.Launch) _specialReadyAt = Time.time + Cd(0.5f); }
                 return;
             }
             if (_monster != null) _monster.PlayAttack();
@@ -562,7 +562,7 @@ namespace HideAndSeekMonster;
                 return;
             }
             var tumble = LocalTumble(out var trb);
-            var force = _launchDir * 22f;
+            var force = _launchDir * Abilities.LaunchSpeed;
             // Lift is at least 5. A flat direction gives y = 5. An upward y of 0.5 gives 11 + 3 =
             // 14.
             force.y = Mathf.Max(force.y + 3f, 5f);

@@ -308,7 +308,7 @@ namespace HideAndSeekMonster
                 // lasso held as well it gives 0.648.
                 float speed = _roundSpeed * (Time.time < _lungeUntil ? 1.8f : 1f)
                                           * (Charging ? Abilities.ChargeSpeed(_chargeType) : 1f)
-                                          * (LassoHolding ? 0.3f : 1f);
+                                          * (LassoHolding ? Abilities.LassoMonsterSpeed : 1f);
                 // At exactly 1 no override is sent, so the game's normal speed applies.
                 if (!Mathf.Approximately(speed, 1f)) Compat.Call(pc, "OverrideSpeed", speed, 0.2f);
             });
@@ -463,19 +463,19 @@ namespace HideAndSeekMonster
             if (Time.time < _laserTickAt) return;
             // Damage is applied at most every 0.5 s, so a hider held in the beam takes 50 twice a
             // second, 100 per second.
-            _laserTickAt = Time.time + 0.5f;
+            _laserTickAt = Time.time + Abilities.DamageTick;
 
             foreach (var h in AliveHiders())
             {
                 // The test point is raised 0.8 above the player position, so the beam has to pass
                 // within 0.8 of that point rather than the feet.
                 if (DistanceToSegment(PlayerPos(h) + Vector3.up * 0.8f, a, b) < 0.8f)
-                    HostDamage(h, 50, "laser");
+                    HostDamage(h, Abilities.LaserDamage, "laser");
             }
             foreach (var d in AliveDummies())
             {
                 if (DistanceToSegment(d.transform.position + Vector3.up * 0.9f, a, b) < 0.8f)
-                    HostDamageDummy(d, 50, a, "laser");
+                    HostDamageDummy(d, Abilities.LaserDamage, a, "laser");
             }
         }
 
@@ -647,12 +647,12 @@ namespace HideAndSeekMonster
                 Head(L.DebugPlayers);
                 if (Btn(L.DebugReviveAll, 0f, half)) DebugReviveAll();
                 if (Btn(L.DebugHealAll, half + gap, half))
-                    Send(MsgDebug, 1, Vector3.zero);
+                    Send(MsgDebug, DbgHeal, Vector3.zero);
                 Row();
                 if (Btn(L.DebugAllToMe, 0f, half))
-                    Send(MsgDebug, 2, HostFront(1.5f));
+                    Send(MsgDebug, DbgTeleport, HostFront(1.5f));
                 if (Btn(L.DebugAllToTruck, half + gap, half))
-                    Send(MsgDebug, 2, TruckPosition());
+                    Send(MsgDebug, DbgTeleport, TruckPosition());
                 Row();
 
                 Head(L.DebugRound);
@@ -660,14 +660,14 @@ namespace HideAndSeekMonster
                 // GUI.enabled is set back to true afterwards so later rows stay clickable.
                 GUI.enabled = RoundActive && Phase == Phase.Hiding;
                 if (Btn(L.DebugSkipHide, 0f, half))
-                    Send(MsgDebug, 3, Vector3.zero);
+                    Send(MsgDebug, DbgSkipHide, Vector3.zero);
                 GUI.enabled = RoundActive;
                 if (Btn(L.Abort, half + gap, half))
                     Send(MsgEnd, (int)Winner.Aborted);
                 GUI.enabled = true;
                 Row();
                 if (Btn(L.DebugResetCooldowns, 0f, cw))
-                    Send(MsgDebug, 4, Vector3.zero);
+                    Send(MsgDebug, DbgResetCooldowns, Vector3.zero);
                 Row();
 
                 Head(L.DebugEnemies);

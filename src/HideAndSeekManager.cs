@@ -25,7 +25,7 @@ namespace HideAndSeekMonster
         private const int MsgScore = 9;
         private const int MsgSpecial = 10;
         private const int MsgDamage = 11;
-        private const int MsgReveal = 14;    // reveal+lock: radar ping + hunting lock for everyone
+        private const int MsgReveal = 14;    // after-round survivor reveal
         private const int MsgRegroup = 15;
         private const float RevealSeconds = 6f;
         private float _revealEndAt;
@@ -574,20 +574,19 @@ namespace HideAndSeekMonster
 
                 case AbilityType.Levitate:
                     Vector3 center = Seeker != null ? PlayerPos(Seeker) : origin;
-                    var leviColor = Abilities.UnityColor(ability);
-                    Effects.Shockwave(center + Vector3.up * 0.1f, 20f, leviColor, 0.8f);
+                    Effects.Shockwave(center + Vector3.up * 0.1f, 20f, Abilities.UnityColor(ability), 0.8f);
                     if (_monster != null) _monster.PlayRoar();
                     float suspendSecs = Abilities.Duration(ability);
                     // Each hider decides for itself whether it is caught. The radius is 10 m in
                     // full 3D distance.
-                    if (LocalHider(out PlayerAvatar leviMe) && Vector3.Distance(PlayerPos(leviMe), center) <= 10f)
+                    if (LocalHider(out PlayerAvatar leviMe) && Vector3.Distance(PlayerPos(leviMe), center) <= Abilities.LevitateRange)
                         _levitateUntil = Time.time + suspendSecs;
                     if (IsHost)
                     {
                         // Victims and dummies are fixed at cast time, so anyone entering the
                         // radius during the suspension is not affected.
-                        var leviVictims = AliveHiders().Where(p => Vector3.Distance(p.transform.position, center) <= 10f).ToList();
-                        var leviDummies = AliveDummies().Where(d => Vector3.Distance(d.transform.position, center) <= 10f).ToList();
+                        var leviVictims = AliveHiders().Where(p => Vector3.Distance(p.transform.position, center) <= Abilities.LevitateRange).ToList();
+                        var leviDummies = AliveDummies().Where(d => Vector3.Distance(d.transform.position, center) <= Abilities.LevitateRange).ToList();
                         // Dummies are raised 2 m and lowered again when the suspension ends.
                         foreach (var d in leviDummies) d.transform.position += Vector3.up * 2f;
                         Later(suspendSecs, () =>
@@ -644,7 +643,7 @@ namespace HideAndSeekMonster
                     _dashType = ability;
                     // 0.5 s windup, then the dash body runs for DashTime. For example, a cast at
                     // t=10 with DashTime 0.4 dashes from 10.5 to 10.9.
-                    _dashStart = Time.time + 0.5f;   // telegraph before the dash
+                    _dashStart = Time.time + Abilities.DashWindup;   // telegraph before the dash
                     _dashEnd = _dashStart + Abilities.DashTime(_dashType);
                     _dashHit.Clear();
                     // Per-dash flags are reset so a new dash never inherits the state of the last
@@ -676,12 +675,12 @@ namespace HideAndSeekMonster
                     Vector3 awayDir = MonsterForward();
                     var roseGold = Abilities.UnityColor(ability);
                     // One cloud at the anchor, four drifting out along the diagonals.
-                    for (int i = 0; i < 5; i++)
+                    for (int i = 0; i < Abilities.GasClouds; i++)
                     {
                         // i=0 stays at the anchor. i=1..4 drift at 45°, 135°, 225° and 315° from
                         // awayDir, each at 4 units/s, for 10 s.
-                        Vector3 flopDir = i == 0 ? Vector3.zero : Quaternion.Euler(0f, (i - 1) * 90f + 45f, 0f) * awayDir;
-                        _gas.Add(new GasCloud(anchor, flopDir * 4f, Time.time + 10f, roseGold));
+                        Vector3 driftDir = i == 0 ? Vector3.zero : Quaternion.Euler(0f, (i - 1) * 90f + 45f, 0f) * awayDir;
+                        _gas.Add(new GasCloud(anchor, driftDir * Abilities.GasSpread, Time.time + Abilities.GasTime, roseGold));
                     }
                     if (_monster != null) _monster.PlayRoar();
                     break;
@@ -706,7 +705,7 @@ namespace HideAndSeekMonster
                     // Decided once at cast time, by each hider's own client: only hiders within 12
                     // m are pulled.
                     _pulled = LocalHider(out PlayerAvatar pulledMe) &&
-                              Vector3.Distance(PlayerPos(pulledMe), focus) <= 12f;
+                              Vector3.Distance(PlayerPos(pulledMe), focus) <= Abilities.PullRange;
                     if (_monster != null) _monster.PlayRoar();
                     break;
 

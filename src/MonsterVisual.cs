@@ -840,13 +840,13 @@ internal class MonsterVisual : MonoBehaviour
         {
             // This is attack progress from 0 to 1 over ActTime. Outside that window -1 is passed,
             // which means no attack.
-            float aComm = (Time.time - _attackAt) / Mathf.Max(0.1f, _profile.ActTime);
+            float attackProgress = (Time.time - _attackAt) / Mathf.Max(0.1f, _profile.ActTime);
             float specT = Time.time - _specAt;
             // The special-ability weight ramps in and out over 0.2 s. With a 1 s special it is 0.5
             // at 0.1 s, 1 at 0.5 s and 0.5 at 0.9 s.
             float specW = specT >= 0f && specT < _specDur
                 ? Mathf.Clamp01(Mathf.Min(specT / 0.2f, (_specDur - specT) / 0.2f)) : 0f;
-            _proc.Tick(Time.deltaTime, _hSpeed, aComm >= 0f && aComm < 1f ? aComm : -1f, specW, specT);
+            _proc.Tick(Time.deltaTime, _hSpeed, attackProgress >= 0f && attackProgress < 1f ? attackProgress : -1f, specW, specT);
         }
         if (_hideParts.Count > 0)
         {

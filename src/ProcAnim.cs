@@ -105,7 +105,7 @@ internal class ProcAnim
         var rots = new Dictionary<Transform, Quaternion>();
         var poss = new Dictionary<Transform, Vector3>();
         var scales = new Dictionary<Transform, float>();
-        var specimen = new Dictionary<Transform, Quaternion>();
+        var modelRots = new Dictionary<Transform, Quaternion>();
         foreach (var r in _rules)
         {
             float v = 0f;
@@ -139,7 +139,7 @@ internal class ProcAnim
                 // applied before the local ones.
                 if (pos) poss[p] = (poss.TryGetValue(p, out var x) ? x : Vector3.zero) + Axis(r.Axis) * v;
                 else if (sc) scales[p] = (scales.TryGetValue(p, out var s) ? s : 1f) * (1f + v);
-                else if (r.ModelSpace) specimen[p] = Quaternion.AngleAxis(v, _root.rotation * Axis(r.Axis)) * (specimen.TryGetValue(p, out var m) ? m : Quaternion.identity);
+                else if (r.ModelSpace) modelRots[p] = Quaternion.AngleAxis(v, _root.rotation * Axis(r.Axis)) * (modelRots.TryGetValue(p, out var m) ? m : Quaternion.identity);
                 else rots[p] = (rots.TryGetValue(p, out var q) ? q : Quaternion.identity) * Quaternion.AngleAxis(v, Axis(r.Axis));
             }
         }
@@ -158,7 +158,7 @@ internal class ProcAnim
                 if (!s.Init || p.localScale != s.SetScale) s.RawScale = p.localScale;
                 s.Init = true;
                 var rot = s.RawRot * (rots.TryGetValue(p, out var r2) ? r2 : Quaternion.identity);
-                if (specimen.TryGetValue(p, out var sp))
+                if (modelRots.TryGetValue(p, out var sp))
                 {
                     // convert the world axis-angle with the parent's rotation (proper conjugation,
                     // not the parent space of the accumulated rotation)

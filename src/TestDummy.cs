@@ -20,7 +20,7 @@ internal class TestDummy : MonoBehaviour
     private float _stunUntil;
     private float _floatUntil;
     private float _lift;
-    private bool _stunColor;
+    private bool _stunTinted;
 
     public static TestDummy Spawn(Vector3 position, int number)
     {
@@ -46,7 +46,7 @@ internal class TestDummy : MonoBehaviour
         // head
         Part(PrimitiveType.Sphere, new Vector3(0f, 1.65f, 0f), Vector3.one * 0.4f, body);
         // blindfold bar
-        GameObject eyes = Part(PrimitiveType.Cube, new Vector3(0f, 1.68f, 0.18f), new Vector3(0.28f, 0.08f, 0.06f), Color.black);
+        Part(PrimitiveType.Cube, new Vector3(0f, 1.68f, 0.18f), new Vector3(0.28f, 0.08f, 0.06f), Color.black);
 
         // Cached once. Every colour change loops over these renderers, including the black
         // blindfold.
@@ -106,9 +106,9 @@ internal class TestDummy : MonoBehaviour
 
         bool stunned = Time.time < _stunUntil;
         // Recolours only when the stun state flips, not every frame.
-        if (stunned != _stunColor)
+        if (stunned != _stunTinted)
         {
-            _stunColor = stunned;
+            _stunTinted = stunned;
             Color body = stunned ? new Color(0.45f, 0.85f, 1f) : new Color(1f, 0.8f, 0.15f); // blue while stunned
             foreach (Renderer r in _renderers)
                 if (r.material.color != Color.black) r.material.color = body;
