@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace HideAndSeekMonster
 {
-    // nuvem de gás semitransparente voando pra frente: quem entra sufoca
+    // semi-transparent gas cloud drifting forward: whoever enters it chokes
     internal class GasCloud
     {
         private Vector3 _pos, _vel;
@@ -35,7 +35,7 @@ namespace HideAndSeekMonster
         /// </summary>
         private float Radius => Abilities.GasRadius * Mathf.Clamp01((Time.time - _born) / 0.8f);
 
-        /// <returns>true enquanto a nuvem exista.</returns>
+        /// <returns>true while the cloud exists.</returns>
         public bool Step(float dt)
         {
             // Returning false marks the cloud as expired. The GameObject remains until Destroy is
@@ -46,7 +46,7 @@ namespace HideAndSeekMonster
             // a hit the position is not advanced this step; the velocity is zeroed instead.
             if (move.sqrMagnitude > 0f && Physics.SphereCast(_pos, 0.5f, move.normalized,
                     out RaycastHit hit, move.magnitude + 0.5f, ~0, QueryTriggerInteraction.Ignore))
-                _vel = Vector3.zero; // estanca sobre a superfície atingida
+                _vel = Vector3.zero; // stops on the surface it hit
             else
                 _pos += move;
             // The step scales with speed and also has a 0.01 floor, so the cloud actually reaches
@@ -90,7 +90,7 @@ namespace HideAndSeekMonster
         public AbilityType Kind;
 
         private readonly GameObject _visual;
-        // pousado: não simula mais gravidade nem movimento
+        // landed: no more gravity or movement is simulated
         public bool Resting;
 
         public Projectile(Vector3 pos, Vector3 vel, Color color, AbilityType kind = AbilityType.Throw, float size = 0.45f)
@@ -124,7 +124,7 @@ namespace HideAndSeekMonster
             if (_visual != null) _visual.transform.position = Position;
         }
 
-        /// <summary>Pisca: lento no começo, depois mais rápido conforme a fuse termina.</summary>
+        /// <summary>Blinks slowly at first, then faster as the fuse runs out.</summary>
         public void Blink(float fuse)
         {
             if (_visual == null) return;
@@ -172,7 +172,7 @@ namespace HideAndSeekMonster
             ? _shader
             : (_shader = Shader.Find("Sprites/Default") ?? Shader.Find("Unlit/Color"));
 
-        /// <summary>Rastro de tiro que desvanece.</summary>
+        /// <summary>A shot trail that fades.</summary>
         public static void Tracer(Vector3 a, Vector3 b, Color color, float width, float life)
         {
             var go = new GameObject("HNS_Tracer");
@@ -206,12 +206,12 @@ namespace HideAndSeekMonster
             }
             var f = go.AddComponent<Fader>();
             f.Init(life, null, r, maxSize);
-            // ondas grandes crescem planas, como um disco no chão
+            // large waves grow flat, like a disc on the ground
             f.Flat = maxSize >= 12f;
         }
 
-        // balizamento do ataque iminente (visual-only): anel plano no chao com o raio do dano,
-        // crescendo e sumindo durante a espera do golpe. Transparente.
+        // marks an imminent attack (visual-only): a flat ring on the ground with the damage radius,
+        // growing and fading while the blow winds up. Transparent.
         public static void Ring(Vector3 center, float maxSize, Color color, float life)
         {
             var go = GameObject.CreatePrimitive(PrimitiveType.Sphere);
@@ -231,13 +231,13 @@ namespace HideAndSeekMonster
             f.Flat = true;
         }
 
-        /// <summary>Ponto perto demais da câmera: quem chama oculta o render.</summary>
+        /// <summary>Point too close to the camera: the caller hides the renderer.</summary>
         internal static bool NearCamera(Vector3 p, float dist)
         {
             var cam = GameRefs.MainCamera;
             // Without a camera nothing counts as near, so renderers stay visible.
             if (cam == null) return false;
-            // com a camera em 3a pessoa, soma o offset dela a posicao
+            // with the camera in third person, its offset is added to the position
             return (cam.transform.position + (ThirdPersonCamera.Working ? ThirdPersonCamera.LastOffset : Vector3.zero) - p).sqrMagnitude < dist * dist;
         }
 
@@ -321,7 +321,7 @@ namespace HideAndSeekMonster
             private Color _c0;
             private Color _c1;
 
-            // planar (eixo Y fino): cresce so o raio horizontal no mesmo tick
+            // flat (thin Y axis): only the horizontal radius grows in the same tick
             public bool Flat;
 
             public void Init(float life, LineRenderer lr, Renderer r, float maxSize = 0f)
@@ -369,7 +369,7 @@ namespace HideAndSeekMonster
         }
     }
 
-    /// <summary>Habilidade e configuração de cada monstro (cooldown, duração, cor e dano).</summary>
+    /// <summary>Each monster's ability and its settings (cooldown, duration, colour and damage).</summary>
     internal static class Abilities
     {
         public const int ShotDamage = 60;
@@ -417,7 +417,7 @@ namespace HideAndSeekMonster
         public const int BalloonMax = 5;
         public const int BalloonDamage = 40;
 
-        public const int GasClouds = 5;       // 5 nuvens de gás por vez
+        public const int GasClouds = 5;       // 5 gas clouds at a time
         public const float GasTime = 10f;
         public const float GasRadius = 1.8f;
         public const float GasSpread = 4f;
@@ -524,9 +524,9 @@ namespace HideAndSeekMonster
         public static float DashTime(AbilityType a) => a == AbilityType.Charge ? 0.6f : 0.35f;
         public static bool IsDash(AbilityType a) => a == AbilityType.Charge || a == AbilityType.Lunge;
         public static bool IsGrab(AbilityType a) => a == AbilityType.FlyingGrab || a == AbilityType.ZeroGGrab;
-        // raio da aura de agarrar
+        // radius of the grab aura
         public static float GrabRadius(AbilityType a) => a == AbilityType.ZeroGGrab ? 6f : 4f;
-        // quem voa livre (sem chão): Oogly e Spewer
+        // who flies freely (no ground): Oogly and Spewer
         public static bool FreeFlight(string monster) { var m = (monster ?? "").ToLowerInvariant(); return m == "oogly" || m == "spewer"; }
 
         public static int ChargeDamage(AbilityType a) =>
@@ -540,7 +540,7 @@ namespace HideAndSeekMonster
 
         public static string Description(AbilityType a) => L.AbilityDescription(a);
 
-        // cor fixa por habilidade (hex)
+        // fixed colour per ability (hex)
         public static string Color(AbilityType a)
         {
             switch (a)
@@ -617,8 +617,8 @@ namespace HideAndSeekMonster
                 { "pony", AbilityType.Lasso },
             };
 
-        // Gamble: conjunto distinto das habilidades dos monstros do catálogo, sem None/Gamble/ItemThrow.
-        // Cache só depois que o catálogo carregou
+        // Gamble: the distinct abilities of the catalog's monsters, without None/Gamble/ItemThrow.
+        // Cached only once the catalog has loaded
         public static AbilityType[] GambleTable
         {
             // Nothing is cached while the catalog is empty, so the set is rebuilt on every access
@@ -630,7 +630,7 @@ namespace HideAndSeekMonster
 
                 var set = new System.Collections.Generic.HashSet<AbilityType>();
                 foreach (var e in MonsterCatalog.Entries) set.Add(For(e));
-                // catálogo vazio ou com uma só habilidade: usa todas as do ByMonster
+                // empty catalog or a single ability: use all of ByMonster's
                 if (set.Count <= 1)
                     foreach (var a in ByMonster.Values) set.Add(a);
                 set.Remove(AbilityType.None);
@@ -649,7 +649,7 @@ namespace HideAndSeekMonster
         }
     }
 
-    // aplica o nível votado (PendingLevel) quando o RunManager define o nível da corrida
+    // applies the voted level (PendingLevel) when the RunManager sets the run's level
     [HarmonyLib.HarmonyPatch(typeof(RunManager), "SetRunLevel")]
     internal static class VotedLevelPatch
     {
