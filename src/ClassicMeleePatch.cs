@@ -51,13 +51,13 @@ namespace HideAndSeekMonster
         {
             return !HideAndSeekManager.IsSeekerWeapon(__instance)
                    && !HideAndSeekManager.IsRoundWeapon(__instance)
-                   && ClassicMeleeDrainPatch_Allow(__instance);
+                   && ClassicAllowsDrain(__instance);
         }
 
         /// <summary>
         /// Same rule as the Drain prefix; the two must stay in step.
         /// </summary>
-        internal static bool ClassicMeleeDrainPatch_Allow(ItemBattery b)
+        internal static bool ClassicAllowsDrain(ItemBattery b)
         {
             var m = HideAndSeekManager.Instance;
             if (m == null || !m.ClassicActive) return true;
